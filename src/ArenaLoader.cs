@@ -256,7 +256,7 @@ public static class ArenaLoader
     /// An object's colour is stored in its extraData.
     static Color ColorOf(object extra)
     {
-        string s = Json.Str(extra);
+        string s = Json.Str(extra, "");
         // Strings shorter than 5 characters are treated as having no colour, which gives white.
         if (s.Length < 5) return Color.white;
         try

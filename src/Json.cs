@@ -5,8 +5,8 @@ using System.Collections.Generic;
 public static class Json {
     public static Dictionary<string,object> Obj(object o) { return o as Dictionary<string,object>; }
     public static List<object> Arr(object o) { return o as List<object>; }
-    public static double Num(object o, double d) { return o is double ? (double)o : d; }
-    public static string Str(object o, string d) { return o is string ? (string)o : d; }
+    public static double Num(object o, double d = 0) { return o is double ? (double)o : d; }
+    public static string Str(object o, string d = null) { return o is string ? (string)o : d; }
     public static object Get(Dictionary<string,object> o, string k) { object v; return o != null && o.TryGetValue(k, out v) ? v : null; }
 
     public static object Parse(string s) { int i = 0; var v = V(s, ref i); Ws(s, ref i); return v; }

@@ -195,6 +195,11 @@ public partial class PlayerRig
     }
 
     /// <summary>
+    /// the shirt item, whose id names the jersey picture; null when none is worn
+    /// </summary>
+    public static string JerseyId(ReplayPlayer p) => Worn(p, "tshirt");
+
+    /// <summary>
     /// the one flag off a clothes key: "def_*" asks to wear nothing
     /// </summary>
     private static string Worn(ReplayPlayer p, string clothes)

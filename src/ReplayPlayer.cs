@@ -22,6 +22,13 @@ public class ReplayPlayer
         return s;
     }
 
+    // The player's position at t, from the head track; false without a sample.
+    public bool SampleAt(double t, out UnityEngine.Vector3 pos)
+    {
+        pos = default;
+        return head != null && head.Sample(t, out pos, out _);
+    }
+
     // -1 when no team was recorded for the player up to this moment
     public int TeamAt(double t)
     {

@@ -138,7 +138,7 @@ public partial class ViewerApp : MonoBehaviour
             float cx = b.x;
             foreach (var r in recent)
             {
-                string lbl = r.code + (string.IsNullOrEmpty(r.text) ? "" : "  ·  " + r.text);
+                string lbl = r.code + (string.IsNullOrEmpty(r.map) ? "" : "  ·  " + r.map);
                 var chipStyle = new GUIStyle(T(14, Text, true)) { wordWrap = false };
                 // A chip is never wider than the panel. The loop stops at the first chip that does
                 // not fit, so later, shorter ones are not tried and the list order is kept.

@@ -126,7 +126,7 @@ public partial class ViewerApp : MonoBehaviour
             var r = new Rect(box.x, y, box.width, 44);
             Panel(r, Hover(r) ? new Color(1, 1, 1, 0.08f) : new Color(1, 1, 1, 0.035f), 10, Color.clear, 0);
             Label(new Rect(r.x + 16, r.y, 170, 44), ShortCode(x.code), 16, Text, true);
-            Label(new Rect(r.x + 180, r.y, r.width - 400, 44), x.title, 14, Dim, false, TextAnchor.MiddleLeft);
+            Label(new Rect(r.x + 180, r.y, r.width - 400, 44), x.map, 14, Dim, false, TextAnchor.MiddleLeft);
             Label(new Rect(r.xMax - 330, r.y, 110, 44), Ago(x.when), 13, Dim, false, TextAnchor.MiddleRight);
             // Dim only the watch button while a load is already running.
             GUI.enabled = loadingWhat == null;
@@ -134,7 +134,7 @@ public partial class ViewerApp : MonoBehaviour
             GUI.enabled = true;
             bool sv = IsFav(x.code);
             if (Button(new Rect(r.xMax - 122, r.y + 7, 70, 30), sv ? "Saved" : "Save", sv, 13))
-            { if (sv) favorites.RemoveAll(f => f.code == x.code); else favorites.Insert(0, (x.code, x.title, "")); SaveFavs(); }
+            { if (sv) favorites.RemoveAll(f => f.code == x.code); else favorites.Insert(0, (x.code, x.map, "")); SaveFavs(); }
             if (Button(new Rect(r.xMax - 44, r.y + 7, 36, 30), "×", false, 16))
             { recent.RemoveAt(i); SaveRecent(); break; }
             y += 52;
@@ -176,9 +176,9 @@ public partial class ViewerApp : MonoBehaviour
 
     void SaveFavs()
     {
-        // Newlines become spaces so each favourite stays on one line; null players are written as
+        // Newlines become spaces so each favourite stays on one line; null names are written as
         // empty.
-        try { File.WriteAllLines(FavFile, favorites.ConvertAll(f => f.code + "|" + f.map + "|" + (f.players ?? "").Replace('\n', ' '))); }
+        try { File.WriteAllLines(FavFile, favorites.ConvertAll(f => f.code + "|" + f.text + "|" + (f.name ?? "").Replace('\n', ' '))); }
         catch { }
     }
 

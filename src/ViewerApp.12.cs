@@ -217,7 +217,7 @@ public partial class ViewerApp : MonoBehaviour
         for (int i = 0; i < goals.Count; i++)                           // goal ticks — hover to read, click to jump
         {
             var g = goals[i]; bool redG = g.red;
-            float tf = (float)((g.time - rep.start) / dur);
+            float tf = (float)((g.at - rep.start) / dur);
             float gx = sc.x + sc.width * tf;
             var gc = redG ? PlayerRig.Red : PlayerRig.Blue;
             var gr = new Rect(gx - 10, bx.y, 20, bx.height);
@@ -225,11 +225,11 @@ public partial class ViewerApp : MonoBehaviour
             Panel(new Rect(gx - 2, sc.center.y - 11, 4, 22), Color.white, 2);
             Panel(new Rect(gx - 7, bx.y - 2, 14, 14), gc, 7, Color.white, 2);
             if (gh)
-            { ptip = $"GOAL   {g.b} – {g.r}   ·   {Fmt(g.time - rep.start)}"; ptipR = new Rect(gx, bx.y - 4, 0, 0); }
+            { ptip = $"GOAL   {g.a} – {g.b}   ·   {Fmt(g.at - rep.start)}"; ptipR = new Rect(gx, bx.y - 4, 0, 0); }
             // Jumps to 8 s before the goal, clamped to the start. The goal loop runs before the
             // scrub handling, and e.Use() keeps this click from also grabbing the scrub bar.
             if (e.type == EventType.MouseDown && e.button == 0 && gh)
-            { t = Math.Max(rep.start, g.time - 8); playing = true; e.Use(); }
+            { t = Math.Max(rep.start, g.at - 8); playing = true; e.Use(); }
         }
         if (ThreeManBeta && localTm == null) FindThreeMen();
         if (ThreeManBeta && localTm != null)                                  // 3-man ticks, amber

@@ -9,6 +9,7 @@ public partial class ViewerApp : MonoBehaviour
     // Session state
     float speed = 1f;
     string code = "";
+    string openCode = "";                  // the codes Load last opened
     string status = "Paste a VRFS replay code and press Load.";
     float progress = -1f;
     int target = -1;                       // followed player
@@ -33,7 +34,7 @@ public partial class ViewerApp : MonoBehaviour
     float hlHold = 0.4f;
     float portal = -1f;
     float hlEnterAt = -10, hlTransAt = -10, hlTagAt = -10;
-    readonly List<(double t, int team, int scorer, bool counted)> goals = new List<(double, int, int, bool)>();
+    readonly List<(double at, int a, int b, bool red)> goals = new List<(double, int, int, bool)>();
     Quaternion filmRot = Quaternion.identity;
     float filmFov = 45f;
     float filmTime = -1f;
@@ -71,7 +72,7 @@ public partial class ViewerApp : MonoBehaviour
 
     // Recent replays, favourites, library
     readonly List<(string code, string map, long when)> recent = new List<(string, string, long)>();
-    readonly List<(string, string, string)> favorites = new List<(string, string, string)>();
+    readonly List<(string code, string text, string name)> favorites = new List<(string, string, string)>();
     int renaming = -1;
     string renameText = "";
     int creditEdit = -1;

@@ -10,7 +10,7 @@ using UnityEngine.Video;
 
 public partial class ViewerApp : MonoBehaviour
 {
-    static readonly (string name, string code, string shot, float len)[] AdShots = {
+    static readonly (string name, string src, string film, float dur)[] AdShots = {
         ("01_crane",     "38062980750", "crane",     5.2f),
         ("02_track",     "65374348484", "track",     3.6f),
         ("03_broadcast", "65374348484", "broadcast", 3.4f),
@@ -133,6 +133,54 @@ public partial class ViewerApp : MonoBehaviour
         return new Vector2(a.x - b.x, a.z - b.z).magnitude;
     }
 
+    // The local 3-man check, sampled every TmStep: the player nearest the ball (within TmLimit, the
+    // ball no higher than TmBallHigh) with three or more opponents within TmOpponent of him. Hits
+    // under TmGap apart make one moment, moments on the same victim under TmMerge apart are
+    // merged, and a moment counts when it lasts TmMin and the ball moves TmBallMoved in it. The
+    // first TmKickOff seconds of each part and TmAfterGoal seconds after a goal are skipped.
+    void FindThreeMen()
+    {
+        localTm = new List<Tm>();
+        var byId = new Dictionary<string, ReplayPlayer>();
+        foreach (var p in rep.players) if (!string.IsNullOrEmpty(p.id)) byId[p.id] = p;
+        var kicks = new List<double>(rep.parts) { rep.start };
+        Tm cur = null;
+        void Close()
+        {
+            var prev = localTm.Count > 0 ? localTm[localTm.Count - 1] : null;
+            if (prev != null && prev.victim == cur.victim && prev.team == cur.team && cur.t0 - prev.t1 < TmMerge)
+            { prev.t1 = cur.t1; prev.last = cur.last; prev.b1 = cur.b1; prev.far = Mathf.Min(prev.far, cur.far); prev.by.UnionWith(cur.by); }
+            else localTm.Add(cur);
+            cur = null;
+        }
+        for (double at = rep.start; at <= rep.end; at += TmStep)
+        {
+            int victim = -1, team = -1; float far = 0; Vector3 b = default, vh = default;
+            var by = new List<(int i, float d)>();
+            if (!kicks.Exists(k => at >= k && at - k < TmKickOff) && !goals.Exists(g => at >= g.at && at - g.at < TmAfterGoal)
+                && rep.ball.Sample(at, out b, out _) && b.y <= TmBallHigh)
+            {
+                float best = TmLimit;
+                for (int i = 0; i < rep.players.Count; i++)
+                    if (TmTeam(rep.players[i], at) >= 0 && HeadAt(rep.players[i].id, at, out var h, byId) && FlatDist(h, b) <= best)
+                    { best = FlatDist(h, b); victim = i; vh = h; }
+                if (victim >= 0) team = 1 - TmTeam(rep.players[victim], at);
+                for (int i = 0; i < rep.players.Count && victim >= 0; i++)
+                    if (TmTeam(rep.players[i], at) == team && HeadAt(rep.players[i].id, at, out var h, byId) && FlatDist(h, vh) <= TmOpponent)
+                        by.Add((i, FlatDist(h, vh)));
+                by.Sort((x, y) => x.d.CompareTo(y.d));
+                if (by.Count >= 3) far = by[2].d; else victim = -1;
+            }
+            if (cur != null && (at - cur.last > TmGap || victim >= 0 && (victim != cur.victim || team != cur.team))) Close();
+            if (victim < 0) continue;
+            if (cur == null) cur = new Tm { t0 = at, team = team, victim = victim, far = far, b0 = b };
+            cur.t1 = cur.last = at; cur.b1 = b; cur.far = Mathf.Min(cur.far, far);
+            foreach (var x in by) cur.by.Add(x.i);
+        }
+        if (cur != null) Close();
+        localTm.RemoveAll(m => m.t1 - m.t0 < TmMin || FlatDist(m.b0, m.b1) < TmBallMoved);
+    }
+
     static void AddStatRow(List<(string, double, double, string, string)> rows, MatchStats.Pl tl, MatchStats.Pl tr,
                            string label, string key, string fmt = "0")
     {
@@ -207,18 +255,6 @@ public partial class ViewerApp : MonoBehaviour
             yield break;
         }
         MapLoader.SetBannerSource(tex);
-    }
-
-    IEnumerator CheckVersion()
-    {
-        using (UnityWebRequest req = UnityWebRequest.Get(VersionUrl))
-        {
-            req.timeout = 10;
-            yield return req.SendWebRequest();
-            // Any failure is ignored, so the version info is only read from a successful reply.
-            if (req.result != UnityWebRequest.Result.Success) yield break;
-            ReadVersionInfo(req.downloadHandler.text);
-        }
     }
 
     struct PM

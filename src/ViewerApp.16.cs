@@ -7,7 +7,7 @@ using UnityEngine;
 
 public partial class ViewerApp : MonoBehaviour
 {
-    enum Cam { Broadcast, Free, Ball, POV, Follow, Spot }
+    enum Cam { Broadcast, Free, Ball, POV, Follow, Spot, Manual }
 
     struct CreditEntry
     {
@@ -148,7 +148,7 @@ public partial class ViewerApp : MonoBehaviour
                 if (!fc.Visible)
                 {
                     // An invisible sample closes any open run.
-                    FlushFootRun(at, ref run);
+                    EndFootRun(at, ref run.runStart, run.runKind, run.runLow, run.ic);
                     continue;
                 }
                 samples++;
@@ -170,14 +170,14 @@ public partial class ViewerApp : MonoBehaviour
                 // run is flushed first.
                 if (kind != run.runKind)
                 {
-                    FlushFootRun(at, ref run);
+                    EndFootRun(at, ref run.runStart, run.runKind, run.runLow, run.ic);
                     if (kind != null) { run.runStart = at; run.runLow = low; }
                     run.runKind = kind;
                 }
                 else if (kind != null) run.runLow = Mathf.Min(run.runLow, low);
             }
             // This closes a run still open at the end of the replay.
-            FlushFootRun(rep.end, ref run);
+            EndFootRun(rep.end, ref run.runStart, run.runKind, run.runLow, run.ic);
             // The seconds figures assume 20 samples per second, so 60 fully-under samples read as
             // 3.0 s.
             Debug.Log(string.Format("[foot] {0}: {1} samples at 20/s, fully under {2} ({3} s), partly under (>5 cm) {4} ({5} s), lowest boot point {6} m at {7}s ({8})",

@@ -265,8 +265,6 @@ public partial class ViewerApp : MonoBehaviour
     string PulseText { get { return string.IsNullOrWhiteSpace(pulseMsg) ? PulseDefault : pulseMsg; } }
     // clip runs are tool-only and exempt from the check
     bool PulseExempt { get { return clipCi || clipCode != null; } }
-    int pulseN;
-    string pulseCode = "";
     // ---------------------------------------------------------------- clips
     // command line: -ci, -clip <code>, -cliptimes <t,t,...>, -clipout <dir>, -ffmpeg <exe>, -clipscorer <name>, -fps <20|30|60>
     bool ClipArgs(string[] args) {
@@ -490,5 +488,4 @@ public partial class ViewerApp : MonoBehaviour
         // Jobs missing game, key or code are dropped, since uploads and grouping need all three.
         return jobs.Where(x => x.game != null && x.key != null && x.code != null).ToList();
     }
-    struct ClipJob { public string game, key, code, scorer; public double rt, min, into; public int fps, kind; }
 }

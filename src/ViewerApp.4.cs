@@ -139,7 +139,7 @@ public partial class ViewerApp : MonoBehaviour
         {
             // This takes the latest goal-kind shot resolved within 0.6 s of this goal event.
             int si = shots.FindLastIndex(s => s.kind == "goal" && Math.Abs(s.resT - g.t) < 0.6);
-            string who = null; int gTeam = g.ownGoal ? 0 : 1;
+            string who = null; int gTeam = g.team1Scored ? 0 : 1;
             double shotT = g.t - 1.5;
             (string id, double t)? assist = null;
             if (si >= 0)

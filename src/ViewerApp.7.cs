@@ -13,6 +13,8 @@ public partial class ViewerApp : MonoBehaviour {
     static bool IsMac => Application.platform == RuntimePlatform.OSXPlayer;
     // The self-updater lives next to the exe on Windows; a Mac runs a one-click script instead.
     static string UpdaterPath => Path.Combine(Path.GetDirectoryName(Application.dataPath) ?? ".", "VRFS Updater.exe");
+    // The download site, where new versions and their version files are published.
+    static class Dl { public const string Base = "https://replay-viewer.example/"; }
 
     // A player's team at time t, or -1 while spectating or outside both teams.
     static int TmTeam(ReplayPlayer p, double t) {
@@ -268,7 +270,7 @@ public partial class ViewerApp : MonoBehaviour {
         if (ClipArgs(args)) { StartCoroutine(ClipEntry()); return; }
         if (adOut != null) { StartCoroutine(AdEntry()); return; }
         if (filmCode != null) { StartCoroutine(FilmEntry()); return; }
-        if (shotPath==null || Array.IndexOf(args,"-pulse")>=0) StartCoroutine(Pulse());
+        if (shotPath==null || Array.IndexOf(args,"-pulse")>=0) StartCoroutine(PulseCheck());
         // only an interactive launch checks for a newer version.
         if (shotPath==null && !Array.Exists(args, x => x=="-clip" || x=="-ci" || x=="-film")) StartCoroutine(CheckVersion());
         if (Array.IndexOf(args,"-ui")>=0) {
@@ -405,6 +407,64 @@ public partial class ViewerApp : MonoBehaviour {
         hlBars=0; hlFor=null; hlAll.Clear();
         localTm = null; rigs.Clear(); goals.Clear(); spots.Clear(); rep = null; map = null; target = -1; stats = null; statsState = "idle";
     }
+
+    // Opens the replay of a code, or of each code in "A + B" joined into one: downloads and parses
+    // each, loads the arena and the players' items, then builds the scene. On failure rep stays
+    // null and status says why.
+    IEnumerator Load(string codes) {
+        if (pulseOff && !PulseExempt) { Fail(PulseText); yield break; }
+        Clear();
+        var parts = codes.Split('+').Select(c => c.Trim()).Where(c => c != "").ToList();
+        var list = new List<Replay>();
+        string recId = "";
+        foreach (var c in parts) {
+            SetLoading(parts.Count > 1 ? $"Downloading replay {list.Count + 1} / {parts.Count}…" : "Downloading the replay…");
+            progress = -1;
+            // The body is the replay file; the recording id, when known, comes in a header.
+            var get = Task.Run(async () => {
+                using (var res = await Items.Http.GetAsync(API + "?code=" + Uri.EscapeDataString(c))) {
+                    if (res.StatusCode == System.Net.HttpStatusCode.NotFound) throw new Exception("no replay has this code");
+                    res.EnsureSuccessStatusCode();
+                    return (data: await res.Content.ReadAsByteArrayAsync(), id: res.Headers.TryGetValues("X-Recording-Id", out var v) ? v.First() : "");
+                }
+            });
+            while (!get.IsCompleted) yield return null;
+            if (get.IsFaulted) { Fail($"Couldn't load {c}: {get.Exception.GetBaseException().Message}"); yield break; }
+            if (list.Count == 0) recId = get.Result.id;
+            try { list.Add(Replay.Parse(get.Result.data)); }
+            catch (Exception e) { Fail($"Couldn't read {c}: {e.Message}"); yield break; }
+        }
+        if (list.Count > 1) SetLoading("Joining the replays…");
+        var joined = Replay.Join(list);
+        yield return ArenaLoader.Fetch(joined.arena, SetLoading);
+        // Items, jerseys and the ball item are fetched behind the loading screen, so the players
+        // are dressed from the first frame.
+        var items = joined.players.SelectMany(p => PlayerRig.ItemKeys(p)).ToList();
+        if (BallKey(joined.ballName) is string bk) items.Add((bk, bk));
+        var shirts = joined.players.Select(p => PlayerRig.JerseyId(p)).Where(s => !string.IsNullOrEmpty(s)).ToList();
+        foreach (var (f, k) in items) Items.Prefetch(f, k);
+        shirts.ForEach(Items.PrefetchJersey);
+        int ready = 0, all = items.Count + shirts.Count;
+        while (ready < all) {
+            ready = shirts.Count(s => Items.JerseyReady(s));
+            foreach (var (f, k) in items) { Items.Poll(f, k); if (Items.Ready(f)) ready++; }
+            loadingWhat = $"Loading players' items  {ready} / {all}"; progress = (float)ready / all;
+            yield return null;
+        }
+        rep = joined;
+        Build();
+        home = false; loadingWhat = null; progress = -1;
+        openCode = codes;
+        var names = rigs.Select(r => Clean(r.p.name)).ToList();
+        status = $"{Nice(rep.scene)} · {names.Count} players: {string.Join(", ", names)}";
+        AddRecent(codes, rep.scene);
+        AddToLibrary(codes, Nice(rep.scene), string.Join(";", names), PlayedFromId(recId));
+        StartCoroutine(FetchStats(parts[0]));
+        if (shotPath != null) StartCoroutine(ShotSequence());
+    }
+
+    // The code of the replay open now, digits only; "" when none is open.
+    string OpenCode() => rep != null ? new string(openCode.Where(char.IsDigit).ToArray()) : "";
 
     // Builds scene, ball, rigs from rep
     void Build() {

@@ -335,7 +335,7 @@ public partial class ViewerApp : MonoBehaviour {
                 /* named spots are fixed and look at their own point, not the ball */
                 if (spot >= spots.Count) break;
                 var s = spots[spot];
-                Vector3 look = s.look;
+                Vector3 look = s.target;
                 ct.position = Vector3.SmoothDamp(ct.position, s.pos, ref camVel, 0.3f, 1000, dt);
                 ct.rotation = Quaternion.Slerp(ct.rotation, Quaternion.LookRotation(look - ct.position), 1f - Mathf.Exp(-6f * dt));
                 cam.fieldOfView = 55;
@@ -360,10 +360,10 @@ public partial class ViewerApp : MonoBehaviour {
     string Clock() {
         if (rep.clock.Count == 0) return Fmt(t - rep.start);
         /* the highest ticker entry not after now, counted down by the time since it was seen */
-        float shown = rep.clock[0].m; double seen = rep.clock[0].n;
+        float shown = rep.clock[0].val; double seen = rep.clock[0].t;
         // Entries must be in time order, because the loop stops at the first one after t. If every
         // entry is later than t, the first entry is shown with nothing subtracted.
-        foreach (var e in rep.clock) { if (e.n > t) break; shown = e.m; seen = e.n; }
+        foreach (var e in rep.clock) { if (e.t > t) break; shown = e.val; seen = e.t; }
         // With shown 2700, seen 100 and t 130, the result is 2670, shown as "44:30". It never
         // drops below zero.
         return Fmt(Math.Max(0, shown - Math.Max(0, t - seen)));

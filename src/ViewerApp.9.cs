@@ -10,6 +10,8 @@ public partial class ViewerApp : MonoBehaviour
         if (Event.current.type != EventType.Repaint) return;
         new GUIStyle(T(size, col, bold, a, wrap)).Draw(r, new GUIContent(s), false, false, false, false);
     }
+    // Without a colour a label is drawn in the plain Text colour.
+    void Label(Rect r, string s, int size) => Label(r, s, size, Text);
     bool Hover(Rect r) => r.Contains(Event.current.mousePosition);
 
     /// <summary>0‥1 that eases towards 1 while shown and back to 0 when hidden, whatever it's called —

@@ -92,6 +92,8 @@ public partial class ViewerApp : MonoBehaviour
 	string requiredVersion;
 	bool showUpdate;
 	int checkState;
+	bool showCheck;
+	float checkUntil;
 	Vector2 updateScroll;
 	const string API = "https://replays.vrfs.org/demo_receiver";
 	Replay rep;
@@ -234,7 +236,7 @@ foreach (var shot in AdShots) {
 			// Falls back to 60 s after the start; the loop then overwrites it, so the last goal
 			// more than 20 s into the replay wins.
 			filmGoal = rep.start + 60;
-			foreach (var g in goals) if (g.t > rep.start + 20) filmGoal = g.t;
+			foreach (var g in goals) if (g.at > rep.start + 20) filmGoal = g.at;
 			filmKick = FilmKickTime(filmGoal);
 			filmShooter = FilmNearestAt(filmKick);
 			Debug.Log($"[ad] {shot.src}: {rep.scene}, goal at {filmGoal - rep.start:F1}, shooter {(filmShooter >= 0 ? rigs[filmShooter].p.name : "?")}");

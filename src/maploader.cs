@@ -794,6 +794,14 @@ public static class MapLoader
 		}
 		return 16f / 9f;
 	}
+	// The board image from its bytes; anything that does not decode, under 64x32 or over 8192 on a
+	// side is dropped and the banner stays as it is.
+	public static void SetBannerBytes(byte[] data)
+	{
+		var tex = new Texture2D(2, 2, TextureFormat.RGB24, false);
+		if (!tex.LoadImage(data, false) || tex.width < 64 || tex.height < 32 || tex.width > 8192 || tex.height > 8192) { Object.Destroy(tex); return; }
+		SetBannerSource(tex);
+	}
 	public static void SetBannerSource(Texture2D t)
 	{
 		StopVideo();

@@ -110,7 +110,7 @@ public static class Studio {
     /// The look stored for this name alone, which can be edited. With make it creates the missing
     /// entries, and changes last only once Save runs.
     /// </summary>
-    public static Look Own(string who, string slot, bool make) {
+    public static Look Own(string who, string slot, bool make = false) {
         if (!Looks.TryGetValue(who, out var mine)) {
             if (!make) return null;
             Looks[who] = mine = new Dictionary<string, Look>();
