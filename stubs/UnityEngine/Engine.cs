@@ -81,7 +81,9 @@ namespace UnityEngine
         // Runs frames until Application.Quit; returns its exit code.
         internal static int Run()
         {
-            while (!quit) Step();
+            // Each frame leaves background work (web requests, item downloads) a little real time, as the
+            // player's real frames would; the simulated clock still advances a fixed step.
+            while (!quit) { Step(); System.Threading.Thread.Sleep(1); }
             foreach (var mb in Live()) mb.Send("OnApplicationQuit");
             PlayerPrefs.Save();
             Console.Out.Flush();
