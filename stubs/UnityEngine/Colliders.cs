@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine (headless): colliders (box, sphere, mesh) and the CharacterController.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -18,12 +19,13 @@ namespace UnityEngine
         Vector3[] tris, key;
         Vector3 lo, hi;
         internal bool dirty;
+        int seenAt = -1;
         // big meshes: triangle indices binned in an XZ grid over the bounds
         int gx, gz, mark;
         float cx, cz;
         int[][] cells;
         int[] seen;
-        readonly System.Collections.Generic.List<int> near = new System.Collections.Generic.List<int>();
+        readonly List<int> near = new List<int>();
 
         public bool enabled { internal get => on; set => on = value; }
         public PhysicsMaterial material { internal get; set; }
@@ -36,6 +38,8 @@ namespace UnityEngine
 
         Vector3[] Tris()
         {
+            if (!dirty && seenAt == Physics.epoch) return tris;
+            seenAt = Physics.epoch;
             var t = transform;
             Vector3[] k = { t.TransformPoint(Vector3.zero), t.TransformPoint(Vector3.right), t.TransformPoint(Vector3.up), t.TransformPoint(Vector3.forward) };
             if (!dirty && key != null && k[0] == key[0] && k[1] == key[1] && k[2] == key[2] && k[3] == key[3]) return tris;
@@ -49,13 +53,13 @@ namespace UnityEngine
             int nt = tris.Length / 3;
             gx = gz = nt < 64 ? 1 : Math.Min(128, (int)Math.Sqrt(nt / 4.0));
             cx = Math.Max((hi.x - lo.x) / gx, 1e-4f); cz = Math.Max((hi.z - lo.z) / gz, 1e-4f);
-            var lists = new System.Collections.Generic.List<int>[gx * gz];
+            var lists = new List<int>[gx * gz];
             for (int i = 0; i < nt; i++)
             {
                 Vector3 a = tris[i * 3], b = tris[i * 3 + 1], c = tris[i * 3 + 2];
                 Cells(Min(Min(a, b), c), Max(Max(a, b), c), out int x0, out int x1, out int z0, out int z1);
                 for (int z = z0; z <= z1; z++)
-                    for (int x = x0; x <= x1; x++) (lists[z * gx + x] ??= new System.Collections.Generic.List<int>()).Add(i * 3);
+                    for (int x = x0; x <= x1; x++) (lists[z * gx + x] ??= new List<int>()).Add(i * 3);
             }
             cells = Array.ConvertAll(lists, q => q?.ToArray() ?? Array.Empty<int>());
             seen = new int[nt]; mark = 0;
@@ -69,7 +73,7 @@ namespace UnityEngine
         }
 
         // First vertex index of each triangle whose box meets [l, h].
-        System.Collections.Generic.List<int> Near(Vector3 l, Vector3 h)
+        List<int> Near(Vector3 l, Vector3 h)
         {
             near.Clear();
             if (Apart(l, h, lo, hi)) return near;
@@ -291,6 +295,7 @@ namespace UnityEngine
         public CollisionFlags Move(Vector3 motion)
         {
             if (!enabled || !gameObject.activeInHierarchy) return CollisionFlags.None;
+            Physics.epoch++;
             Vector3 start = transform.position;
             var flags = Move(motion, start, isGrounded ? stepOffset : 0f, out Vector3 p, out Vector3 ground);
             // A step that ended on a slope steeper than slopeLimit is taken back: the move is tried again without it.

@@ -50,23 +50,31 @@ namespace UnityEngine
         internal static readonly List<Rigidbody> bodies = new List<Rigidbody>();
         internal static readonly Vector3 gravity = new Vector3(0, -9.81f, 0);
         internal const float Gap = 0.002f;   // contact offset kept between moving shapes and colliders
+        // Bumped before each query, step and Move: within one, no game code runs, so the live list and the
+        // colliders' transforms are looked at once.
+        internal static int epoch;
+        static int liveAt = -1;
+        static List<Collider> live;
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, null);
+            => Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, null, true);
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, null);
+            => Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, null, true);
 
         internal static List<Collider> Live()
         {
-            var list = new List<Collider>();
-            foreach (var c in colliders) if (!c.destroyed && c.enabled && c.gameObject.activeInHierarchy) list.Add(c);
-            return list;
+            if (liveAt == epoch) return live;
+            live = new List<Collider>();
+            foreach (var c in colliders) if (!c.destroyed && c.enabled && c.gameObject.activeInHierarchy) live.Add(c);
+            liveAt = epoch;
+            return live;
         }
 
         // Nearest hit of a ray (r = 0) or a swept sphere. Colliders the sphere starts inside are missed, as in Unity.
-        internal static bool Cast(Vector3 o, float r, Vector3 dir, out RaycastHit hit, float max, int mask, Func<Collider, bool> skip)
+        internal static bool Cast(Vector3 o, float r, Vector3 dir, out RaycastHit hit, float max, int mask, Func<Collider, bool> skip, bool fresh = false)
         {
+            if (fresh) epoch++;
             hit = default;
             float len = dir.magnitude;
             if (len < 1e-9f || max <= 0) return false;
@@ -91,6 +99,7 @@ namespace UnityEngine
         // Called by the frame loop after each FixedUpdate.
         internal static void Step(float dt)
         {
+            epoch++;
             foreach (var b in bodies.ToArray()) if (!b.destroyed && b.gameObject.activeInHierarchy) b.Step(dt);
         }
 
