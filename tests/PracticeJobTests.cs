@@ -66,7 +66,7 @@ public class PracticeJobTests
     public void P6SettingsKeptAfterRestart()
     {
         var r = Host.Start("practice", "",
-            "10 click 220 502\n20 click 720 264\n30 click 720 328\n40 click 1130 390\n50 click 1130 454\n60 click 1130 518\n70 quit\n");
+            "10 click 220 502\n20 click 720 264\n30 click 720 328\n40 click 1130 390\n50 click 1130 454\n60 click 1130 518\n65 click 1130 582\n70 quit\n");
         Assert.Equal(0, r.Code);
         var again = Host.Start("practice", "-screen Settings", "20 shot {dir}/settings.txt\n21 quit\n", r.Dir);
         var s = again.Screen("settings.txt");

@@ -152,7 +152,12 @@ namespace UnityEngine
         public static int width { get { Init(); return _w; } }
         public static int height { get { Init(); return _h; } }
         public static Resolution currentResolution { get { Init(); return new Resolution { width = _mw, height = _mh }; } }
-        public static FullScreenMode fullScreenMode { get; internal set; } = FullScreenMode.FullScreenWindow;
+        // The player keeps the screen mode between runs in its prefs, as Unity's player does.
+        public static FullScreenMode fullScreenMode
+        {
+            get => (FullScreenMode)PlayerPrefs.GetInt("Screenmanager Fullscreen mode", (int)FullScreenMode.FullScreenWindow);
+            internal set => PlayerPrefs.SetInt("Screenmanager Fullscreen mode", (int)value);
+        }
 
         public static bool fullScreen
         {
