@@ -200,15 +200,16 @@ public partial class PlayerRig
     public static string JerseyId(ReplayPlayer p) => Worn(p, "tshirt");
 
     /// <summary>
-    /// the one flag off a clothes key: "def_*" asks to wear nothing
+    /// the one flag off a clothes key: "def_*" asks to wear nothing; the Studio look for the slot
+    /// comes over it
     /// </summary>
     private static string Worn(ReplayPlayer p, string clothes)
     {
         p.clothes.TryGetValue(clothes, out var f);
         // The def_ prefix is matched ignoring case. Empty and missing entries also mean nothing is
         // worn.
-        return string.IsNullOrEmpty(f) || f.StartsWith("def_", StringComparison.OrdinalIgnoreCase)
-            ? null : f;
+        return Studio.Item(Studio.Who(p.name), clothes, string.IsNullOrEmpty(f) || f.StartsWith("def_", StringComparison.OrdinalIgnoreCase)
+            ? null : f);
     }
 
     /// <summary>
@@ -293,6 +294,8 @@ public partial class PlayerRig
                 // a boot replaces its default
                 if (w.slot.StartsWith("boots") && defaults.TryGetValue(w.slot, out var ds))
                     foreach (var r in ds) r.enabled = false;
+                // the Studio look of the slot (a pair's "L"/"R" trimmed off)
+                Studio.Skin(go, Studio.Who(p.name), w.slot.TrimEnd('L', 'R'));
             }
             else if (Items.IsDone(w.file)) wanted.RemoveAt(i);  // stream over, nothing to draw
         }                                                 // else: still downloading, look again later
@@ -518,7 +521,7 @@ public partial class PlayerRig
         return _nameMat;
     }
 
-    public int BadgeId => p.badge;                     // 0 = normal: no mark
+    public int BadgeId => Studio.Badge(Studio.Who(p.name), p.badge);   // 0 = normal: no mark
 
     private void Name()
     {
@@ -638,7 +641,7 @@ public partial class PlayerRig
                 jerseyId = JerseyId(p) ?? "";
             if (jersey == null && jerseyId != "")
                 jersey = Items.Jersey(jerseyId);
-            Texture tx = null;
+            Texture tx = Studio.Tex(Studio.Get(Studio.Who(p.name), "shirt")?.tex, false);
             if (tx == null && jersey != null && ViewerApp.ShowKits) tx = jersey;
             bool textured = tx != null;
             // A change of kit texture clears the shared block, which also drops its colour.

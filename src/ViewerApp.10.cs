@@ -315,6 +315,7 @@ public partial class ViewerApp : MonoBehaviour
                 // Kits save through Items.SaveSettings and do not set changed, so they skip the
                 // save and apply at the end.
                 if (!Off("kits")) { shown++; bool v = ShowKits; if (SToggle(ref y, cw, "Club kits", "Off: plain red and blue team shirts.", ref v)) { ShowKits = v; Items.SaveSettings(); } }
+                shown++; if (GUI.Button(SCard(ref y, cw, 70, "Items & mod key", "The key the item site asks for, and an extra item cache folder.", null), GUIContent.none, sNone)) showSettings = true;
                 if (!Off("simple")) { shown++; bool v = MapLoader.Simple; if (SToggle(ref y, cw, "Simple scene", "Pitch only, like the VRFS setting. Runs faster on older PCs.", ref v)) { MapLoader.SetSimple(v); changed = true; } }
                 if (!Off("cleannames")) { shown++; bool v = CleanViewNames; if (SToggle(ref y, cw, "Names in Clean View", "Show player names and badges even in Clean View mode.", ref v)) { CleanViewNames = v; changed = true; } }
                 break;

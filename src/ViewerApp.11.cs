@@ -205,9 +205,10 @@ public partial class ViewerApp : MonoBehaviour
         // Moves at most UDt × 4 per call, so a full fade needs UDt to add up to 0.25.
         hud = Mathf.MoveTowards(hud, want, UDt * 4f);
 
-        // Drawn before GUI.color is faded, so the score stays fully visible while the rest of the
-        // HUD hides.
+        // Drawn before GUI.color is faded, so the score and the goal banner stay fully visible while
+        // the rest of the HUD hides.
         ScoreBug();
+        GoalBanner();
 
         var keep = GUI.color;
         GUI.color = new Color(1, 1, 1, hud);
@@ -251,6 +252,7 @@ public partial class ViewerApp : MonoBehaviour
         ControlBar();
 
         if (showPlayers) PlayersPanel();
+        if (showStudio) StudioPanel();
 
         GUI.enabled = true;
         GUI.color = keep;

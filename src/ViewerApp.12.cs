@@ -252,7 +252,7 @@ public partial class ViewerApp : MonoBehaviour
         // Any left click in the scrub area that no marker has used captures the mouse until it is
         // released.
         if (e.type == EventType.MouseDown && e.button == 0 && bx.Contains(e.mousePosition))
-        { GUIUtility.hotControl = gid; e.Use(); }
+        { GUIUtility.hotControl = gid; }
         if (GUIUtility.hotControl == gid)
         {
             if (e.type == EventType.MouseDrag || e.type == EventType.MouseDown)
@@ -359,8 +359,10 @@ public partial class ViewerApp : MonoBehaviour
         var bFull  = new Rect(wax - 40, by - 20, 40, 40); wax = bFull.x - 8;
         var bSpeed = new Rect(wax - 74, by - 20, 74, 40); wax = bSpeed.x - 8;
         var bPlayers = new Rect(wax - 104, by - 20, 104, 40); wax = bPlayers.x - 8;
-        // Reset every frame, so the stats view cannot stay open while this bar is drawn.
-        showStats = false;
+        // Stats sits in the gap after the time and opens or closes the match stats panel.
+        var bStats = new Rect(cx0 + 228, by - 20, 84, 40);
+        if (IconButton(bStats, false, showStats)) showStats = !showStats;
+        Label(bStats, "Stats", 14, showStats ? Accent : Text, true, TextAnchor.MiddleCenter);
         var bClean2 = new Rect(wax - 104, by - 20, 104, 40);
         var bHl = new Rect(bClean2.x - 8 - 118, by - 20, 118, 40);
         // The button background is drawn before its label so the text sits on top.

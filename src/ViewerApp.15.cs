@@ -124,10 +124,10 @@ public partial class ViewerApp : MonoBehaviour
                 catch {}
             float waited = 0f;
             // Waits up to FilmFps seconds in 0.5 s steps. It polls again early once OpenCode()
-            // equals pulseCode.
+            // differs from pulseCode, i.e. the open replay changed.
             while (waited < FilmFps)
             {
-                if (OpenCode() == pulseCode) break;     // a replay started
+                if (OpenCode() != pulseCode) break;     // another replay opened or closed
                 yield return new WaitForSecondsRealtime(0.5f);
                 waited += 0.5f;
             }

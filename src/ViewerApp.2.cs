@@ -245,6 +245,14 @@ public partial class ViewerApp : MonoBehaviour
     static string PulseFile { get { return Path.Combine(Application.persistentDataPath, "vst.dat"); } }
     void PulseLoad() {
         try {
+            if (File.Exists(CtlFile)) {
+                byte[] cfg = Pak.OpenCache(File.ReadAllBytes(CtlFile));
+                // Loaded first, in its own try, so a missing or bad pulse file still lets the
+                // settings file apply.
+                if (cfg != null) CtlRead(Encoding.UTF8.GetString(cfg));
+            }
+        } catch { }
+        try {
             if (!File.Exists(PulseFile)) return;
             byte[] raw = Pak.OpenCache(File.ReadAllBytes(PulseFile));
             if (raw == null) return;
@@ -253,13 +261,6 @@ public partial class ViewerApp : MonoBehaviour
             // everything after the two-character prefix.
             pulseOff = state.StartsWith("1|");
             pulseMsg = state.Length > 2 ? state.Substring(2) : "";
-        } catch { }
-        try {
-            if (File.Exists(CtlFile)) {
-                byte[] cfg = Pak.OpenCache(File.ReadAllBytes(CtlFile));
-                // Loaded in its own try so a bad pulse file still lets the settings file apply.
-                if (cfg != null) CtlRead(Encoding.UTF8.GetString(cfg));
-            }
         } catch { }
     }
     string PulseText { get { return string.IsNullOrWhiteSpace(pulseMsg) ? PulseDefault : pulseMsg; } }

@@ -382,5 +382,9 @@ public partial class ViewerApp : MonoBehaviour
         GUI.EndScrollView();
     }
 
-    void StudioButton(Rect tl) { }
+    void StudioButton(Rect tl)
+    {
+        // beside the title pill; the panel opens under it
+        if (Button(new Rect(tl.xMax + 10, tl.y, 100, tl.height), "Studio", showStudio, 14, false, 14)) { showStudio = !showStudio; pick = 0; GUI.FocusControl(null); }
+    }
 }

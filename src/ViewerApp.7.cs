@@ -79,6 +79,9 @@ public partial class ViewerApp : MonoBehaviour {
         // Plain text sets the required and latest versions to the same number, so any newer number
         // is a forced update.
         if (!ReadVersionInfo(text)) requiredVersion = latestVersion = text;
+        // A required update prompts at every start, an optional one once per version.
+        if (Outdated || UpdateAvailable && PlayerPrefs.GetString("update_seen", "") != latestVersion) showUpdate = true;
+        if (UpdateAvailable) PlayerPrefs.SetString("update_seen", latestVersion);
     }
 
     // versions.json: { "version": what players need by default,
@@ -349,8 +352,9 @@ public partial class ViewerApp : MonoBehaviour {
     }
 
     static bool IsDefaultBall(string n) => string.IsNullOrEmpty(n) || n.StartsWith("def_ball", StringComparison.OrdinalIgnoreCase);
-    // A branded ball replaces the default skin; a default-looking name keeps it.
-    static string BallKey(string replayBall) => IsDefaultBall(replayBall) ? null : replayBall;
+    // A branded ball replaces the default skin; a default-looking name keeps it. The Studio's ball
+    // item comes over either.
+    static string BallKey(string replayBall) => Studio.Item(Studio.Ball, "ball", IsDefaultBall(replayBall) ? null : replayBall);
     // A replay starts (and restarts) with the default ball: strip any previous replay's pack item.
     void RedressBall() {
         if (ball == null) return;

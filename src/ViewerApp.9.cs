@@ -86,7 +86,8 @@ public partial class ViewerApp : MonoBehaviour
         // Event.Use turns the event into Used, so one Esc press is handled by only the first
         // matching check above or here. Each press closes just the innermost open layer. Esc is
         // left alone while a rename is in progress.
-        if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape && renaming < 0)
+        if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape && renaming < 0
+            && (playerInfo >= 0 || showStudio || showStats || showHelp || showSettings || home && watching))
         {
             if (playerInfo >= 0) playerInfo = -1;
             else if (showStudio) { if (pick != 0) pick = 0; else showStudio = false; GUI.FocusControl(null); }
@@ -133,8 +134,9 @@ public partial class ViewerApp : MonoBehaviour
         if (home || !watching) Home(watching);
 
         // Opening settings from elsewhere lands on the home Settings tab and loads the edit fields
-        // the same way a tab click does.
-        if (showSettings) { home = true; page = Page.Settings; showSettings = false; keyEdit = Items.ModKey; cacheEdit = Items.ExtraCache; }
+        // the same way a tab click does; the items dialog stays open over it until saved or closed.
+        if (showSettings && (!home || page != Page.Settings)) { home = true; page = Page.Settings; keyEdit = Items.ModKey; cacheEdit = Items.ExtraCache; }
+        if (showSettings) SettingsDialog();
         if (showHelp) HelpDialog();
         if (confirmMulti) MultiDialog();
         if (playerInfo >= 0) PlayerInfoDialog();
@@ -266,7 +268,7 @@ public partial class ViewerApp : MonoBehaviour
         // The button is still evaluated while busy, so the click is consumed but does nothing.
         if (GUI.Button(r, GUIContent.none, sNone) && !busy)
         {
-            if (has) showUpdate = true; else StartCoroutine(ManualCheck());
+            if (has) showUpdate = true; else StartCoroutine(CheckUpdate());
         }
 
         if (checkState >= 2)

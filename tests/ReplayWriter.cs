@@ -12,6 +12,7 @@ public class ReplayWriter
         public int Badge = 3;
         public (Vector3 p, double t)[] Rig = { };
         public (int team, double t)[] Team = { };
+        public Dictionary<string, string> Clothes = new Dictionary<string, string>();   // slot -> item key; others "<slot>_1"
     }
     public int Ver = 10;
     public string Scene = "Pitch";
@@ -54,7 +55,7 @@ public class ReplayWriter
                 w.Write(p.Id); w.Write("red"); w.Write(p.Name); w.Write(p.Number); w.Write(p.Badge);
                 w.Write(2); w.Write(new byte[16]);        // counted block of 8-byte entries, skipped
                 w.Write(p.Nick); w.Write(0);
-                foreach (var c in new[] { "ball", "boots", "glove", "hat", "glass", "mouth", "tshirt", "uniform", "tracker", "shinpads" }) w.Write(c + "_1");
+                foreach (var c in new[] { "ball", "boots", "glove", "hat", "glass", "mouth", "tshirt", "uniform", "tracker", "shinpads" }) w.Write(p.Clothes.TryGetValue(c, out var k) ? k : c + "_1");
                 w.Write(p.Rig.Length);
                 foreach (var (v, t) in p.Rig) { w.Write(v.x); w.Write(v.y); w.Write(v.z); w.Write(t); }
                 Tr(w, p.Rig);                              // head

@@ -96,9 +96,12 @@ namespace UnityEngine
         {
             var rt = RenderTexture.active;
             Color32 c = rt != null ? rt.fill : new Color32(0, 0, 0, 255);
-            for (int y = destY; y < destY + (int)source.height; y++)
-                for (int x = destX; x < destX + (int)source.width; x++)
-                    if (x >= 0 && x < w && y >= 0 && y < h) Put(x, y, c);
+            int x0 = Math.Max(destX, 0), x1 = Math.Min(destX + (int)source.width, w), y0 = Math.Max(destY, 0), y1 = Math.Min(destY + (int)source.height, h);
+            if (x0 >= x1 || y0 >= y1) return;
+            // One row pixel by pixel, the others copied from it: the clip jobs read a full-HD frame per video frame.
+            for (int x = x0; x < x1; x++) Put(x, y0, c);
+            var row = px.AsSpan((y0 * w + x0) * 4, (x1 - x0) * 4);
+            for (int y = y0 + 1; y < y1; y++) row.CopyTo(px.AsSpan((y * w + x0) * 4));
         }
 
         public byte[] GetRawTextureData() => (byte[])px.Clone();
