@@ -59,13 +59,13 @@ public class StartJobTests
         Assert.Contains("My equipment", screen);
     }
 
-    // P2: -map loads the map with its goals, the player and the ball.
+    // P2: -map loads the shipped package's map with its goals, the player's rig and the ball.
     [Fact]
     public void PracticeMapFlag()
     {
         var r = Host.Start("practice", "-map FoggyArena -shot {dir}/m.txt");
         Assert.Equal(0, r.Code);
-        Assert.Contains("[shot] map=FoggyArena player=(-6.00, 0.00, 0.00) ball=(0.00, 0.12, 0.00) goals=2", r.Out);
+        Assert.Contains("[shot] map=FoggyArena player=(-6.00, 0.00, 0.00) ball=(0.00, 0.12, 0.00) goals=2 footDrop=1.58", r.Out);
         Assert.Contains("Goals  <b>0</b>", r.Screen("m.txt"));
     }
 }
