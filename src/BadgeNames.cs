@@ -34,7 +34,7 @@ public static class BadgeNames
             // A body that does not parse to a list leaves Synced false.
             if (list.b == null) return;
             foreach (var b in list.b)
-                if (b.id > 7 && !League.ContainsKey(b.id)) League[b.id] = b.t + " | " + b.s;
+                if (b.id > 7) League[b.id] = b.t + " | " + b.s;
             // Set only after a full successful merge. Later ids on the server are not fetched
             // again this session.
             Synced = true;                             // late arrivals (public badge apps) join later

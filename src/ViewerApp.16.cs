@@ -43,7 +43,7 @@ public partial class ViewerApp : MonoBehaviour
     {
         // Real time is used so the wait does not depend on Time.timeScale.
         if (shotWait > 0f) yield return new WaitForSecondsRealtime(shotWait);
-        if (shotAt >= 0) t = shotAt;
+        if (shotAt >= 0) t = System.Math.Min(shotAt, rep.end);
         playing = false;
         if (shotFollow != null)
             target = rigs.FindIndex(rig => (rig.p.name ?? "").Trim().Equals(shotFollow, System.StringComparison.OrdinalIgnoreCase));
@@ -289,7 +289,7 @@ public partial class ViewerApp : MonoBehaviour
         for (int i = 0; i < 600 && statsState == "loading"; i++) yield return null;
         if (shotPlay > 0)
         {
-            double until = t + shotPlay;
+            double until = System.Math.Min(t + shotPlay, rep.end);
             playing = true;
             while (t < until) yield return null;
             playing = false;

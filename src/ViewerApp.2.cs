@@ -395,6 +395,7 @@ public partial class ViewerApp : MonoBehaviour
             // Grouped by replay code so each replay loads once, then clipped in order of rt.
             foreach (var group in jobs.GroupBy(x => x.code)) {
                 var sw = Stopwatch.StartNew();
+                Clear();
                 yield return Load(group.Key);
                 if (rep == null || ball == null) {
                     UnityEngine.Debug.Log("[ci] replay " + group.Key + " didn't load: " + status);

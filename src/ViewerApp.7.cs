@@ -402,7 +402,7 @@ public partial class ViewerApp : MonoBehaviour {
     /// </summary>
     static object SafeParse(string s) { try { return Json.Parse(s); } catch { return null; } }
 
-    void Fail(string why) { status = why; loadingWhat = null; progress = -1; }
+    void Fail(string why) { status = why; loadingWhat = null; progress = -1; if (shotPath != null) { Debug.Log("[shot] failed to load: " + why); Application.Quit(1); } }
     void Clear() {
         // The map, ball and rigs all hang under world. Clearing the lists too keeps nothing
         // pointing at destroyed objects.
@@ -413,11 +413,10 @@ public partial class ViewerApp : MonoBehaviour {
     }
 
     // Opens the replay of a code, or of each code in "A + B" joined into one: downloads and parses
-    // each, loads the arena and the players' items, then builds the scene. On failure rep stays
-    // null and status says why.
+    // each, loads the arena and the players' items, then builds the scene. On failure what was
+    // open stays as it was and status says why.
     IEnumerator Load(string codes) {
         if (pulseOff && !PulseExempt) { Fail(PulseText); yield break; }
-        Clear();
         var parts = codes.Split('+').Select(c => c.Trim()).Where(c => c != "").ToList();
         var list = new List<Replay>();
         string recId = "";
@@ -438,6 +437,7 @@ public partial class ViewerApp : MonoBehaviour {
             try { list.Add(Replay.Parse(get.Result.data)); }
             catch (Exception e) { Fail($"Couldn't read {c}: {e.Message}"); yield break; }
         }
+        Clear();
         if (list.Count > 1) SetLoading("Joining the replays…");
         var joined = Replay.Join(list);
         yield return ArenaLoader.Fetch(joined.arena, SetLoading);

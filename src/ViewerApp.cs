@@ -228,6 +228,7 @@ foreach (var shot in AdShots) {
 			playing = false;
 			for (int i = 0; i < 60; i++) yield return null;
 		} else {
+			Clear();
 			yield return Load(shot.src);
 			// On failure the shot is skipped and adSrc is left unchanged, so the next shot with
 			// the same source tries the load again.

@@ -55,6 +55,12 @@ public class BatchJobTests
             Assert.Contains(line, r.Out);
         Assert.Contains(" GOAL!\n", r.Screen("s.txt"));
         Assert.Contains(" 0:21\n", r.Screen("s.txt"));   // -play 1 from 0:20
+        var e = Host.Start("viewer", "-code 7020 -shot {dir}/e.txt -at 200 -play 5", timeoutSec: 60);   // both past the 0:40 end
+        Assert.Equal(0, e.Code);
+        Assert.Contains(" 0:40\n", e.Screen("e.txt"));
+        var u = Host.Start("viewer", "-code 7099 -shot {dir}/u.txt", timeoutSec: 60);
+        Assert.Equal(1, u.Code);
+        Assert.Contains("[shot] failed to load: Couldn't load 7099: no replay has this code", u.Out);
         var m = Host.Start("viewer", "-map FoggyArena -shot {dir}/m.txt -cam 20,0,100");
         Assert.Equal(0, m.Code);
         Assert.Contains(" Foggy Arena\n", m.Screen("m.txt"));

@@ -107,7 +107,7 @@ public class ListJobTests
     [Fact]
     public void SmallViewsHelpCleanFpsSoundsBadgeNames()
     {
-        Serve("6341", badge: 200, kick: true);   // badge 200 is named only by the stand-in's badges.json
+        Serve("6341", badge: 12, kick: true);   // the stand-in's badges.json renames built-in badge 12
         // Ball sounds and the FPS counter on, watch; help (H, Esc), clean view (C, Esc), the player list and Ann's info.
         var r = Host.Start("viewer", "", "300 click 440 151\n305 click 200 370\n310 click 700 610\n315 click 200 440\n320 click 700 700\n" +
             "325 click 122 151\n330 click 300 318\n331 type 6341\n332 key Return\n900 key H\n905 shot {dir}/help.txt\n910 key Escape\n" +
@@ -119,7 +119,7 @@ public class ListJobTests
         Assert.Contains("Clean view  ·  press C or Esc", clean);
         Assert.DoesNotContain(" RED\n", clean);
         var info = r.Screen("info.txt");
-        Assert.Contains(" Sample League | Owner\n", info);
+        Assert.Contains(" Renamed League | Cup\n", info);
         Assert.Contains(" 60 FPS\n", info);
         Assert.DoesNotContain(" Controls\n", info);
     }

@@ -36,13 +36,16 @@ public class StartJobTests
         Assert.Contains("4101|Pitch|Ann;Bob|1785024411|", File.ReadAllText(Path.Combine(r.Dir, "data", "library.txt")));
     }
 
-    // V2 by -code; a code the server has no replay for leaves the home page with the failure.
+    // V2 by -code; a code the server has no replay for leaves the match open, or the home page, with the failure.
     [Fact]
     public void WatchByCodeFlag()
     {
         Host.Serve("4102", TwoPlayers());
-        var r = Host.Start("viewer", "-code 4102", "700 shot {dir}/s.txt\n701 quit\n");
+        var r = Host.Start("viewer", "-code 4102", "500 shot {dir}/s.txt\n505 mouse 211 42\n510 click 211 42\n515 click 300 318\n516 key Backspace\n" +
+            "517 key Backspace\n518 key Backspace\n519 key Backspace\n520 type 4199\n521 key Return\n700 shot {dir}/home.txt\n701 quit\n");
         Assert.Contains("of 1:40", r.Screen("s.txt"));
+        Assert.Contains("Couldn't load 4199: no replay has this code", r.Screen("home.txt"));
+        Assert.Contains(" Back to the match\n", r.Screen("home.txt"));
         r = Host.Start("viewer", "-code 4199", "700 shot {dir}/s.txt\n701 quit\n");
         Assert.Contains("Couldn't load 4199: no replay has this code", r.Screen("s.txt"));
         Assert.False(File.Exists(Path.Combine(r.Dir, "data", "recent.txt")));
