@@ -107,8 +107,10 @@ public static class ArenaLoader
             var a = Json.Obj(accs[(int)Json.Num(acc)]);
             var v = Json.Obj(views[(int)Json.Num(Json.Get(a, "bufferView"))]);
             int o = bin + (int)Json.Num(Json.Get(v, "byteOffset")), count = (int)Json.Num(Json.Get(a, "count"));
-            // Indices are read as 32-bit ints, count*4 bytes.
-            var r = new int[count]; System.Buffer.BlockCopy(glb, o, r, 0, count * 4);
+            // Indices are 16-bit (componentType 5123) or 32-bit ints, count*2 or count*4 bytes.
+            var r = new int[count];
+            if ((int)Json.Num(Json.Get(a, "componentType")) == 5123) for (int i = 0; i < count; i++) r[i] = System.BitConverter.ToUInt16(glb, o + 2 * i);
+            else System.Buffer.BlockCopy(glb, o, r, 0, count * 4);
             return r;
         }
 
@@ -132,6 +134,8 @@ public static class ArenaLoader
         foreach (var n in Json.Arr(Json.Get(root, "nodes")) ?? new List<object>())
         {
             var no = Json.Obj(n);
+            // A node without a mesh (a parent or an empty) has nothing to draw.
+            if (Json.Get(no, "mesh") == null) continue;
             var prim = Json.Obj(Json.Arr(Json.Get(Json.Obj(meshes[(int)Json.Num(Json.Get(no, "mesh"))]), "primitives"))[0]);
             var attrs = Json.Obj(Json.Get(prim, "attributes"));
             var pos = Series(Json.Get(attrs, "POSITION"), 3);

@@ -16,7 +16,7 @@ public static class Badge3D
     static readonly Dictionary<int, Kind> Kinds = new()
     {
         // 1 = the clean card + a normal map (its own grain, not baked in) and default PBR
-        { 1, new Kind { mesh = "badge2_lod_0", alb = "a_verified" } },
+        { 1, new Kind { mesh = "badge2_lod_0", alb = "a_verified", nrm = "n_verified" } },
         { 2, new Kind { mesh = "badge_lod_0", alb = "a_200k", nrm = "n_200k", metal = .743f, smooth = .867f, spark = new Color(1f, .82f, .35f), cc = true } },
         { 3, new Kind { mesh = "badge_lod_0", alb = "a_50k", nrm = "n_50k", metal = .743f, smooth = .867f, spark = new Color(.85f, .92f, 1f), cc = true } },
         { 4, new Kind { mesh = "badge_bod_lod_0", alb = "a_bod", nrm = "n_bod", metal = .537f, smooth = .905f, cc = true } },

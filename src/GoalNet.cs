@@ -183,7 +183,7 @@ public class GoalNet : MonoBehaviour {
                 // normal blends the ball's direction with that push. The default 0 uses ball
                 // direction only.
                 Vector3 dir=(vn*(1-D.S("normal"))+inn*D.S("normal")).normalized;
-                Vector3 P=x[near]; float fall=D.S("fall",2f);
+                Vector3 P=rest[near]; float fall=D.S("fall",2f);
                 float[] w=new float[x.Length];
                 for(int i=0;i<x.Length;i++){
                     float dd=Vector3.Distance(rest[i],P)/Mathf.Max(.001f,R);

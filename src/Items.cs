@@ -49,9 +49,9 @@ public static class Items
 		Texture2D t;
 		if (JerseyTex.TryGetValue(id, out t)) return t;
 		System.Threading.Tasks.Task<byte[]> task;
-		// A shirt that is still loading, faulted or missing gives null without caching it, so a
+		// A shirt that is still loading, faulted, cancelled or missing gives null without caching it, so a
 		// later call can still pick it up. Only bytes that fail to decode are remembered as null.
-		if (!Jerseys.TryGetValue(id, out task) || !task.IsCompleted || task.IsFaulted || task.Result == null) return null;
+		if (!Jerseys.TryGetValue(id, out task) || !task.IsCompletedSuccessfully || task.Result == null) return null;
 		t = new Texture2D(2, 2, TextureFormat.RGBA32, true);
 		if (!t.LoadImage(task.Result)) { JerseyTex[id] = null; return null; }
 		t.anisoLevel = 4;
@@ -70,7 +70,7 @@ public static class Items
 		Loading[key] = System.Threading.Tasks.Task.Run(() => Load(key, matKey));
 	}
 	/// Did the garment come back or fail, so the loading screen need not wait on it any longer?
-	public static bool Ready(string key) { return string.IsNullOrEmpty(key) || Models.ContainsKey(key) || Failed.Contains(key) || (Loading.TryGetValue(key, out var t) && t.IsCompleted && !t.IsFaulted); }
+	public static bool Ready(string key) { return string.IsNullOrEmpty(key) || Models.ContainsKey(key) || Failed.Contains(key) || (Loading.TryGetValue(key, out var t) && t.IsCompletedSuccessfully); }
 	/// How many garments came back as failures, so a kit that arrived in full is not confused with one the site declined.
 	public static int FailedCount { get { return Failed.Count; } }
 	/// Fold in a finished download.
@@ -78,11 +78,11 @@ public static class Items
 	{
 		if (string.IsNullOrEmpty(key) || Models.ContainsKey(key) || Failed.Contains(key)
 			|| !Loading.TryGetValue(key, out var t) || !t.IsCompleted) return;
-		// Only a successful result is folded in here. A fault or a null result goes through Build
+		// Only a successful result is folded in here. A fault, a cancel or a null result goes through Build
 		// on a throwaway anchor, so the retry count, the delayed retry and the Failed mark are
 		// kept in one place. Build returns null on those paths, so nothing is left under the
 		// anchor.
-		if (!t.IsFaulted && t.Result != null) { Loading.Remove(key); Models[key] = t.Result; return; }
+		if (t.IsCompletedSuccessfully && t.Result != null) { Loading.Remove(key); Models[key] = t.Result; return; }
 		var anchor = new GameObject("poll");
 		Build(key, matKey, anchor.transform);
 		Object.Destroy(anchor);
@@ -126,11 +126,12 @@ public static class Items
 			Directory.CreateDirectory(Application.persistentDataPath);
 			// An empty key is saved as "modkey=", which LoadSettings skips, so the shipped key
 			// stays in force.
-			File.WriteAllText(Settings, "modkey=" + ModKey + "\nitemcache=" + ExtraCache + "\nkits=" + (ViewerApp.ShowKits ? "1" : "0") + "\n");
+			File.WriteAllText(Settings, "modkey=" + ModKey + "\nitemcache=" + ExtraCache + "\nkits=" + (ViewerApp.ShowKits ? "1" : "0") + "\nsite=" + Site + "\n");
 		}
 		catch { }
 		// A failure may have been the key being refused; give each key a fresh chance to fetch.
 		Failed.Clear();
+		Tries.Clear();
 		LastProblem = null;
 	}
 
@@ -304,8 +305,8 @@ public static class Items
 							}
 							// Any other status is retried. Attempts run from 0 to 3, so there are
 							// at most four requests, with waits of 1.5, 3 and 4.5 seconds between
-							// them. On the last attempt, this throw and any network error or
-							// timeout get past the filters and fault the task.
+							// them. On the last attempt, this throw and any network error get past
+							// the filters and fault the task; a timeout cancels it.
 							if (attempt >= 3) throw new System.Exception("HTTP " + (int)rs.StatusCode);
 						}
 					}
@@ -438,11 +439,11 @@ public static class Items
 			else
 			{
 				Loading.Remove(key);
-				if (t.IsFaulted)
+				if (t.IsFaulted || t.IsCanceled)
 				{
 					// A failed garment is tried again after a growing delay, off the thread so this frame is not held, and given up after four failures until the settings are saved again.
 					var ex = t.Exception?.GetBaseException();
-					LastProblem = ex?.Message;
+					LastProblem = ex?.Message ?? "the download timed out";
 					Debug.LogWarning("[items] " + key + " failed (" + (Tries.GetValueOrDefault(key) + 1) + "): " + ex);
 					// Retries wait 1.5, then 3, then 4.5 seconds; the fourth failure marks the
 					// item Failed.

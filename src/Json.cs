@@ -32,6 +32,7 @@ public static class Json {
         if (c == 'f') { i += 5; return false; }
         if (c == 'n') { i += 4; return null; }
         int st = i; while (i < s.Length && "-+.eE0123456789".IndexOf(s[i]) >= 0) i++;
+        if (i == st) throw new FormatException("Unexpected '" + c + "' at " + i);
         double dv; double.TryParse(s.Substring(st, i - st), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dv);
         return dv;
     }
@@ -40,6 +41,7 @@ public static class Json {
         while (s[i] != '"') {
             if (s[i] == '\\') { i++; char e = s[i];
                 if (e == 'n') b.Append('\n'); else if (e == 't') b.Append('\t');
+                else if (e == 'r') b.Append('\r'); else if (e == 'b') b.Append('\b'); else if (e == 'f') b.Append('\f');
                 else if (e == 'u') { b.Append((char)Convert.ToInt32(s.Substring(i + 1, 4), 16)); i += 4; }
                 else b.Append(e);
             } else b.Append(s[i]);

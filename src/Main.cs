@@ -190,7 +190,7 @@ public class MatchStats {
         var s = new MatchStats { gameCode = Json.Str(Json.Get(o, "gameCode"), null), dur = Json.Num(Json.Get(o, "dur"), 0),
             mvp = Json.Str(Json.Get(o, "mvp"), null) ?? (Json.Get(o, "mvp") is double ? ((double)Json.Get(o, "mvp")).ToString("0") : null) };
         // codes can arrive as strings or numbers; keep only the digits
-        s.replays = Json.Arr(Json.Get(o, "codes"))?.Count ?? 1;
+        s.replays = Math.Max(1, Json.Arr(Json.Get(o, "codes"))?.Count ?? 1);
         foreach (var cv in Json.Arr(Json.Get(o, "codes")) ?? new List<object>()) { string id = IdStr(cv) ?? ""; s.codeList.Add(new string(Array.FindAll(id.ToCharArray(), c => char.IsDigit(c)))); }
         var teams = Json.Arr(Json.Get(o, "teams")); if (teams == null || teams.Count < 2) return null;
         for (int ti = 0; ti < 2; ti++) {

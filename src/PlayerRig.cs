@@ -947,7 +947,7 @@ public partial class PlayerRig
         m.vertices = verts;
         // UVs are set only when there are exactly two values per vertex, normals only with exactly
         // three, and otherwise normals are recalculated.
-        if (uv.Count == verts.Length * 2)
+        if (uv != null && uv.Count == verts.Length * 2)
         {
             var uvs = new Vector2[verts.Length];
             for (int i = 0; i < uvs.Length; i++) uvs[i] = new Vector2((float)(double)uv[2 * i], (float)(double)uv[2 * i + 1]);
@@ -957,7 +957,7 @@ public partial class PlayerRig
         var tris = new int[idx.Count];
         for (int i = 0; i < tris.Length; i++) tris[i] = (int)(double)idx[i];
         m.triangles = tris;
-        if (n.Count == verts.Length * 3)
+        if (n != null && n.Count == verts.Length * 3)
         {
             var nrm = new Vector3[verts.Length];
             for (int i = 0; i < nrm.Length; i++) nrm[i] = new Vector3((float)(double)n[3 * i], (float)(double)n[3 * i + 1], (float)(double)n[3 * i + 2]);

@@ -246,9 +246,9 @@ public class PracticeApp : MonoBehaviour {
         if (rig == null) return;
         Vector3 fwd = menuCamRot * Vector3.forward; fwd.y = 0; fwd.Normalize();
         Vector3 right = Vector3.Cross(Vector3.up, fwd);
-        // Without flags, ground is assumed 1.15 m below the camera, matching the camera's height
-        // above its flag.
-        float gy = map != null && map.flags.Count > 0 ? map.flags[0].y : menuCamPos.y - 1.15f;
+        // Without flags, ground is assumed 4 m below the camera, matching the camera's height
+        // above the pitch.
+        float gy = map != null && map.flags.Count > 0 ? map.flags[0].y : menuCamPos.y - 4f;
         Vector3 at = menuCamPos + fwd * 3.4f + right * 1.15f;
         at.y = Ground(at, gy);
         rig.head.SetPositionAndRotation(at + Vector3.up * footDrop, Quaternion.Euler(0, turn, 0));
@@ -569,7 +569,7 @@ public class PracticeApp : MonoBehaviour {
         cc.Move((heading * m * speed + Vector3.up * vy) * Time.deltaTime);
 
         // kick: left = power, right = chip, hold A/D while kicking = curve
-        if (Input.GetMouseButtonDown(0) && Cursor.lockState == CursorLockMode.Locked) { charging = true; charge = 0f; }
+        if (Input.GetMouseButtonDown(0) && Cursor.lockState == CursorLockMode.Locked) { charging = true; charge = 0f; chipNext = false; }
         // A full charge takes 0.85 s.
         if (charging) charge = Mathf.Min(1f, charge + Time.deltaTime / 0.85f);
         // Holding the right button at left release turns the kick into a chip.

@@ -66,6 +66,8 @@ public static class MapLoader
 		// Only the most recently loaded map's screens are tracked. Screens of earlier maps stop
 		// receiving banner and video updates.
 		_screenMats.Clear();
+		// Each load makes its own materials, so copies made for an earlier map are never hit again.
+		_worldDetail.Clear();
 		var meta = Json.Obj(Json.Parse(Pak.Text(P(dir, "meta.json"))));
 		var map = new Map { meta = meta, root = new GameObject("Map " + scene) };
 
@@ -442,7 +444,7 @@ public static class MapLoader
 			mr.sharedMaterial = mats[(int)Json.Num(Json.Get(prim, "material"), 0)];
 			// Match is a case-insensitive substring of the material name.
 			if (Hide.Length != 0 && System.Array.Exists(Hide, h => mr.sharedMaterial.name.IndexOf(h, System.StringComparison.OrdinalIgnoreCase) >= 0))
-				go.SetActive(false);
+				{ go.SetActive(false); map.simpleParts.RemoveAll(p => p.go == go); }
 			// Vertex colours from probes would overwrite COLOR_0, so this only runs on meshes
 			// without it. It also needs one normal per vertex and only applies to exact materials
 			// flagged _Lit.
@@ -497,7 +499,7 @@ public static class MapLoader
 					if (map.hasSimple) map.simpleOff.Add(quad);
 					// Flares are matched against the word "flare", not a material name.
 					if (Hide.Length != 0 && System.Array.Exists(Hide, h => "flare".IndexOf(h, System.StringComparison.OrdinalIgnoreCase) >= 0))
-						quad.SetActive(false);
+						{ quad.SetActive(false); map.simpleOff.Remove(quad); }
 					quad.transform.position = new Vector3(-(float)Json.Num(item[0], 0), (float)Json.Num(item[1], 0), (float)Json.Num(item[2], 0));
 					quad.transform.localScale = Vector3.one * (float)Json.Num(item[3], 1);
 					var qr = quad.GetComponent<MeshRenderer>();
@@ -704,7 +706,7 @@ public static class MapLoader
 		float span = Mathf.Abs(hi - lo) * Mathf.Abs(m.GetVector("_DetailST").x);
 		float cells = span > 0f ? b.size.x / span : 999f;
 		if (cells > 0.25f && cells < 1.6f) return;
-		// One copy per source material, cached for the life of the process.
+		// One copy per source material, cached until the next map load.
 		if (!_worldDetail.TryGetValue(m, out var w)) { w = new Material(m) { name = m.name + " (world detail)" }; w.SetFloat("_DetailWorld", GrassTile); _worldDetail[m] = w; }
 		mr.sharedMaterial = w;
 	}
@@ -974,7 +976,7 @@ public static class MapLoader
 		return a;
 	}
 
-	// world-space detail copies of grass materials, shared across loads
+	// world-space detail copies of grass materials, shared within a load
 	static readonly Dictionary<Material, Material> _worldDetail = new Dictionary<Material, Material>();
 	static readonly Dictionary<int, Texture2D> _banners = new Dictionary<int, Texture2D>();
 	// screen materials: blanked at load, then given the banner or the video

@@ -43,7 +43,7 @@ public class KitJobTests
         var keys = new StringBuilder("300 click 440 151\n320 click 760 627\n340 click 760 707\n360 click 960 506\n");
         for (int i = 0; i < 7; i++) keys.Append(370 + i).Append(" key Backspace\n");
         r = Host.Start("viewer", "", keys + "380 type sample-mod-key\n390 shot {dir}/d.txt\n391 click 1173 707\n420 quit\n", dir);
-        Assert.Equal("modkey=sample-mod-key\nitemcache=\nkits=0\n", File.ReadAllText(settings));
+        Assert.Equal("modkey=sample-mod-key\nitemcache=\nkits=0\nsite=https://matchstats.example\n", File.ReadAllText(settings));
         // the saved key fetches the hat and the shirt into the sealed cache
         r = Host.Start("viewer", "-code 6101 -shot {dir}/s.txt -ui diag", null, dir);
         Assert.StartsWith("[diag] Kim: hat=sample_hat", Diag(r));

@@ -37,6 +37,15 @@ public class StatsTests
     }
 
     [Fact]
+    public async System.Threading.Tasks.Task ControlEscapesAndABadToken()
+    {
+        Assert.Equal("Reds\r\nFC\f\b", MatchStats.Parse(@"{ ""teams"": [ { ""name"": ""Reds\r\nFC\f\b"" }, {} ] }").teams[0].name);
+        var bad = System.Threading.Tasks.Task.Run(() => MatchStats.Parse(@"{ ""teams"": [ {}, {} ], ""codes"": [1, x] }"));
+        Assert.Same(bad, await System.Threading.Tasks.Task.WhenAny(bad, System.Threading.Tasks.Task.Delay(5000)));   // it ends
+        await Assert.ThrowsAsync<System.FormatException>(() => bad);
+    }
+
+    [Fact]
     public void MissingTeamGivesNull()
     {
         Assert.Null(MatchStats.Parse(@"{ ""teams"": [ { ""name"": ""Reds"" } ] }"));
