@@ -113,7 +113,9 @@ public partial class ViewerApp : MonoBehaviour
                 Label(new Rect(r.x + 16, r.y + 30, r.width - 240, 28),
                     (PlayedText(x.played) + "   " + teams).Trim(), DribCap, Dim, false, TextAnchor.UpperLeft, true);
                 bool sv = IsFav(x.code);
+                GUI.enabled = loadingWhat == null;
                 if (Button(new Rect(r.xMax - 210, r.y + (r.height - 30) / 2f, 80, 30), "Watch", false, 13, true, 8)) { code = x.code; page = Page.Load; StartCoroutine(Load(x.code)); }
+                GUI.enabled = true;
                 if (Button(new Rect(r.xMax - 122, r.y + (r.height - 30) / 2f, 70, 30), sv ? "Saved" : "Save", sv, 13))
                 { if (sv) favorites.RemoveAll(f => f.code == x.code); else favorites.Insert(0, (x.code, x.map, "")); SaveFavs(); }
                 y += 68;

@@ -164,15 +164,15 @@ public partial class ViewerApp : MonoBehaviour
                     float nameW = T(14, Text, on, TextAnchor.MiddleLeft, false).CalcSize(new GUIContent(name)).x;
                     float bh = badge == 1 ? 17 : Badges.IsLeague(badge) ? 16 : 15;
                     float bw = bh * tex.width / tex.height;
-                    // The badge follows the name but is clamped to end left of xMax - 124, so a
-                    // long name cannot push it under the buttons.
-                    var br = new Rect(Mathf.Min(row.x + 52f + nameW + 6f, row.xMax - 124f - bw), row.y + (36f - bh) / 2f, bw, bh);
+                    // The badge follows the name but is clamped to end left of xMax - 154, so a
+                    // long name cannot push it under the buttons, which start at xMax - 148.
+                    var br = new Rect(Mathf.Min(row.x + 52f + nameW + 6f, row.xMax - 154f - bw), row.y + (36f - bh) / 2f, bw, bh);
                     GUI.DrawTexture(br, tex, ScaleMode.ScaleToFit, true);
                     string sub = Badges.Sub(badge);
                     // The sub-label width is floored at zero for when the badge already reaches
                     // the clamp.
                     if (sub != "")
-                        Label(new Rect(br.xMax + 5f, row.y, Mathf.Max(0f, row.xMax - 124f - br.xMax - 5f), 36f), sub, 11, Dim, false, TextAnchor.MiddleLeft, false);
+                        Label(new Rect(br.xMax + 5f, row.y, Mathf.Max(0f, row.xMax - 154f - br.xMax - 5f), 36f), sub, 11, Dim, false, TextAnchor.MiddleLeft, false);
                 }
 
                 if (Button(new Rect(row.xMax - 148f, row.y + 5f, 62f, 26f), "Follow", on && mode == Cam.Follow, DribCap, false, 7))

@@ -91,7 +91,7 @@ public partial class ViewerApp : MonoBehaviour
         // Each failure waits 5 × 2^(attempt−1) s, capped at 300: 5, 10, 20, 40, 80, 160, then 300
         // every time after.
         while (h == boardHash && (bytes.Length == 0 || Sha256Hex(bytes) != h)) {
-            var req = UnityWebRequest.Get("https://matchstats.example/api/v/board?k=v&h=" + h);
+            using var req = UnityWebRequest.Get("https://matchstats.example/api/v/board?k=v&h=" + h);
             yield return req.SendWebRequest();
             if (req.result == UnityWebRequest.Result.Success) { bytes = req.downloadHandler.data; if (Sha256Hex(bytes) != h) { reason = "board changed mid-download"; attempt++; yield return new WaitForSecondsRealtime(Mathf.Min(5 * (1 << Mathf.Min(attempt - 1, 6)), 300)); } }
             else { reason = (string.IsNullOrEmpty(req.error) ? "fetch failed" : req.error); attempt++; yield return new WaitForSecondsRealtime(Mathf.Min(5 * (1 << Mathf.Min(attempt - 1, 6)), 300)); }

@@ -41,12 +41,12 @@ public partial class ViewerApp : MonoBehaviour
             { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true };
         System.Diagnostics.Process ff;
         try { ff = System.Diagnostics.Process.Start(psi); }
-        catch (System.Exception ex) { Debug.Log("[clip] ffmpeg failed to start: " + ex.Message); result(false); yield break; }
+        catch (System.Exception ex) { Debug.Log("[clip] ffmpeg failed to start: " + ex.Message); Time.captureFramerate = 0; goalCam = false; result(false); yield break; }
         // The bound of 8 makes Add block when the encoder falls behind, which caps the queued
         // frames at about 8 × 1920 × 1080 × 4 bytes ≈ 66 MB.
         var q = new System.Collections.Concurrent.BlockingCollection<byte[]>(boundedCapacity: 8);
         // Pipe writes run on their own thread so a slow encoder does not stall the render loop.
-        // Any write error ends the thread quietly.
+        // After a write error the thread drops the remaining frames, so Add never blocks.
         var writer = new System.Threading.Thread(() => {
             try
             {
@@ -54,7 +54,7 @@ public partial class ViewerApp : MonoBehaviour
                 foreach (var b in q.GetConsumingEnumerable()) sin.Write(b, 0, b.Length);
                 sin.Close();
             }
-            catch {}
+            catch { foreach (var _ in q.GetConsumingEnumerable()) { } }
         }) { IsBackground = true};
         writer.Start();
 
@@ -81,7 +81,8 @@ public partial class ViewerApp : MonoBehaviour
         // only then can ffmpeg finish the file. The wait gives up after 120 s.
         q.CompleteAdding();
         writer.Join();
-        ff.WaitForExit(120000);
+        if (!ff.WaitForExit(120000)) ff.Kill();
+        ff.Dispose();
         Object.Destroy(rt); Object.Destroy(tex);
         Time.captureFramerate = 0;
         playing = false;
@@ -205,7 +206,9 @@ public partial class ViewerApp : MonoBehaviour
             $"-framerate {FilmFps} -i - -vf vflip -c:v libx264 -preset slow -crf 10 -pix_fmt yuv420p " +
             $"\"{outArg}\"")
         { UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true };
-        var ff = System.Diagnostics.Process.Start(psi);
+        System.Diagnostics.Process ff;
+        try { ff = System.Diagnostics.Process.Start(psi); }
+        catch (System.Exception ex) { Debug.Log("[film] ffmpeg failed to start: " + ex.Message); Application.Quit(1); yield break; }
         var q = new System.Collections.Concurrent.BlockingCollection<byte[]>(boundedCapacity: 8);
         var writer = new System.Threading.Thread(() => {
             try
@@ -214,7 +217,7 @@ public partial class ViewerApp : MonoBehaviour
                 foreach (var b in q.GetConsumingEnumerable()) sin.Write(b, 0, b.Length);
                 sin.Close();
             }
-            catch { }
+            catch { foreach (var _ in q.GetConsumingEnumerable()) { } }
         }) { IsBackground = true };
         writer.Start();
         var tex = new Texture2D(W, H, TextureFormat.RGBA32, false);
@@ -240,7 +243,8 @@ public partial class ViewerApp : MonoBehaviour
         }
         q.CompleteAdding();
         writer.Join();
-        ff.WaitForExit(300000);
+        if (!ff.WaitForExit(300000)) ff.Kill();
+        ff.Dispose();
         Time.captureFramerate = 0;
         filmTime = -1;
         cam.targetTexture = null;

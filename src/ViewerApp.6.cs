@@ -511,6 +511,7 @@ public partial class ViewerApp : MonoBehaviour
         {
             Label(new Rect(lr.x, lr.y + 10, lr.width, 60),
                 item ? Studio.Catalog.Count == 0 ? "The item catalog (Studio\\catalog.json) is missing." : "No items match."
+                     : league ? "No league badges match."
                      : "No pictures here yet. Copy an image and click Paste from clipboard, or put PNG / JPG / WebP files in the textures folder.",
                 15, Dim, false, TextAnchor.UpperLeft, true);
             // Returns before BeginScrollView, so an empty list never leaves an unmatched

@@ -185,9 +185,9 @@ public partial class ViewerApp : MonoBehaviour {
 
     void UpdateDialog() {
         bool forced = Outdated;
-        // The card is the log plus 54 for its title and padding, capped by screen height. With H =
+        // The card is the log plus 56 for its title and padding, capped by screen height. With H =
         // 1080 the cap is 320, so a 500-high log scrolls. With H = 500 the cap bottoms out at 120.
-        float logH = updateNotes.Count > 0 ? UpdateLogH(536) : 0, cardH = updateNotes.Count > 0 ? Mathf.Min(logH + 54, Mathf.Clamp(H - 460, 120, 320)) : 0;
+        float logH = updateNotes.Count > 0 ? UpdateLogH(536) : 0, cardH = updateNotes.Count > 0 ? Mathf.Min(logH + 56, Mathf.Clamp(H - 460, 120, 320)) : 0;
         Dialog(640, 360 + cardH, forced ? "Update needed" : "Update available", out Rect d);
         string how = IsMac ? "Or open \"Update VRFS Replay Viewer\" from the download, or get the new version from replay-viewer.example."
                            : "Or run \"VRFS Updater.exe\" in the Replay Viewer's folder (next to VRFSReplay.exe) and wait for it to finish.";

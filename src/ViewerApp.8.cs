@@ -442,7 +442,7 @@ public partial class ViewerApp : MonoBehaviour {
         if (!texts.TryGetValue(key, out var s))
             texts[key] = s = new GUIStyle {
                 font = fReg, fontStyle = bold ? FontStyle.Bold : FontStyle.Normal,
-                fontSize = size, alignment = a, wordWrap = true, richText = false,
+                fontSize = size, alignment = a, wordWrap = wrap, richText = false,
                 /* rich text is off: labels can show user-supplied paths */
                 normal = { textColor = col }, clipping = TextClipping.Clip };
         return s;

@@ -392,9 +392,10 @@ public partial class ViewerApp : MonoBehaviour
                 // rest is drawn on the next event. creditEdit is moved so it still points at the
                 // same row.
                 if (Button(new Rect(r.xMax - 70, r.y + 12, 48, 28), "Remove", false, 12, false, 8)) { credits.RemoveAt(i); SaveCredits(); if (creditEdit == i) creditEdit = -1; else if (creditEdit > i) creditEdit--; break; }
-                // Swapping with the neighbour saves at once; only one move happens per click.
-                if (i > 0 && Button(new Rect(r.xMax - 134, r.yMax - 40, 28, 24), "▲", false, 11, false, 6)) { var t = credits[i]; credits[i] = credits[i - 1]; credits[i - 1] = t; SaveCredits(); break; }
-                if (i < credits.Count - 1 && Button(new Rect(r.xMax - 100, r.yMax - 40, 28, 24), "▼", false, 11, false, 6)) { var t = credits[i]; credits[i] = credits[i + 1]; credits[i + 1] = t; SaveCredits(); break; }
+                // Swapping with the neighbour saves at once; only one move happens per click. An
+                // open editor on the neighbour follows it.
+                if (i > 0 && Button(new Rect(r.xMax - 134, r.yMax - 40, 28, 24), "▲", false, 11, false, 6)) { var t = credits[i]; credits[i] = credits[i - 1]; credits[i - 1] = t; if (creditEdit == i - 1) creditEdit = i; SaveCredits(); break; }
+                if (i < credits.Count - 1 && Button(new Rect(r.xMax - 100, r.yMax - 40, 28, 24), "▼", false, 11, false, 6)) { var t = credits[i]; credits[i] = credits[i + 1]; credits[i + 1] = t; if (creditEdit == i + 1) creditEdit = i; SaveCredits(); break; }
                 y += rowH + 12;
             }
         }

@@ -385,7 +385,7 @@ public partial class ViewerApp {
         for (int pass = 0; pass < 3; pass++) {
             total = 0;
             for (int i = 0; i < HlFilters.Length; i++) { fw[i] = T(fs, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(HlFilters[i])).x + hp; total += fw[i] + 6; }
-            if (total <= tlR - tlX) break;
+            if (total <= tlR - tlX || pass == 2) break;
             fs--; hp -= 5;
         }
         // Centred on screen, but kept between tlX and tlR. Max pins the row to tlX when it is

@@ -251,15 +251,17 @@ foreach (var shot in AdShots) {
 		$"-y -loglevel error -nostats -f rawvideo -pixel_format rgba -video_size {W}x{H} -framerate {FilmFps} -i - " +
 		$"-vf vflip -c:v libx264 -preset slow -crf 12 -pix_fmt yuv420p \"{Path.Combine(adOut, shot.name + ".mp4").Replace("\"", "")}\"")
 		{ UseShellExecute = false, RedirectStandardInput = true, CreateNoWindow = true };
-	var ff = System.Diagnostics.Process.Start(si);
+	System.Diagnostics.Process ff;
+	try { ff = System.Diagnostics.Process.Start(si); }
+	catch (System.Exception ex) { Debug.Log("[ad] ffmpeg failed to start: " + ex.Message); Application.Quit(1); yield break; }
 	// Bounded to 8 frames, so Add blocks when ffmpeg falls behind and memory stays capped; at
 	// 1920x1080 each RGBA frame is about 8.3 MB, so roughly 66 MB at most.
 	var q = new System.Collections.Concurrent.BlockingCollection<byte[]>(8);
 	var writer = new System.Threading.Thread(() => {
 		// Closing stdin tells ffmpeg the input has ended so it can finish the file; the loop only
-		// ends after CompleteAdding.
+		// ends after CompleteAdding. After a write error the rest is dropped, so Add never blocks.
 		try { var so = ff.StandardInput.BaseStream; foreach (var buf in q.GetConsumingEnumerable()) so.Write(buf, 0, buf.Length); so.Close(); }
-		catch { }
+		catch { foreach (var _ in q.GetConsumingEnumerable()) { } }
 	}){ IsBackground = true };
 	writer.Start();
 	heroSet = false;
@@ -284,7 +286,8 @@ foreach (var shot in AdShots) {
 	// ms (5 minutes) to exit.
 	q.CompleteAdding();
 	writer.Join();
-	ff.WaitForExit(300000);
+	if (!ff.WaitForExit(300000)) ff.Kill();
+	ff.Dispose();
 	Time.captureFramerate = 0;
 	filmTime = -1f;
 	Debug.Log($"[ad] {shot.name}: {frames} frames");

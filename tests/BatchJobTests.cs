@@ -80,6 +80,9 @@ public class BatchJobTests
         Assert.Equal("1920,1080,240", Probe(Path.Combine(r.Dir, "clips", "7021_1.mp4")));   // 12 s at 20 fps
         var png = File.ReadAllBytes(Path.Combine(r.Dir, "clips", "7021_1_scorer.png"));
         Assert.Equal((512, 768), (png[16] << 24 | png[17] << 16 | png[18] << 8 | png[19], png[20] << 24 | png[21] << 16 | png[22] << 8 | png[23]));
+        var q = Host.Start("viewer", "-clip 7021 -cliptimes 25 -clipout {dir}/clips -fps 20 -ffmpeg /bin/true", timeoutSec: 60);   // an encoder that quits at once
+        Assert.Equal(0, q.Code);
+        Assert.Contains("[clip] all done: 1 clips", q.Out);
     }
 
     [Fact]
@@ -109,6 +112,10 @@ public class BatchJobTests
         Assert.Contains("[film] goal at 25.0 s", r.Out);
         Assert.Contains("shooter Ann", r.Out);
         Assert.Equal("320,180,1224", Probe(Path.Combine(r.Dir, "film.mp4")));   // 20.4 s at 60 fps
+        Assert.Contains("[film] done", WithEnv("UNITY_SCREEN=320x180", "-film 7023 -filmout {dir}/film.mp4 -ffmpeg /bin/true").Out);
+        var m = WithEnv("UNITY_SCREEN=320x180", "-film 7023 -filmout {dir}/film.mp4 -ffmpeg /nonexistent");
+        Assert.Equal(1, m.Code);
+        Assert.Contains("[film] ffmpeg failed to start", m.Out);
     }
 
     [Fact]
@@ -121,5 +128,9 @@ public class BatchJobTests
         Assert.Equal("320,180,216", Probe(Path.Combine(r.Dir, "ad", "02_track.mp4")));   // 3.6 s at 60 fps
         Assert.Equal("320,180,96", Probe(Path.Combine(r.Dir, "ad", "08_map1.mp4")));
         Assert.Contains("shooter Ann", r.Out);
+        Assert.Contains("[ad] done", WithEnv("UNITY_SCREEN=320x180", "-ad {dir}/ad -adonly 08_ -ffmpeg /bin/true").Out);
+        var m = WithEnv("UNITY_SCREEN=320x180", "-ad {dir}/ad -adonly 08_ -ffmpeg /nonexistent");
+        Assert.Equal(1, m.Code);
+        Assert.Contains("[ad] ffmpeg failed to start", m.Out);
     }
 }

@@ -102,6 +102,10 @@ public class ListJobTests
         var screen = r.Screen("credits.txt");
         Assert.True(screen.IndexOf(" Lead\n") < screen.IndexOf(" Cy Rowe\n") && screen.Contains(" Tester\n"), screen);
         Assert.DoesNotContain("Nilo", screen);
+        // Nilo's editor open, Theo moved down past it: the editor stays on Nilo, Theo's row stays as it is.
+        var m = Host.Start("viewer", "", "300 click 554 151\n305 click 670 440\n310 click 690 374\n315 shot {dir}/m.txt\n320 quit\n");
+        Assert.Contains(" Theo Brandt\n", m.Screen("m.txt"));
+        Assert.Contains("textfield 116 320 638 32 Nilo\n", m.Screen("m.txt"));
     }
 
     [Fact]
