@@ -230,8 +230,7 @@ public static class ArenaLoader
         {
             // fallback: a plain Standard material
             mat = new Material(Shader.Find("Standard"));
-            Color col = baked * tint;
-            mat.SetColor("_Color", col);
+            mat.SetColor("_Color", baked * tint);
             if (albedo != null) mat.SetTexture("_MainTex", albedo);
             mat.SetFloat("_Glossiness", 0.15f);
             mat.SetFloat("_Metallic", 0);
@@ -310,8 +309,7 @@ public static class ArenaLoader
             for (int k = 0; k < prop.prims.Count; k++)
             {
                 var P = prop.prims[k];
-                var mat0 = prop.mats[P.mat];
-                var mex = Json.Obj(Json.Get(mat0, "extras"));
+                var mex = Json.Obj(Json.Get(prop.mats[P.mat], "extras"));
                 bool colorPiece = mex != null && Json.Get(mex, "tint") != null;
                 // Untinted pieces always use 0xFFFFFF, so all instances of that prim merge
                 // whatever the object's colour. A white-tinted piece shares that key.

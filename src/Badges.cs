@@ -36,9 +36,8 @@ public static class Badges
         if (id <= 0) return null;
         if (tex.TryGetValue(id, out var t)) return t;
         // A League id without its own L{id} texture shows the generic b7 one.
-        var r = id > 7 ? Resources.Load<Texture2D>($"Badges/L{id}") ?? Resources.Load<Texture2D>("Badges/b7")
+        t = id > 7 ? Resources.Load<Texture2D>($"Badges/L{id}") ?? Resources.Load<Texture2D>("Badges/b7")
                       : Resources.Load<Texture2D>($"Badges/b{id}");
-        t = r;
         if (t)
         {
             t.wrapMode = TextureWrapMode.Clamp;

@@ -20,7 +20,7 @@ public class GoalNet : MonoBehaviour {
         public Vector3 size;
         // simulation parameters
         public Dictionary<string, object> sim;
-        public float S(string k,float d=0) { object o; return sim.TryGetValue(k,out o)?(float)Json.Num(o,d):d; }
+        public float Param(string k,float d=0) { object o; return sim.TryGetValue(k,out o)?(float)Json.Num(o,d):d; }
     }
     static NetData data;
     NetData D;
@@ -40,18 +40,18 @@ public class GoalNet : MonoBehaviour {
         if (data != null) return data;
         if (!Pak.Has("body/goalnet.json")) return null;
         var j = Json.Obj(Json.Parse(Pak.Text("body/goalnet.json")));
-        float[] Fl(string o){ var a=Json.Arr(Json.Get(j,o)); var f=new float[a.Count]; for(int i=0;i<f.Length;i++) f[i]=(float)Json.Num(a[i]); return f; }
+        float[] Floats(string o){ var a=Json.Arr(Json.Get(j,o)); var f=new float[a.Count]; for(int i=0;i<f.Length;i++) f[i]=(float)Json.Num(a[i]); return f; }
         Vector3[] V3(float[] a){ var v=new Vector3[a.Length/3]; for(int i=0;i<v.Length;i++) v[i]=new Vector3(a[3*i],a[3*i+1],a[3*i+2]); return v; }
-        int[] In(object o){ var a=Json.Arr(o); int[] r=new int[a.Count]; for(int i=0;i<r.Length;i++) r[i]=(int)Json.Num(a[i]); return r; }
-        var fuv=Fl("uv"); var uv=new Vector2[fuv.Length/2];
+        int[] Ints(object o){ var a=Json.Arr(o); int[] r=new int[a.Count]; for(int i=0;i<r.Length;i++) r[i]=(int)Json.Num(a[i]); return r; }
+        var fuv=Floats("uv"); var uv=new Vector2[fuv.Length/2];
         for(int i=0;i<uv.Length;i++) uv[i]=new Vector2(fuv[2*i],fuv[2*i+1]);
-        var s=In(Json.Get(j,"springs")); var sa=new int[s.Length/2]; var sb=new int[sa.Length];
+        var s=Ints(Json.Get(j,"springs")); var sa=new int[s.Length/2]; var sb=new int[sa.Length];
         for(int i=0;i<sa.Length;i++){ sa[i]=s[2*i]; sb[i]=s[2*i+1]; }
         var g=Json.Arr(Json.Get(j,"groups")); var groups=new int[g.Count][];
-        for(int i=0;i<groups.Length;i++) groups[i]=In(g[i]);
-        var sz=Fl("size");
-        data=new NetData{ verts=V3(Fl("verts")), points=V3(Fl("points")), uv=uv,
-            tris=In(Json.Get(j,"tris")), weld=In(Json.Get(j,"weld")), pins=In(Json.Get(j,"pins")),
+        for(int i=0;i<groups.Length;i++) groups[i]=Ints(g[i]);
+        var sz=Floats("size");
+        data=new NetData{ verts=V3(Floats("verts")), points=V3(Floats("points")), uv=uv,
+            tris=Ints(Json.Get(j,"tris")), weld=Ints(Json.Get(j,"weld")), pins=Ints(Json.Get(j,"pins")),
             sa=sa, sb=sb, groups=groups, size=new Vector3(sz[0],sz[1],sz[2]),
             sim=Json.Obj(Json.Get(j,"sim")) };
         return data;
@@ -81,14 +81,14 @@ public class GoalNet : MonoBehaviour {
     // Scales the authored points and render vertices by k and sets up the dynamic mesh.
     void Make(NetData d,Vector3 k) {
         D=d;
-        dt=d.S("dt",.005f);
+        dt=d.Param("dt",.005f);
         rest=new Vector3[d.points.Length];
         for(int i=0;i<rest.Length;i++) rest[i]=Vector3.Scale(d.points[i],k);
         // Equal x and xp start every point with zero velocity.
         x=(Vector3[])rest.Clone(); xp=(Vector3[])rest.Clone(); draw=new Vector3[d.verts.Length];
         pin=new bool[rest.Length]; foreach(int i in d.pins) pin[i]=true;
         // A shortened rest length emulates held net sag without a vertex weight paint.
-        float ta=d.S("tension",.0f), sl=d.S("slack",1f);
+        float ta=d.Param("tension",.0f), sl=d.Param("slack",1f);
         srest=new float[d.sa.Length];
         // With tension .1 and slack 1, a 1 m spring rests at .9 m.
         for(int i=0;i<srest.Length;i++) srest[i]=Vector3.Distance(rest[d.sa[i]],rest[d.sb[i]])*(1-ta)*sl;
@@ -155,35 +155,35 @@ public class GoalNet : MonoBehaviour {
     bool Near(Vector3 b) { return b.z>-2 && b.z<D.size.z*1.6f+1 && Mathf.Abs(b.x)<D.size.x*.75f+1 && b.y<D.size.y+1.5f; }
 
     void Step(double t,bool on,Vector3 c,Vector3 vel){
-        float ball=D.S("ballR",.11f), d2=dt*dt;
+        float ballR=D.Param("ballR",.11f), d2=dt*dt;
         if(on){
             // Impact pocket: centred on the net point nearest the ball, sized and
             // deepened by ball speed, with a smooth falloff over the pocket radius.
             float best=float.MaxValue; int near=-1;
             for(int i=0;i<x.Length;i++){ var r=x[i]-c; float q=r.sqrMagnitude; if(q<best){best=q;near=i;} }
-            bool hit=Mathf.Sqrt(best)<ball+D.S("hitd",.12f);
+            bool hit=Mathf.Sqrt(best)<ballR+D.Param("hitd",.12f);
             float sp=vel.magnitude;
             // While the ball stays in contact, a further pocket opens only once it has moved
             // craterSpacing from the last one and the cooldown has passed.
-            bool crater=hit && touching && hasCrater && Vector3.Distance(c,lastCrater)>D.S("craterSpacing",.35f) && t-lastEv>D.S("cooldown",.005f);
+            bool crater=hit && touching && hasCrater && Vector3.Distance(c,lastCrater)>D.Param("craterSpacing",.35f) && t-lastEv>D.Param("cooldown",.005f);
             // A fresh contact needs 0.1 s since the previous pocket.
-            if(hit && sp>D.S("minSpeed",.1f) && ((!touching && t-lastEv>.1) || crater)){
+            if(hit && sp>D.Param("minSpeed",.1f) && ((!touching && t-lastEv>.1) || crater)){
                 // Speed is mapped to 0..1 between speedLow and speedHigh. The Max guards against
                 // equal bounds. With the defaults, sp=20 gives st=.5, scale=1.8 and
                 // R=5*.11*1.8=.99.
-                float st=Mathf.Clamp01((sp-D.S("speedLow",0f))/Mathf.Max(.001f,D.S("speedHigh",40f)-D.S("speedLow",0f)));
-                float scale=Mathf.Lerp(D.S("radiusMulLow",.1f),D.S("radiusMulHigh",3.5f),Mathf.Pow(st,D.S("curvePow",1f)));
-                float R=D.S("pocketRadiusMul",5f)*ball*scale*D.S("rmul",1f);
+                float st=Mathf.Clamp01((sp-D.Param("speedLow",0f))/Mathf.Max(.001f,D.Param("speedHigh",40f)-D.Param("speedLow",0f)));
+                float scale=Mathf.Lerp(D.Param("radiusMulLow",.1f),D.Param("radiusMulHigh",3.5f),Mathf.Pow(st,D.Param("curvePow",1f)));
+                float R=D.Param("pocketRadiusMul",5f)*ballR*scale*D.Param("rmul",1f);
                 // With the defaults, sp=20 gives depth 1.25+.012*20=1.49.
-                float depth=(D.S("pocketDepth",1.25f)+D.S("pocketDepthPerSpeed",.012f)*sp)*D.S("depthMul",1f)*D.S("dmul",1f);
+                float depth=(D.Param("pocketDepth",1.25f)+D.Param("pocketDepthPerSpeed",.012f)*sp)*D.Param("depthMul",1f)*D.Param("dmul",1f);
                 Vector3 vn=vel/Mathf.Max(sp,1e-6f);
                 // Near the back the push is straight +Z. Otherwise it goes sideways toward the
                 // ball's side, and x=0 counts as positive.
                 Vector3 inn=c.z>BackZ()-1?Vector3.forward:new Vector3(Mathf.Sign(c.x),0,0);
                 // normal blends the ball's direction with that push. The default 0 uses ball
                 // direction only.
-                Vector3 dir=(vn*(1-D.S("normal"))+inn*D.S("normal")).normalized;
-                Vector3 P=rest[near]; float fall=D.S("fall",2f);
+                Vector3 dir=(vn*(1-D.Param("normal"))+inn*D.Param("normal")).normalized;
+                Vector3 P=rest[near]; float fall=D.Param("fall",2f);
                 float[] w=new float[x.Length];
                 for(int i=0;i<x.Length;i++){
                     float dd=Vector3.Distance(rest[i],P)/Mathf.Max(.001f,R);
@@ -193,7 +193,7 @@ public class GoalNet : MonoBehaviour {
                 }
                 // start snapshots positions so depth is measured from impact. kick is scaled by dt
                 // because it is applied as a position offset.
-                evs.Add(new Ev{t=t,w=w,dr=dir,depth=depth,start=(Vector3[])x.Clone(),kick=D.S("pocketKick",8f)*D.S("kickMul",1f)*D.S("kmul",1f)*dt});
+                evs.Add(new Ev{t=t,w=w,dr=dir,depth=depth,start=(Vector3[])x.Clone(),kick=D.Param("pocketKick",8f)*D.Param("kickMul",1f)*D.Param("kmul",1f)*dt});
                 // One kick on impact
                 lastEv=t; lastCrater=c; hasCrater=true;
                 if(LogPockets) Debug.Log($"[net] pocket t={t:F3} ball={c} speed={sp:F1} radius={R:F2} depth={depth:F2} dir={dir}");
@@ -201,8 +201,8 @@ public class GoalNet : MonoBehaviour {
             touching=hit;
         } else touching=false;
         // Verlet steps + gravity + decaying pulses on evs
-        float damp=D.S("damping",.005f), g=-D.S("gravity",9.81f)*d2, pt=D.S("pulseTime",.27f),
-              pa=D.S("pulseAccel",2500f)*D.S("pulseMul",1f)*D.S("amul",1f)*d2, delay=D.S("delay",0f);
+        float damp=D.Param("damping",.005f), g=-D.Param("gravity",9.81f)*d2, pt=D.Param("pulseTime",.27f),
+              pa=D.Param("pulseAccel",2500f)*D.Param("pulseMul",1f)*D.Param("amul",1f)*d2, delay=D.Param("delay",0f);
         // A pocket expires pulseTime+delay after it opened.
         evs.RemoveAll(e=>t-e.t>=pt+delay);
         // Apply each event's one-time kick once its delay has passed.
@@ -224,15 +224,15 @@ public class GoalNet : MonoBehaviour {
             Vector3 v=x[i]+(x[i]-xp[i])*(1-damp)+a; xp[i]=x[i]; x[i]=v;
         }
         // Spring constraints
-        float stf=D.S("stiffness",.9f); int it=Mathf.Max(1,(int)D.S("iterations",1));
+        float stf=D.Param("stiffness",.9f); int it=Mathf.Max(1,(int)D.Param("iterations",1));
         for(int k=0;k<it;k++) foreach(var g0 in D.groups) foreach(var idx in g0){
             // Pinned ends have weight 0. A spring with both ends pinned is skipped, and one with a
             // single pinned end moves only the free end.
             int ia=D.sa[idx],ib=D.sb[idx]; float wa=pin[ia]?0f:1,wb=pin[ib]?0f:1,ws=wa+wb; if(ws<=0) continue;
             Vector3 dv=x[ib]-x[ia]; float dd=dv.magnitude+1e-9f;
             // Corrects stf of the length error, split between the free ends.
-            var save=dv*((dd-srest[idx])/dd*stf/ws);
-            x[ia]+=save*wa; x[ib]-=save*wb;
+            var corr=dv*((dd-srest[idx])/dd*stf/ws);
+            x[ia]+=corr*wa; x[ib]-=corr*wb;
         }
         // Keeps points above the local ground plane.
         for(int i=0;i<x.Length;i++) if(x[i].y<0) x[i].y=0;

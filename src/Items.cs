@@ -61,7 +61,7 @@ public static class Items
 	/// Garments still loading in the background.
 	public static int Pending { get { return Loading.Count; } }
 	/// It failed; stop asking.
-	public static bool IsDone(string key) { return Failed.Contains(key); }
+	public static bool HasFailed(string key) { return Failed.Contains(key); }
 
 	/// Start fetching a garment off the thread, for the loading screen, so the wait is spent loading rather than on the kit's first turn. Build never waits.
 	public static void Prefetch(string key, string matKey)
@@ -339,7 +339,7 @@ public static class Items
 	/// Invariant culture lets "0.5" parse in locales that use a decimal comma. A malformed number
 	/// throws and faults the load.
 	/// </summary>
-	private static float F(string s) { return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
+	private static float ParseFloat(string s) { return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
 
 	private static void ParseMtl(string text, Model m)
 	{
@@ -356,12 +356,12 @@ public static class Items
 			// name. The substring offsets are the lengths of the "vrfs_" prefixes.
 			if (key == "newmtl") { cur = new Mtl(); m.Mtls[val] = cur; }
 			else if (cur == null) continue;
-			else if (key == "Kd") { var p = val.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries); if (p.Length >= 3) cur.Kd = new Color(F(p[0]), F(p[1]), F(p[2])); }
+			else if (key == "Kd") { var p = val.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries); if (p.Length >= 3) cur.Kd = new Color(ParseFloat(p[0]), ParseFloat(p[1]), ParseFloat(p[2])); }
 			else if (key == "map_Kd") cur.Map = val;
 			else if (key == "map_Bump" || key == "bump" || key == "norm") { var p = val.Split(' '); cur.Bump = p[p.Length - 1]; }
 			else if (key == "map_Pm") cur.Gloss = val;
-			else if (key == "#" && val.StartsWith("vrfs_metallic ")) cur.Metal = F(val.Substring(14).Trim());
-			else if (key == "#" && val.StartsWith("vrfs_gloss ")) cur.Smooth = F(val.Substring(11).Trim());
+			else if (key == "#" && val.StartsWith("vrfs_metallic ")) cur.Metal = ParseFloat(val.Substring(14).Trim());
+			else if (key == "#" && val.StartsWith("vrfs_gloss ")) cur.Smooth = ParseFloat(val.Substring(11).Trim());
 			else if (key == "#" && val.StartsWith("vrfs_mode ")) cur.Mode = val.Substring(10).Trim();
 		}
 	}
@@ -383,9 +383,9 @@ public static class Items
 			{
 				// x is negated to turn the OBJ's right-handed coordinates into Unity's left-handed
 				// ones; Export negates it back.
-				case "v": verts.Add(new Vector3(-F(p[1]), F(p[2]), F(p[3]))); break;
-				case "vt": uvsIn.Add(new Vector2(F(p[1]), p.Length > 2 ? F(p[2]) : 0f)); break;
-				case "vn": nrmIn.Add(new Vector3(-F(p[1]), F(p[2]), F(p[3]))); break;
+				case "v": verts.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3]))); break;
+				case "vt": uvsIn.Add(new Vector2(ParseFloat(p[1]), p.Length > 2 ? ParseFloat(p[2]) : 0f)); break;
+				case "vn": nrmIn.Add(new Vector3(-ParseFloat(p[1]), ParseFloat(p[2]), ParseFloat(p[3]))); break;
 				case "usemtl": part = new Part { Mat = l.Substring(7).Trim() }; m.Parts.Add(part); break;
 				case "f":
 					if (part == null) { part = new Part(); m.Parts.Add(part); }
@@ -476,8 +476,7 @@ public static class Items
 		go.AddComponent<MeshFilter>().sharedMesh = mesh;
 		var mats = new Material[m.Parts.Count];
 		for (int i = 0; i < mats.Length; i++) mats[i] = Mat(key, m, m.Parts[i].Mat);
-		var r = go.AddComponent<MeshRenderer>();
-		r.sharedMaterials = mats;
+		go.AddComponent<MeshRenderer>().sharedMaterials = mats;
 		return go;
 	}
 
@@ -493,10 +492,8 @@ public static class Items
 		{
 			var fade = mt.Mode == "cutout" || mt.Mode == "transparent" || mt.Mode == "fade";
 			// Opaque materials go through the player shader with its metal, gloss and bump maps; Standard does for anything see-through.
-			Material r;
-			if (fade) { r = new Material(Shader.Find("Standard")); r.color = mt.Kd; }
-			else r = PlayerRig.PlayerMat(null, mt.Kd);
-			mat = r;
+			if (fade) { mat = new Material(Shader.Find("Standard")); mat.color = mt.Kd; }
+			else mat = PlayerRig.PlayerMat(null, mt.Kd);
 			if (mt.Map != null && m.Tex.TryGetValue(mt.Map, out var b))
 			{
 				// The diffuse map is read as sRGB and belongs to this material alone, unlike the

@@ -9,25 +9,25 @@ public static class Json {
     public static string Str(object o, string d = null) { return o is string ? (string)o : d; }
     public static object Get(Dictionary<string,object> o, string k) { object v; return o != null && o.TryGetValue(k, out v) ? v : null; }
 
-    public static object Parse(string s) { int i = 0; var v = V(s, ref i); Ws(s, ref i); return v; }
+    public static object Parse(string s) { int i = 0; var v = ParseValue(s, ref i); Ws(s, ref i); return v; }
     static void Ws(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
 
-    static object V(string s, ref int i) {
+    static object ParseValue(string s, ref int i) {
         Ws(s, ref i); if (i >= s.Length) return null; char c = s[i];
         if (c == '{') {
             var d = new Dictionary<string,object>(); i++; Ws(s, ref i);
             while (i < s.Length && s[i] != '}') {
-                string k = S(s, ref i); Ws(s, ref i); i++;
-                d[k] = V(s, ref i); Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; Ws(s, ref i);
+                string k = ParseString(s, ref i); Ws(s, ref i); i++;
+                d[k] = ParseValue(s, ref i); Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; Ws(s, ref i);
             }
             i++; return d;
         }
         if (c == '[') {
             var l = new List<object>(); i++; Ws(s, ref i);
-            while (i < s.Length && s[i] != ']') { l.Add(V(s, ref i)); Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; Ws(s, ref i); }
+            while (i < s.Length && s[i] != ']') { l.Add(ParseValue(s, ref i)); Ws(s, ref i); if (i < s.Length && s[i] == ',') i++; Ws(s, ref i); }
             i++; return l;
         }
-        if (c == '"') return S(s, ref i);
+        if (c == '"') return ParseString(s, ref i);
         if (c == 't') { i += 4; return true; }
         if (c == 'f') { i += 5; return false; }
         if (c == 'n') { i += 4; return null; }
@@ -36,7 +36,7 @@ public static class Json {
         double dv; double.TryParse(s.Substring(st, i - st), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out dv);
         return dv;
     }
-    static string S(string s, ref int i) {
+    static string ParseString(string s, ref int i) {
         i++; var b = new System.Text.StringBuilder();
         while (s[i] != '"') {
             if (s[i] == '\\') { i++; char e = s[i];

@@ -9,7 +9,7 @@ using System.Collections.Concurrent;
 
 // ---- pak: decrypt the data package, and the local item cache ----------------------
 public static class Pak {
-    class Entry { public long off; public int len; public byte[] nonce; public bool z; }
+    class Entry { public long off; public int len; public byte[] nonce; public bool deflated; }
     static Dictionary<string, Entry> _index;
     static readonly object _lock = new object();
     static string PakPath { get { return Path.Combine(Application.streamingAssetsPath, "data.pak"); } }
@@ -27,7 +27,7 @@ public static class Pak {
                 Ctr(enc, nonce);
                 foreach (var kv in Json.Obj(Json.Parse(System.Text.Encoding.UTF8.GetString(Inflate(enc))))) {
                     var a = Json.Arr(kv.Value);
-                    idx[kv.Key] = new Entry { off = (long)Json.Num(a[0], 0), len = (int)Json.Num(a[1], 0), nonce = Convert.FromBase64String(Json.Str(a[2], null)), z = Json.Num(a[3], 0) > 0 };
+                    idx[kv.Key] = new Entry { off = (long)Json.Num(a[0], 0), len = (int)Json.Num(a[1], 0), nonce = Convert.FromBase64String(Json.Str(a[2], null)), deflated = Json.Num(a[3], 0) > 0 };
                 }
             }
             _index = idx;
@@ -40,7 +40,7 @@ public static class Pak {
         var buf = new byte[e.len];
         using (var fs = File.OpenRead(PakPath)) { fs.Seek(e.off, SeekOrigin.Begin); Read(fs, buf); }
         Ctr(buf, e.nonce);
-        return e.z ? Inflate(buf) : buf;
+        return e.deflated ? Inflate(buf) : buf;
     }
     public static string Text(string path) { return System.Text.Encoding.UTF8.GetString(Bytes(path)); }
 
@@ -110,7 +110,7 @@ public static class Pak {
         }
     }
 
-    static byte[] Check(byte[] plain) {
+    static byte[] Checksum(byte[] plain) {
         using (var sha = System.Security.Cryptography.SHA256.Create()) {
             var h = sha.ComputeHash(plain); var b = new byte[8];
             Buffer.BlockCopy(h, 0, b, 0, 8); return b;
@@ -121,7 +121,7 @@ public static class Pak {
         var nonce = new byte[16]; using (var r = System.Security.Cryptography.RandomNumberGenerator.Create()) r.GetBytes(nonce);
         var body = (byte[])plain.Clone();
         CtrWith(CacheKey, body, nonce);
-        var sum = Check(plain);                          // over the plaintext
+        var sum = Checksum(plain);                          // over the plaintext
         var o = new byte[28 + body.Length];
         o[0] = 0x56; o[1] = 0x52; o[2] = 0x43; o[3] = 0x32;   // "VRC2"
         Buffer.BlockCopy(nonce, 0, o, 4, 16); Buffer.BlockCopy(sum, 0, o, 20, 8);
@@ -135,7 +135,7 @@ public static class Pak {
         var nonce = new byte[16]; Buffer.BlockCopy(b, 4, nonce, 0, 16);
         var body = new byte[b.Length - 28]; Buffer.BlockCopy(b, 28, body, 0, body.Length);
         CtrWith(CacheKey, body, nonce);
-        var sum = Check(body);
+        var sum = Checksum(body);
         for (int i = 0; i < 8; i++) if (sum[i] != b[20 + i]) return null;
         return body;
     }

@@ -55,7 +55,7 @@ public partial class PlayerRig
         return m;
     }
 
-    private static string B(string f) => "body/" + f;
+    private static string BodyFile(string f) => "body/" + f;
 
     public static readonly Color Red = new Color(0.95f, 0.27f, 0.17f),
         Blue = new Color(0.22f, 0.50f, 0.95f);
@@ -297,7 +297,7 @@ public partial class PlayerRig
                 // the Studio look of the slot (a pair's "L"/"R" trimmed off)
                 Studio.Skin(go, Studio.Who(p.name), w.slot.TrimEnd('L', 'R'));
             }
-            else if (Items.IsDone(w.file)) wanted.RemoveAt(i);  // stream over, nothing to draw
+            else if (Items.HasFailed(w.file)) wanted.RemoveAt(i);  // stream over, nothing to draw
         }                                                 // else: still downloading, look again later
     }
 
@@ -314,14 +314,14 @@ public partial class PlayerRig
         // The cache key is the head mesh name plus the hat's object name. Every player wearing the
         // same hat over the same head shares one fitted mesh.
         var key = bare.name + " + " + hat.name;
-        if (!_fittedHeads.TryGetValue(key, out var pml))
+        if (!_fittedHeads.TryGetValue(key, out var fitted))
         {
-            _fittedHeads[key] = pml = FittedHead(bare, hat.GetComponent<MeshFilter>().sharedMesh,
+            _fittedHeads[key] = fitted = FittedHead(bare, hat.GetComponent<MeshFilter>().sharedMesh,
                 headPart.transform.worldToLocalMatrix * hat.localToWorldMatrix);
-            pml.name = key;
+            fitted.name = key;
         }
 
-        SetHeadMesh(pml);
+        SetHeadMesh(fitted);
     }
 
     /// <summary>
@@ -419,7 +419,7 @@ public partial class PlayerRig
 
     private void AddPart(GameObject go, string part)
     {
-        var mesh = LoadMesh(part, out var text);
+        var mesh = LoadMesh(part, out var tex);
         Renderer r;
         // skinned parts keep their weights: the head moves under the hats that follow it
         if (part == "head")
@@ -435,7 +435,7 @@ public partial class PlayerRig
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             r = go.AddComponent<MeshRenderer>();
         }
-        r.sharedMaterial = PlayerMat(string.IsNullOrEmpty(text) ? null : LoadTex(text),
+        r.sharedMaterial = PlayerMat(string.IsNullOrEmpty(tex) ? null : LoadTex(tex),
             part == "head" ? HeadCol : Color.white);   // the head: grey
         if (part == "shorts") r.sharedMaterial.SetColor("_Color", new Color(1.25f, 1.25f, 1.3f));   // the model's own, a touch brighter
         if (part == "tshirt") kit.Add(r);
@@ -561,7 +561,7 @@ public partial class PlayerRig
             var b2 = go.GetComponent<MeshRenderer>().bounds;
             // Halved because the text sits under the tag child's 2× scale, so a local step moves
             // twice as far in the world.
-            _calDy = (0.0642f - (b2.center.y - go.transform.position.y)) / 2;
+            _calDy = (0.0642f - (b2.center.y - go.transform.position.y)) / TagScale;
         }
 
         t.characterSize = _calSize;
@@ -729,7 +729,7 @@ public partial class PlayerRig
         if (headBone == null || mf == null || mr == null) return;   // no skinning or an empty build
         HeadPose(0f);   // the rest pose, the one every item was built at
         var mesh = mf.sharedMesh;
-        if (!_skinnedItems.TryGetValue(mesh, out var bones1))
+        if (!_skinnedItems.TryGetValue(mesh, out var skinned))
         {
             var m = headPart.transform.worldToLocalMatrix * go.transform.localToWorldMatrix;
             var va = bareHead.vertices;
@@ -759,23 +759,23 @@ public partial class PlayerRig
             }
             if (any)
             {
-                bones1 = UnityEngine.Object.Instantiate(mesh);
-                bones1.name = mesh.name;
-                bones1.boneWeights = wb;
+                skinned = UnityEngine.Object.Instantiate(mesh);
+                skinned.name = mesh.name;
+                skinned.boneWeights = wb;
                 var bones = headPart.bones;
                 var poses = new Matrix4x4[bones.Length];
                 // Bindposes are taken from the current bone and item transforms. HeadPose(0) above
                 // makes them the rest pose.
                 for (int i = 0; i < poses.Length; i++) poses[i] = bones[i].worldToLocalMatrix * go.transform.localToWorldMatrix;
-                bones1.bindposes = poses;
+                skinned.bindposes = poses;
             }
 
             // A null entry is cached as well, so an item with no neck-following vertex is never
             // measured again.
-            _skinnedItems[mesh] = bones1;   // null too: measured once per mesh
+            _skinnedItems[mesh] = skinned;   // null too: measured once per mesh
         }
 
-        if (bones1 == null) return;
+        if (skinned == null) return;
         var materials = mr.sharedMaterials;
         bool enabled = mr.enabled;
         // A GameObject cannot carry a MeshRenderer and a SkinnedMeshRenderer together. The old
@@ -783,12 +783,12 @@ public partial class PlayerRig
         UnityEngine.Object.DestroyImmediate(mr);
         UnityEngine.Object.DestroyImmediate(mf);
         var sm = go.AddComponent<SkinnedMeshRenderer>();
-        sm.sharedMesh = bones1;
+        sm.sharedMesh = skinned;
         sm.bones = headPart.bones;
         sm.sharedMaterials = materials;
         sm.quality = SkinQuality.Bone2;
         sm.enabled = enabled;
-        var b = bones1.bounds;
+        var b = skinned.bounds;
         b.Expand(0.25f);              // room for the nod
         sm.localBounds = b;
     }
@@ -904,7 +904,7 @@ public partial class PlayerRig
         // root.
         if (_nodes != null) return;
         _nodes = new List<Node>();
-        foreach (var o in Json.Arr(Json.Parse(Pak.Text(B("rig.json")))))
+        foreach (var o in Json.Arr(Json.Parse(Pak.Text(BodyFile("rig.json")))))
         {
             var n = Json.Obj(o);
             var nd = new Node
@@ -932,7 +932,7 @@ public partial class PlayerRig
     public static Mesh LoadMesh(string part, out string tex)
     {
         // The JSON is parsed even on a cache hit so the texture name is always returned.
-        var o = Json.Obj(Json.Parse(Pak.Text(B(part + ".json"))));
+        var o = Json.Obj(Json.Parse(Pak.Text(BodyFile(part + ".json"))));
         tex = Json.Str(Json.Get(o, "tex"));
         if (_meshes.TryGetValue(part, out var m)) return m;
         var v = Json.Arr(Json.Get(o, "v"));
@@ -993,7 +993,7 @@ public partial class PlayerRig
         // A 2×2 placeholder that LoadImage resizes to the image. It is cached by file name, so
         // each texture loads once for all players.
         t = new Texture2D(2, 2, TextureFormat.RGBA32, true);   // mipmapped
-        ImageConversion.LoadImage(t, Pak.Bytes(B(name)));
+        ImageConversion.LoadImage(t, Pak.Bytes(BodyFile(name)));
         t.anisoLevel = 4;
         return _tex[name] = t;
     }

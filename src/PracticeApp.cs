@@ -163,11 +163,11 @@ public class PracticeApp : MonoBehaviour {
         // A missing or non-array file yields no items.
         foreach (var e in Json.Arr(Json.Parse(t.text)) ?? new List<object>()) {
             var m = Json.Obj(e);
-            items.Add(new Item { k = Json.Str(Json.Get(m, "k"), null), n = Json.Str(Json.Get(m, "n"), null), c = Json.Str(Json.Get(m, "c"), null) });
+            items.Add(new Item { key = Json.Str(Json.Get(m, "k"), null), name = Json.Str(Json.Get(m, "n"), null), cat = Json.Str(Json.Get(m, "c"), null) });
         }
     }
 
-    class Item { public string k, n, c; }
+    class Item { public string key, name, cat; }
 
     void LoadPrefs() {
         sens = PlayerPrefs.GetFloat("sens", 2f);
@@ -395,17 +395,17 @@ public class PracticeApp : MonoBehaviour {
         foreach (int side in new[] { -1, 1 }) {
             // Splitting at the cloud's centre on the long axis gives one half per goal. A half
             // with fewer than 10 points is skipped.
-            var side_ = verts.FindAll(v => (v[ax] - mid) * side > 0f);
-            if (side_.Count < 10) continue;
-            var bb = new Bounds(side_[0], Vector3.zero);
-            foreach (var v in side_) bb.Encapsulate(v);
+            var half = verts.FindAll(v => (v[ax] - mid) * side > 0f);
+            if (half.Count < 10) continue;
+            var bb = new Bounds(half[0], Vector3.zero);
+            foreach (var v in half) bb.Encapsulate(v);
             // the goal line is the cloud's innermost edge (nets stretch behind the posts)
             float deep = float.MaxValue;
             // For side +1 the minimum of x is the cloud's smallest coordinate, for side -1 the
             // minimum of -x is its largest one, so both pick the edge nearest the pitch middle.
             // Multiplying back by side restores the world value: coordinates -55..-52 give 52, so
             // the goal line is at -52.
-            foreach (var v in side_) deep = Mathf.Min(deep, v[ax] * side);
+            foreach (var v in half) deep = Mathf.Min(deep, v[ax] * side);
             var at = bb.center; at[ax] = deep * side; at.y = bb.min.y;
             map.goals.Add(at);
             // The half width is clamped to 1..6 m and the height to 0.8..3.5 m. The size is keyed
@@ -461,7 +461,7 @@ public class PracticeApp : MonoBehaviour {
             }
             // Ground is taken within 1.5 m below the marker. Otherwise the marker's own height is
             // used.
-            float gy = Physics.Raycast(g + Vector3.up * 0.5f, Vector3.down, out RaycastHit gh2, 2f, ~0, QueryTriggerInteraction.Ignore) ? gh2.point.y : g.y;
+            float gy = Physics.Raycast(g + Vector3.up * 0.5f, Vector3.down, out RaycastHit hit, 2f, ~0, QueryTriggerInteraction.Ignore) ? hit.point.y : g.y;
             goalBoxes.Add((new Vector3(g.x, gy, g.z), outward, side, w, h));
             Quaternion rot = Quaternion.LookRotation(outward);
             void Box(string nm, Vector3 at, Vector3 size) {
@@ -535,7 +535,7 @@ public class PracticeApp : MonoBehaviour {
         if (go != null) { ballItem = go; ballItemKey = key; defBall.SetActive(false); return; }
         // Builds that return null are retried each frame until the item finishes. A finished item
         // that still yields nothing keeps the default ball.
-        if (Items.IsDone(key)) { ballItemKey = key; defBall.SetActive(true); }    // don't let one broken item loop forever
+        if (Items.HasFailed(key)) { ballItemKey = key; defBall.SetActive(true); }    // don't let one broken item loop forever
     }
 
     void PlayUpdate() {
@@ -707,7 +707,7 @@ public class PracticeApp : MonoBehaviour {
     }
 
     // ========================================================= UI
-    float S => Screen.height / 1080f;
+    float UiScale => Screen.height / 1080f;
 
     Texture2D Img(string n) {
         if (!_img.TryGetValue(n, out Texture2D t)) _img[n] = t = Resources.Load<Texture2D>("Practice/" + n);
@@ -766,10 +766,10 @@ public class PracticeApp : MonoBehaviour {
 
     void OnGUI() {
         InitUI();
-        // The UI is laid out for a 1080-high screen and scaled. On 2560×1440, S is 1.333 and the
+        // The UI is laid out for a 1080-high screen and scaled. On 2560×1440, UiScale is 1.333 and the
         // usable width W is 1920.
-        GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(S, S, 1));
-        float W = Screen.width / S, H = 1080f;
+        GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(UiScale, UiScale, 1));
+        float W = Screen.width / UiScale, H = 1080f;
 
         switch (scr) {
             case Scr.Play: Hud(W, H); break;
@@ -862,7 +862,7 @@ public class PracticeApp : MonoBehaviour {
         // filtered list of this category's items
         var list = new List<Item>();
         string q = search.Trim().ToLowerInvariant();
-        foreach (var it in items) if (it.c == cat) if (q == "" || it.n.ToLowerInvariant().Contains(q) || it.k.ToLowerInvariant().Contains(q)) list.Add(it);
+        foreach (var it in items) if (it.cat == cat) if (q == "" || it.name.ToLowerInvariant().Contains(q) || it.key.ToLowerInvariant().Contains(q)) list.Add(it);
 
         Rect vr = new Rect(lx, cy + 62, lw, h - (cy - y) - 62 - 150);
         float rh = 52;
@@ -877,11 +877,11 @@ public class PracticeApp : MonoBehaviour {
         }
         for (int i = Mathf.Max(first, 0); i < last; i++) {
             Rect r = new Rect(0, (i + 1) * rh, lw - 24, rh - 6);
-            bool sel = list[i].k == cur, hover = r.Contains(Event.current.mousePosition);
+            bool sel = list[i].key == cur, hover = r.Contains(Event.current.mousePosition);
             Panel(r, sel ? Accent : (hover ? new Color(0.2f, 0.23f, 0.29f) : Card));
-            Text(new Rect(r.x + 16, r.y, r.width - 200, r.height), list[i].n, 19, sel ? new Color(0.03f, 0.08f, 0.14f) : Color.white, true);
-            Text(new Rect(r.xMax - 190, r.y, 176, r.height), list[i].k, 14, sel ? new Color(0.03f, 0.08f, 0.14f) : Dim, false, TextAnchor.MiddleRight);
-            if (GUI.Button(r, GUIContent.none, GUIStyle.none)) Wear(slot, list[i].k);
+            Text(new Rect(r.x + 16, r.y, r.width - 200, r.height), list[i].name, 19, sel ? new Color(0.03f, 0.08f, 0.14f) : Color.white, true);
+            Text(new Rect(r.xMax - 190, r.y, 176, r.height), list[i].key, 14, sel ? new Color(0.03f, 0.08f, 0.14f) : Dim, false, TextAnchor.MiddleRight);
+            if (GUI.Button(r, GUIContent.none, GUIStyle.none)) Wear(slot, list[i].key);
         }
         GUI.EndScrollView();
         Text(new Rect(lx, y + h - 128, lw, 26), $"{list.Count} {cat.ToLowerInvariant()}" + (Items.Pending > 0 ? "   ·   downloading item…" : ""), 16, Dim);
@@ -896,7 +896,7 @@ public class PracticeApp : MonoBehaviour {
         // The ball needs no rig rebuild. In the menu the rebuilt rig is left at its 100 m
         // measuring height until re-placed.
         if (slot != "ball") { MakeRig(world); if (player == null) PlaceMenuRig(); }
-        if (key != null) foreach (var it in items) if (it.k == key) { status = "Wearing: " + it.n; break; }
+        if (key != null) foreach (var it in items) if (it.key == key) { status = "Wearing: " + it.name; break; }
     }
 
     void MineScreen(float x, float y, float w, float h) {
@@ -906,12 +906,12 @@ public class PracticeApp : MonoBehaviour {
         GUIStyle f = new GUIStyle(_txt) { fontSize = 22, alignment = TextAnchor.MiddleLeft, padding = new RectOffset(12, 12, 0, 0) };
         f.normal.textColor = Color.white;
         Panel(new Rect(x + 150, py, 320, 44), Card);
-        string nn = GUI.TextField(new Rect(x + 150, py, 320, 44), myName, 16, f);
+        string newName = GUI.TextField(new Rect(x + 150, py, 320, 44), myName, 16, f);
         Text(new Rect(x + 500, py, 120, 40), "Number", 20, Dim, true);
         Panel(new Rect(x + 610, py, 90, 44), Card);
-        string nm = GUI.TextField(new Rect(x + 610, py, 90, 44), myNum, 2, f);
+        string newNum = GUI.TextField(new Rect(x + 610, py, 90, 44), myNum, 2, f);
         // Prefs are written only when a value changed, not on every GUI event.
-        if (nn != myName || nm != myNum) { myName = nn; myNum = nm; SavePrefs(); }
+        if (newName != myName || newNum != myNum) { myName = newName; myNum = newNum; SavePrefs(); }
 
         Text(new Rect(x + 30, py + 64, 120, 40), "Shirt", 20, Dim, true);
         for (int i = 0; i < SHIRTS.Length; i++) {
@@ -924,14 +924,14 @@ public class PracticeApp : MonoBehaviour {
         float ry = py + 140;
         foreach (var c in CATS) {
             eq.TryGetValue(c.slot, out string cur);
-            string nm2 = "Default";
+            string wornName = "Default";
             if (!string.IsNullOrEmpty(cur)) {
-                nm2 = cur;
-                foreach (var it in items) if (it.k == cur) { nm2 = it.n; break; }
+                wornName = cur;
+                foreach (var it in items) if (it.key == cur) { wornName = it.name; break; }
             }
             Panel(new Rect(x + 30, ry, w - 60, 56), Card);
             Text(new Rect(x + 50, ry, 170, 56), c.cat, 19, Dim, true);
-            Text(new Rect(x + 220, ry, w - 520, 56), nm2, 20, string.IsNullOrEmpty(cur) ? Dim : Color.white, true);
+            Text(new Rect(x + 220, ry, w - 520, 56), wornName, 20, string.IsNullOrEmpty(cur) ? Dim : Color.white, true);
             if (Btn(new Rect(x + w - 290, ry + 8, 130, 40), "Change", false, 17)) { cat = c.cat; search = ""; listScroll = Vector2.zero; scr = Scr.Store; }
             if (!string.IsNullOrEmpty(cur))
                 if (Btn(new Rect(x + w - 150, ry + 8, 100, 40), "Remove", false, 17)) Wear(c.slot, null);

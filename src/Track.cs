@@ -44,7 +44,7 @@ public class Track
         return t[last] <= time ? last : -1;
     }
 
-    private static Vector4 V(Quaternion a) => new Vector4(a.x, a.y, a.z, a.w);
+    private static Vector4 ToVector4(Quaternion a) => new Vector4(a.x, a.y, a.z, a.w);
 
     /// <summary>
     /// Static, so it switches smoothing for every track at once.
@@ -116,7 +116,7 @@ public class Track
                 if (Quaternion.Dot(q0, q1) < 0) q0 = new Quaternion(-q0.x, -q0.y, -q0.z, -q0.w);
                 if (Quaternion.Dot(q1, q2) < 0) q2 = new Quaternion(-q2.x, -q2.y, -q2.z, -q2.w);
                 if (Quaternion.Dot(q2, q3) < 0) q3 = new Quaternion(-q3.x, -q3.y, -q3.z, -q3.w);
-                Vector4 r0 = V(q0), r1 = V(q1), r2 = V(q2), r3 = V(q3);
+                Vector4 r0 = ToVector4(q0), r1 = ToVector4(q1), r2 = ToVector4(q2), r3 = ToVector4(q3);
                 float hs = (float)(h / Math.Max(1e-6, t[j] - t[i - 1]));
                 float he = (float)(h / Math.Max(1e-6, t[j + 1] - t[i]));
                 Vector4 u0 = (r2 - r0) * hs;

@@ -95,7 +95,7 @@ public partial class ViewerApp : MonoBehaviour {
             string k = BallKey(rep.ballName);
             var built = Items.Build(k, k, ball);
             if (built != null) { defaultBall.SetActive(false); ballItemPending = false; Studio.Skin(built, Studio.Ball, "ball"); }
-            else if (Items.IsDone(k)) ballItemPending = false;  /* nothing arrived: keep the sphere */
+            else if (Items.HasFailed(k)) ballItemPending = false;  /* nothing arrived: keep the sphere */
         }
         if (rep.ball.Count > 0 && rep.ball.Sample(t, out var bp, out var br)) {
             ball.gameObject.SetActive(true); ball.SetPositionAndRotation(bp, br);

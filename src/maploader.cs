@@ -42,11 +42,11 @@ public static class MapLoader
 
 	public static string Dir(string scene) => "maps/" + scene;
 	public static bool Has(string scene) => Pak.Has(Dir(scene) + "/scene.glb");
-	static string P(string dir, string f) => dir + "/" + f;
+	static string PathIn(string dir, string f) => dir + "/" + f;
 
 	public static Map Load(string scene)
 	{
-		Color C(object v, Color fallback)
+		Color ColorOr(object v, Color fallback)
 		{
 			var a = Json.Arr(v);
 			if (a == null) return fallback;
@@ -55,11 +55,11 @@ public static class MapLoader
 		string dir = Dir(scene);
 		Texture2D LinearTex(string file)
 		{
-			if (file == null || !Pak.Has(P(dir, file))) return null;
+			if (file == null || !Pak.Has(PathIn(dir, file))) return null;
 			// Created as linear, so lightmap values skip sRGB conversion. The images below do not
 			// pass this flag.
 			var t = new Texture2D(2, 2, TextureFormat.RGBA32, true, true);
-			t.LoadImage(Pak.Bytes(P(dir, file)));
+			t.LoadImage(Pak.Bytes(PathIn(dir, file)));
 			t.wrapMode = TextureWrapMode.Clamp;
 			return t;
 		}
@@ -68,7 +68,7 @@ public static class MapLoader
 		_screenMats.Clear();
 		// Each load makes its own materials, so copies made for an earlier map are never hit again.
 		_worldDetail.Clear();
-		var meta = Json.Obj(Json.Parse(Pak.Text(P(dir, "meta.json"))));
+		var meta = Json.Obj(Json.Parse(Pak.Text(PathIn(dir, "meta.json"))));
 		var map = new Map { meta = meta, root = new GameObject("Map " + scene) };
 
 		var lightmaps = new List<Texture2D>();
@@ -111,7 +111,7 @@ public static class MapLoader
 		float LmGainFor(int i) => (i >= 0 && i < lmHdr.Count && lmHdr[i] ? HdrGain : LmGain) * (i >= 0 && i < lmScale.Count ? lmScale[i] : 1f);
 
 		// scene.glb: 12-byte header, the JSON chunk, then the binary chunk; buffer views are copied straight out of it
-		var glb = Pak.Bytes(P(dir, "scene.glb"));
+		var glb = Pak.Bytes(PathIn(dir, "scene.glb"));
 		int jsonLen = System.BitConverter.ToInt32(glb, 12);
 		var gltf = Json.Obj(Json.Parse(Encoding.UTF8.GetString(glb, 20, jsonLen)));
 		int binStart = 20 + jsonLen + 8;
@@ -368,9 +368,9 @@ public static class MapLoader
 
 		var meshes = Json.Arr(Json.Get(gltf, "meshes"));
 		Dictionary<string, object> simple = null;
-		if (Pak.Has(P(dir, "simple.json")))
+		if (Pak.Has(PathIn(dir, "simple.json")))
 		{
-			var simpleJson = Json.Obj(Json.Parse(Pak.Text(P(dir, "simple.json"))));
+			var simpleJson = Json.Obj(Json.Parse(Pak.Text(PathIn(dir, "simple.json"))));
 			simple = Json.Obj(simpleJson == null ? null : Json.Get(simpleJson, "nodes"));
 			map.hasSimple = simple != null && simple.Count > 0;
 		}
@@ -475,9 +475,9 @@ public static class MapLoader
 			{
 				var fd = Json.Obj(o);
 				string file = Json.Str(Json.Get(fd, "tex"), null);
-				if (file == null || !Pak.Has(P(dir, file))) continue;
+				if (file == null || !Pak.Has(PathIn(dir, file))) continue;
 				var ftex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-				ftex.LoadImage(Pak.Bytes(P(dir, file)));
+				ftex.LoadImage(Pak.Bytes(PathIn(dir, file)));
 				ftex.wrapMode = TextureWrapMode.Clamp;
 				var fmat = new Material(exactShader) { name = "flare" };
 				fmat.SetTexture("_MainTex", ftex);
@@ -538,17 +538,17 @@ public static class MapLoader
 
 		var sky = Json.Obj(Json.Get(meta, "sky"));
 		string pano = sky != null ? Json.Str(Json.Get(sky, "pano"), null) : null;
-		if (pano != null && Pak.Has(P(dir, pano)))
+		if (pano != null && Pak.Has(PathIn(dir, pano)))
 		{
 			var skyTex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-			skyTex.LoadImage(Pak.Bytes(P(dir, pano)));
+			skyTex.LoadImage(Pak.Bytes(PathIn(dir, pano)));
 			var skyMat = new Material(Shader.Find("Skybox/Panoramic"));
 			skyMat.SetTexture("_MainTex", skyTex);
 			RenderSettings.skybox = skyMat;
 			// The same image is loaded a second time, with mipmaps and repeat, as the sky that
 			// exact shaders sample.
 			var exactSky = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-			exactSky.LoadImage(Pak.Bytes(P(dir, pano)));
+			exactSky.LoadImage(Pak.Bytes(PathIn(dir, pano)));
 			exactSky.wrapMode = TextureWrapMode.Repeat;
 			Shader.SetGlobalTexture("_ExactSky", exactSky);
 			Shader.SetGlobalVector("_ExactSkyP", new Vector4(0f, 1f, 0f, 0f));
@@ -576,7 +576,7 @@ public static class MapLoader
 				foreach (var (prop, face) in new[] { ("_FrontTex", "pz"), ("_BackTex", "nz"), ("_LeftTex", "px"), ("_RightTex", "nx"), ("_UpTex", "py"), ("_DownTex", "ny") })
 				{
 					var ft = new Texture2D(2, 2);
-					ft.LoadImage(Pak.Bytes(P(dir, Json.Str(Json.Get(faces, face), null))));
+					ft.LoadImage(Pak.Bytes(PathIn(dir, Json.Str(Json.Get(faces, face), null))));
 					ft.wrapMode = TextureWrapMode.Clamp;
 					skyMat.SetTexture(prop, ft);
 				}
@@ -590,12 +590,12 @@ public static class MapLoader
 
 		var amb = Json.Obj(Json.Get(meta, "ambient"));
 		RenderSettings.ambientMode = AmbientMode.Trilight;
-		var equator = C(amb != null ? Json.Get(amb, "equator") : null, new Color(0.3f, 0.3f, 0.33f));
+		var equator = ColorOr(amb != null ? Json.Get(amb, "equator") : null, new Color(0.3f, 0.3f, 0.33f));
 		RenderSettings.ambientEquatorColor = equator * 2.2f;
 		// With the default equator and no sky colour, this gives (0.81, 0.81, 0.896); the equator
 		// becomes (0.66, 0.66, 0.726).
-		RenderSettings.ambientSkyColor = Color.Lerp(equator, C(amb != null ? Json.Get(amb, "sky") : null, equator), 0.5f) * 2.2f + new Color(0.15f, 0.15f, 0.17f);
-		RenderSettings.ambientGroundColor = C(amb != null ? Json.Get(amb, "ground") : null, equator * 0.5f) * 2.2f;
+		RenderSettings.ambientSkyColor = Color.Lerp(equator, ColorOr(amb != null ? Json.Get(amb, "sky") : null, equator), 0.5f) * 2.2f + new Color(0.15f, 0.15f, 0.17f);
+		RenderSettings.ambientGroundColor = ColorOr(amb != null ? Json.Get(amb, "ground") : null, equator * 0.5f) * 2.2f;
 
 		Dictionary<string, object> sunDef = null;
 		foreach (var o in Json.Arr(Json.Get(meta, "lights")) ?? new List<object>())
@@ -617,7 +617,7 @@ public static class MapLoader
 			var sunDir = Json.Arr(Json.Get(sunDef, "dir"));
 			var fwd = new Vector3(-(float)Json.Num(sunDir[0], 0), (float)Json.Num(sunDir[1], 0), (float)Json.Num(sunDir[2], 0));
 			sun.transform.rotation = Quaternion.LookRotation(fwd.sqrMagnitude > 0f ? fwd : Vector3.down);
-			sun.color = C(Json.Get(sunDef, "color"), Color.white);
+			sun.color = ColorOr(Json.Get(sunDef, "color"), Color.white);
 			float intensity = (float)Json.Num(Json.Get(sunDef, "intensity"), 1);
 			// Outside exact mode intensity is kept within 0.6..1.4.
 			sun.intensity = map.exact ? intensity : Mathf.Clamp(intensity, 0.6f, 1.4f);
@@ -630,10 +630,10 @@ public static class MapLoader
 		RenderSettings.sun = sun;
 
 		string flag = Json.Str(Json.Get(meta, "flag"), null);
-		if (flag != null && Pak.Has(P(dir, flag)))
+		if (flag != null && Pak.Has(PathIn(dir, flag)))
 		{
 			map.flagTex = new Texture2D(2, 2);
-			map.flagTex.LoadImage(Pak.Bytes(P(dir, flag)));
+			map.flagTex.LoadImage(Pak.Bytes(PathIn(dir, flag)));
 			map.flagTex.wrapMode = TextureWrapMode.Clamp;
 		}
 
@@ -663,10 +663,10 @@ public static class MapLoader
 			Texture2D netTex = null;
 			var netTexDef = Json.Obj(Json.Get(nets, "tex"));
 			string netFile = netTexDef != null ? Json.Str(Json.Get(netTexDef, "file"), null) : null;
-			if (netFile != null && Pak.Has(P(dir, netFile)))
+			if (netFile != null && Pak.Has(PathIn(dir, netFile)))
 			{
 				netTex = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-				netTex.LoadImage(Pak.Bytes(P(dir, netFile)));
+				netTex.LoadImage(Pak.Bytes(PathIn(dir, netFile)));
 			}
 			foreach (var o in Json.Arr(Json.Get(nets, "goals")) ?? new List<object>())
 			{
@@ -938,8 +938,7 @@ public static class MapLoader
 		mesh.subMeshCount = 2;
 		mesh.SetTriangles(blue, 0); mesh.SetTriangles(red, 1);
 		// Material order must follow the submeshes: blue is 0, red is 1.
-		var pair = new Material[] { Team(PlayerRig.Blue), Team(PlayerRig.Red) };
-		mr.sharedMaterials = pair;
+		mr.sharedMaterials = new Material[] { Team(PlayerRig.Blue), Team(PlayerRig.Red) };
 	}
 
 	/// <summary>

@@ -136,7 +136,7 @@ public static class Studio {
         if (look == null || look.item == null) return original;
         // A null item means the slot is not set and the body keeps its own item. An item of "" is
         // set on purpose and empties the slot.
-        return look.item == "" ? null : look.item;
+        return look.item == None ? null : look.item;
     }
 
     public static int Badge(string who, int original) =>
@@ -154,7 +154,7 @@ public static class Studio {
         try {
             Directory.CreateDirectory(TexDir);
             foreach (var file in Directory.GetFiles(TexDir, "*.webp"))
-                if (!File.Exists(Path.ChangeExtension(file, ".png"))) Webp(file);
+                if (!File.Exists(Path.ChangeExtension(file, ".png"))) WebpToPng(file);
             foreach (var file in Directory.GetFiles(TexDir)) {
                 var e = Path.GetExtension(file).ToLowerInvariant();
                 if (e == ".png" || e == ".jpg" || e == ".jpeg") files.Add(Path.GetFileName(file));
@@ -164,7 +164,7 @@ public static class Studio {
         return files;
     }
 
-    private static bool Webp(string file) {
+    private static bool WebpToPng(string file) {
         var ffmpeg = Path.Combine(Dir, "ffmpeg.exe");
         if (!File.Exists(ffmpeg)) return false;
         Run(ffmpeg, "-y -loglevel error -i \"" + file + "\" \"" + Path.ChangeExtension(file, ".png") + "\"",
@@ -221,9 +221,9 @@ public static class Studio {
         Debug.Log("[studio] paste -> " + pasted.Trim());
         foreach (var name in pasted.Trim().Split('|')) {
             if (name.Length == 0) continue;
-            // a webp went down as itself; Webp says whether its PNG exists
+            // a webp went down as itself; WebpToPng says whether its PNG exists
             if (name.ToLowerInvariant().EndsWith(".webp"))
-                { if (Webp(Path.Combine(TexDir, name))) added.Add(Path.ChangeExtension(name, ".png")); }
+                { if (WebpToPng(Path.Combine(TexDir, name))) added.Add(Path.ChangeExtension(name, ".png")); }
             else added.Add(name);
         }
         return added;
@@ -363,22 +363,22 @@ public static class Studio {
             if (slots.Count == 0) continue;
             if (!firstWho) sb.Append(",\n");
             firstWho = false;
-            sb.Append("  ").Append(Q(who.Key)).Append(": {");
+            sb.Append("  ").Append(Quote(who.Key)).Append(": {");
             for (int i = 0; i < slots.Count; i++) {
                 var look = slots[i].Value;
                 var parts = new List<string>();
-                if (look.item != null) parts.Add("\"item\": " + Q(look.item));
-                if (look.tex != null) parts.Add("\"tex\": " + Q(look.tex));
-                if (look.normal != null) parts.Add("\"normal\": " + Q(look.normal));
-                if (look.gloss != null) parts.Add("\"gloss\": " + Q(look.gloss));
+                if (look.item != null) parts.Add("\"item\": " + Quote(look.item));
+                if (look.tex != null) parts.Add("\"tex\": " + Quote(look.tex));
+                if (look.normal != null) parts.Add("\"normal\": " + Quote(look.normal));
+                if (look.gloss != null) parts.Add("\"gloss\": " + Quote(look.gloss));
                 if (look.tint.HasValue) { var c = look.tint.Value;
-                    parts.Add("\"tint\": [" + N(c.r) + ", " + N(c.g) + ", " + N(c.b) + "]"); }
-                if (look.metal.HasValue) parts.Add("\"metal\": " + N(look.metal.Value));
-                if (look.smooth.HasValue) parts.Add("\"smooth\": " + N(look.smooth.Value));
+                    parts.Add("\"tint\": [" + Num(c.r) + ", " + Num(c.g) + ", " + Num(c.b) + "]"); }
+                if (look.metal.HasValue) parts.Add("\"metal\": " + Num(look.metal.Value));
+                if (look.smooth.HasValue) parts.Add("\"smooth\": " + Num(look.smooth.Value));
                 if (look.badge.HasValue)
                     parts.Add("\"badge\": " + look.badge.Value.ToString(CultureInfo.InvariantCulture));
                 sb.Append(i == 0 ? "\n" : ",\n").Append("    ")
-                  .Append(Q(slots[i].Key)).Append(": { ").Append(string.Join(", ", parts)).Append(" }");
+                  .Append(Quote(slots[i].Key)).Append(": { ").Append(string.Join(", ", parts)).Append(" }");
             }
             sb.Append("\n  }");
         }
@@ -391,12 +391,12 @@ public static class Studio {
     /// The invariant culture keeps "." as the decimal point in any locale. Values round to three
     /// places: 0.12345 gives "0.123" and 1 gives "1".
     /// </summary>
-    private static string N(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
+    private static string Num(float v) => v.ToString("0.###", CultureInfo.InvariantCulture);
     /// <summary>
     /// Backslashes are doubled before quotes are escaped, or the backslash added to each quote
     /// would be doubled too. a"b gives "a\"b".
     /// </summary>
-    private static string Q(string s) =>
+    private static string Quote(string s) =>
         "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 }
 
