@@ -33,7 +33,7 @@ public partial class ViewerApp : MonoBehaviour
         // typed text or the caret.
         if (string.IsNullOrEmpty(code) && GUI.GetNameOfFocusedControl() != "code")
             Label(new Rect(field.x + 20f, field.y, field.width, field.height), "Paste a replay code", 20, new Color(1, 1, 1, .35f));
-        bool go = Button(new Rect(field.xMax + 12f, y, 138f, 56f), loading ? "Loading" : "Watch", false, 19, true, DribCap);
+        bool go = Button(new Rect(field.xMax + 12f, y, 138f, 56f), loading ? "Loading" : "Watch", false, 19, true, 12);
         // Enter counts as Watch only when the main code field has focus. This key check ignores
         // GUI.enabled, so the later guard on go has to test loading and confirmMulti again.
         if (Event.current.type == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter) && GUI.GetNameOfFocusedControl() == "code")
@@ -52,7 +52,7 @@ public partial class ViewerApp : MonoBehaviour
                 Label(new Rect(e.x + 20f, e.y, e.width, e.height), "Part " + (i + 2) + " of the match (replay code)", 18, new Color(1, 1, 1, .35f));
             if (Event.current.type == EventType.KeyDown && (Event.current.keyCode == KeyCode.Return || Event.current.keyCode == KeyCode.KeypadEnter) && GUI.GetNameOfFocusedControl() == "code" + (i + 2))
                 go = true;
-            if (Button(new Rect(e.xMax + 12f, e.y, 52f, 52f), "×", false, 20, false, DribCap))
+            if (Button(new Rect(e.xMax + 12f, e.y, 52f, 52f), "×", false, 20, false, 12))
             {
                 // After RemoveAt the remaining indices shift, so the loop breaks for this frame.
                 // Focus is dropped so it does not land on whichever field now carries the removed
@@ -112,9 +112,9 @@ public partial class ViewerApp : MonoBehaviour
             else
             {
                 // Waiting: a bar segment sliding across.
-                float t = Mathf.Repeat(UTime * 0.6f, 1.4f) - TmBallMoved;
+                float t = Mathf.Repeat(UTime * 0.6f, 1.4f) - 0.4f;
                 float s = barR.x + barR.width * Mathf.Clamp01(t);
-                float e = barR.x + barR.width * Mathf.Clamp01(t + TmBallMoved);
+                float e = barR.x + barR.width * Mathf.Clamp01(t + 0.4f);
                 // Segments 8 px or narrower are skipped so the rounded panel is never drawn
                 // thinner than its corners.
                 if (e - s > 8f) Panel(new Rect(s, barR.y, e - s, 8f), Accent, 4);
@@ -132,7 +132,7 @@ public partial class ViewerApp : MonoBehaviour
 
         if (recent.Count > 0)
         {
-            Label(new Rect(b.x, y, b.width, 20f), "RECENT", DribCap, Dim, true);
+            Label(new Rect(b.x, y, b.width, 20f), "RECENT", 12, Dim, true);
             y += 26f;
             // As many recent chips as fit the panel, one row.
             float cx = b.x;
@@ -184,7 +184,7 @@ public partial class ViewerApp : MonoBehaviour
                 bool enter = ev.type == EventType.KeyDown && (ev.keyCode == KeyCode.Return || ev.keyCode == KeyCode.KeypadEnter) && GUI.GetNameOfFocusedControl() == "favname";
                 bool cancel = ev.type == EventType.KeyDown && ev.keyCode == KeyCode.Escape && GUI.GetNameOfFocusedControl() == "favname";
                 GUI.SetNextControlName("favname");
-                renameText = GUI.TextField(nf, renameText, 40, new GUIStyle(sField) { fontSize = 16, padding = new RectOffset(DribCap, DribCap, 0, 0) });
+                renameText = GUI.TextField(nf, renameText, 40, new GUIStyle(sField) { fontSize = 16, padding = new RectOffset(12, 12, 0, 0) });
                 // Focus is requested once, after the field exists this frame. The flag is then
                 // cleared so the user can move focus away.
                 if (focusRename)
@@ -220,7 +220,7 @@ public partial class ViewerApp : MonoBehaviour
             bool named = !string.IsNullOrEmpty(f.name);
             Label(new Rect(r.x + 16f, r.y + (named ? 6 : 0), r.width - 290f, named ? 24f : 54f), named ? f.name : f.code, 16, Text, true);
             if (named)
-                Label(new Rect(r.x + 16f, r.y + 29f, r.width - 290f, 18f), f.code + (string.IsNullOrEmpty(f.text) ? "" : "   ·   " + f.text), DribCap, Dim);
+                Label(new Rect(r.x + 16f, r.y + 29f, r.width - 290f, 18f), f.code + (string.IsNullOrEmpty(f.text) ? "" : "   ·   " + f.text), 12, Dim);
             else if (!string.IsNullOrEmpty(f.text))
                 Label(new Rect(r.x + 170f, r.y, r.width - 440f, 54f), f.text, 14, Dim);
             GUI.enabled = loadingWhat == null;
@@ -265,10 +265,10 @@ public partial class ViewerApp : MonoBehaviour
             Rect r = new Rect(b.x, cy, catW, 60f);
             bool on = setCat == c;
             float a = Anim(r, Hover(r), 12f, 7);
-            Panel(r, on ? new Color(Accent.r, Accent.g, Accent.b, .13f) : new Color(1, 1, 1, .045f * a), DribCap, on ? new Color(Accent.r, Accent.g, Accent.b, .5f) : default, on ? 1 : 0);
+            Panel(r, on ? new Color(Accent.r, Accent.g, Accent.b, .13f) : new Color(1, 1, 1, .045f * a), 12, on ? new Color(Accent.r, Accent.g, Accent.b, .5f) : default, on ? 1 : 0);
             if (on) Panel(new Rect(r.x + 9, r.y + 17, 3, 26), Accent, 2);
             Label(new Rect(r.x + 24f, r.y + 9, catW - 32f, 24f), SetCats[c], 16, on ? Accent : Color.Lerp(Text, Color.white, a), true);
-            Label(new Rect(r.x + 24f, r.y + 32, catW - 32f, 18f), SetCatSub[c], DribCap, Dim);
+            Label(new Rect(r.x + 24f, r.y + 32, catW - 32f, 18f), SetCatSub[c], 12, Dim);
             // This invisible button covers the whole category card. Choosing another category
             // scrolls its settings back to the top; clicking the current one does nothing.
             if (GUI.Button(r, GUIContent.none, sNone) && !on) { setCat = c; setScroll = Vector2.zero; }
@@ -284,7 +284,7 @@ public partial class ViewerApp : MonoBehaviour
         }
         // The last item-load problem, for diagnosing missing visuals.
         if (Items.LastProblem != null)
-            Label(new Rect(b.x + 4f, cy + 10f, catW - 8f, reset.y - cy - 20f), "Last item problem: " + Items.LastProblem, DribCap, Dim, false, TextAnchor.UpperLeft, true);
+            Label(new Rect(b.x + 4f, cy + 10f, catW - 8f, reset.y - cy - 20f), "Last item problem: " + Items.LastProblem, 12, Dim, false, TextAnchor.UpperLeft, true);
 
         float px = b.x + catW + 30f;
         float pw = b.xMax - px;
@@ -301,7 +301,7 @@ public partial class ViewerApp : MonoBehaviour
         float y = 0f;
         // This counts the settings not hidden by Off(key), so an empty category can say so.
         int shown = 0;
-        Label(new Rect(2f, 0, cw, 22f), SetCats[setCat].ToUpperInvariant(), DribCap, Accent, true);
+        Label(new Rect(2f, 0, cw, 22f), SetCats[setCat].ToUpperInvariant(), 12, Accent, true);
         y += 32f;
 
         switch (setCat)
@@ -459,7 +459,7 @@ public partial class ViewerApp : MonoBehaviour
 
     float Section(float x, float y, float w, string title)
     {
-        Label(new Rect(x, y, w, 24f), title, DribCap, Accent, true);
+        Label(new Rect(x, y, w, 24f), title, 12, Accent, true);
         Panel(new Rect(x, y + 26f, w, 1f), new Color(1, 1, 1, .08f), 1);
         return y + 36f;
     }

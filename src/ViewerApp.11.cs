@@ -111,7 +111,7 @@ public partial class ViewerApp : MonoBehaviour
                 Label(new Rect(r.x + 16, r.y + 6, 300, 22), ShortCode(x.code) + "   " + x.map, 15, Text, true);
                 string teams = string.IsNullOrEmpty(x.players) ? "" : x.players.Replace(";", ", ");
                 Label(new Rect(r.x + 16, r.y + 30, r.width - 240, 28),
-                    (PlayedText(x.played) + "   " + teams).Trim(), DribCap, Dim, false, TextAnchor.UpperLeft, true);
+                    (PlayedText(x.played) + "   " + teams).Trim(), 12, Dim, false, TextAnchor.UpperLeft, true);
                 bool sv = IsFav(x.code);
                 GUI.enabled = loadingWhat == null;
                 if (Button(new Rect(r.xMax - 210, r.y + (r.height - 30) / 2f, 80, 30), "Watch", false, 13, true, 8)) { code = x.code; page = Page.Load; StartCoroutine(Load(x.code)); }

@@ -280,16 +280,16 @@ public partial class ViewerApp : MonoBehaviour
         var bPrev = new Rect(bar.x + 26, by - 20, 40, 40);
         var bPlay  = new Rect(bPrev.xMax + 10, by - 27, 54, 54);
         var bNext  = new Rect(bPlay.xMax + 10, by - 20, 40, 40);
-        if (IconButton(bPrev, false, false)) t = Math.Max(rep.start, t - TmAfterGoal);
+        if (IconButton(bPrev, false, false)) t = Math.Max(rep.start, t - 10);
         SkipIcon(bPrev, false);
         if (IconButton(bPlay, true)) playing = !playing;
         PlayIcon(bPlay, playing);
-        if (IconButton(bNext, false, false)) t = Math.Min(rep.end, t + TmAfterGoal);
+        if (IconButton(bNext, false, false)) t = Math.Min(rep.end, t + 10);
         SkipIcon(bNext, true);
         // time beside the transport: "0:41" over "of 1:14 · clock 2:18"
         float cx0 = bNext.xMax + 22;
         Label(new Rect(cx0, by - 22, 160, 26), Fmt(t - rep.start), 22, Text, true);
-        Label(new Rect(cx0, by + 3, 220, 20), "of " + Fmt(dur) + "   ·   clock " + Clock(), DribCap, Dim);
+        Label(new Rect(cx0, by + 3, 220, 20), "of " + Fmt(dur) + "   ·   clock " + Clock(), 12, Dim);
 
         var cams = new (string, Cam, string)[] {
             ("Broadcast", Cam.Broadcast, "R"),
@@ -332,7 +332,7 @@ public partial class ViewerApp : MonoBehaviour
             {
                 var bub = new Rect(cr.center.x - 14, pill.y - 30, 28, 22);
                 Panel(bub, new Color(0.1f, 0.13f, 0.2f, 0.98f), 6, new Color(1, 1, 1, 0.15f), 1);
-                Label(bub, cams[i].Item3, DribCap, Text, true, TextAnchor.MiddleCenter);
+                Label(bub, cams[i].Item3, 12, Text, true, TextAnchor.MiddleCenter);
             }
             if (GUI.Button(cr, GUIContent.none, sNone))
             {

@@ -102,7 +102,7 @@ public partial class ViewerApp : MonoBehaviour
         var box = new Rect(W - 20f - 330f, 76f, 330f, H - 76f - 148f);
         Panel(box, Ink, 16, default(Color), 0);
         Label(new Rect(box.x + 20f, box.y + 12f, 200f, 30f), "Players", 18, Text, true, TextAnchor.MiddleLeft, false);
-        Label(new Rect(box.x + 20f, box.y + 38f, box.width - 40f, 20f), "Follow a player, or see through their eyes", DribCap, Dim, false, TextAnchor.MiddleLeft, false);
+        Label(new Rect(box.x + 20f, box.y + 38f, box.width - 40f, 20f), "Follow a player, or see through their eyes", 12, Dim, false, TextAnchor.MiddleLeft, false);
         var view = new Rect(box.x + 10f, box.y + 66f, box.width - 20f, box.height - 76f);
 
         var groups = new List<(string label, Color col, List<int> who)>
@@ -133,7 +133,7 @@ public partial class ViewerApp : MonoBehaviour
         {
             if (g.who.Count == 0) continue;
             Panel(new Rect(10f, y + 12f, 4f, 14f), g.col, 2, default(Color), 0);
-            Label(new Rect(22f, y + 6f, 200f, 26f), $"{g.label}   {g.who.Count}", DribCap, Text, true, TextAnchor.MiddleLeft, false);
+            Label(new Rect(22f, y + 6f, 200f, 26f), $"{g.label}   {g.who.Count}", 12, Text, true, TextAnchor.MiddleLeft, false);
             y += 34f;
             foreach (int i in g.who)
             {
@@ -148,7 +148,7 @@ public partial class ViewerApp : MonoBehaviour
 
                 var num = new Rect(row.x + 8f, row.y + 6f, 34f, 24f);
                 Panel(num, new Color(g.col.r, g.col.g, g.col.b, 0.85f), 7, default(Color), 0);
-                Label(num, string.IsNullOrEmpty(pl.number) ? "–" : pl.number, DribCap, Text, true, TextAnchor.MiddleCenter, false);
+                Label(num, string.IsNullOrEmpty(pl.number) ? "–" : pl.number, 12, Text, true, TextAnchor.MiddleCenter, false);
 
                 string name = Clean(pl.name);
                 Label(new Rect(row.x + 52f, row.y, row.width - 170f, 36f), name, 14, rigs[i].Visible ? Text : Dim, on, TextAnchor.MiddleLeft, false);
@@ -175,12 +175,12 @@ public partial class ViewerApp : MonoBehaviour
                         Label(new Rect(br.xMax + 5f, row.y, Mathf.Max(0f, row.xMax - 154f - br.xMax - 5f), 36f), sub, 11, Dim, false, TextAnchor.MiddleLeft, false);
                 }
 
-                if (Button(new Rect(row.xMax - 148f, row.y + 5f, 62f, 26f), "Follow", on && mode == Cam.Follow, DribCap, false, 7))
+                if (Button(new Rect(row.xMax - 148f, row.y + 5f, 62f, 26f), "Follow", on && mode == Cam.Follow, 12, false, 7))
                 {
                     target = i;
                     mode = Cam.Follow;
                 }
-                if (Button(new Rect(row.xMax - 82f, row.y + 5f, 46f, 26f), "POV", on && mode == Cam.POV, DribCap, false, 7))
+                if (Button(new Rect(row.xMax - 82f, row.y + 5f, 46f, 26f), "POV", on && mode == Cam.POV, 12, false, 7))
                 {
                     target = i;
                     mode = Cam.POV;
@@ -233,12 +233,12 @@ public partial class ViewerApp : MonoBehaviour
             $"You're loading {count} replays together. They'll play back to back on one timeline, so you can scroll through the whole match from start to finish.\n\nThis takes a little longer to load than a single replay.",
             16, Dim, false, TextAnchor.UpperLeft, true);
         float y = body.yMax - 54f;
-        if (Button(new Rect(body.xMax - 200f, y, 200f, 52f), $"Load all {count}", false, 17, true, DribCap))
+        if (Button(new Rect(body.xMax - 200f, y, 200f, 52f), $"Load all {count}", false, 17, true, 12))
         {
             confirmMulti = false;
             StartCoroutine(Load(pendingCodes));
         }
-        if (Button(new Rect(body.xMax - 340f, y, 128f, 52f), "Cancel", false, 16, false, DribCap))
+        if (Button(new Rect(body.xMax - 340f, y, 128f, 52f), "Cancel", false, 16, false, 12))
             confirmMulti = false;
         if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape)
         {
@@ -290,13 +290,13 @@ public partial class ViewerApp : MonoBehaviour
         Dialog(620f, 420f, "Items & mod key", out body);
         Label(new Rect(body.x, body.y, body.width, 44f), "Players wear their real boots, gloves, hats and glasses. Downloading them needs the same mod key the CasterCam mod uses.", 14, Dim, false, TextAnchor.UpperLeft, true);
         float y = body.y + 54f;
-        Label(new Rect(body.x, y, body.width, 20f), "MOD KEY", DribCap, Dim, true, TextAnchor.MiddleLeft, false);
+        Label(new Rect(body.x, y, body.width, 20f), "MOD KEY", 12, Dim, true, TextAnchor.MiddleLeft, false);
         y += 24f;
         var field = new GUIStyle(sField) { fontSize = 17 };
         // The field is at most 80 characters, and it starts empty when keyEdit is null.
         keyEdit = GUI.PasswordField(new Rect(body.x, y, body.width, 44f), keyEdit ?? "", '•', 80, field);
         y += 58f;
-        Label(new Rect(body.x, y, body.width, 20f), "ITEM CACHE FOLDER (OPTIONAL)", DribCap, Dim, true, TextAnchor.MiddleLeft, false);
+        Label(new Rect(body.x, y, body.width, 20f), "ITEM CACHE FOLDER (OPTIONAL)", 12, Dim, true, TextAnchor.MiddleLeft, false);
         y += 24f;
         cacheEdit = GUI.TextField(new Rect(body.x, y, body.width, 44f), cacheEdit ?? "", 300, field);
         y += 58f;

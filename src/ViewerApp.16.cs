@@ -63,7 +63,7 @@ public partial class ViewerApp : MonoBehaviour
             {
                 string at = "?";
                 Vector3 bp; Quaternion br;
-                if (rep.ball.Sample(score.Item3 - TmMin, out bp, out br))
+                if (rep.ball.Sample(score.Item3 - 0.3, out bp, out br))
                     at = bp.x.ToString("F1", ic) + "," + bp.z.ToString("F1", ic);
                 Debug.Log(string.Format("[diag] score {0}-{1} at {2} ball(x,z)={3}", score.Item1, score.Item2, score.Item3.ToString("F1", ic), at));
             }
@@ -142,7 +142,7 @@ public partial class ViewerApp : MonoBehaviour
             float lowest = 9;
             double lowestAt = 0;
             string lowestFoot = "";
-            for (double at = rep.start; at <= rep.end; at += TmStep)
+            for (double at = rep.start; at <= rep.end; at += 0.05)
             {
                 fc.Pose(at);
                 if (!fc.Visible)

@@ -235,7 +235,7 @@ public partial class ViewerApp : MonoBehaviour
         // underneath.
         float h = T(15, Text, false, TextAnchor.MiddleCenter, true).CalcHeight(new GUIContent(text), w - 40) + 34;
         var r = new Rect((W - w) / 2, y, w, h);
-        Panel(r, warn ? new Color(0.36f, 0.05f, 0.06f, 0.95f) : new Color(0.05f, 0.06f, 0.09f, 0.94f), DribCap,
+        Panel(r, warn ? new Color(0.36f, 0.05f, 0.06f, 0.95f) : new Color(0.05f, 0.06f, 0.09f, 0.94f), 12,
             warn ? new Color(1f, 0.36f, 0.34f, 0.9f) : new Color(Accent.r, Accent.g, Accent.b, 0.75f), 1);
         Label(new Rect(r.x + 20, r.y + 6, r.width - 40, r.height - 26), text, 15, Text, false, TextAnchor.MiddleCenter, true);
         Label(new Rect(r.x + 20, r.yMax - 22, r.width - 34, 16), warn ? "WARNING" : "ANNOUNCEMENT", 10, warn ? new Color(1f, 0.82f, 0.8f) : Accent, true, TextAnchor.MiddleRight);

@@ -14,7 +14,7 @@ public partial class ViewerApp : MonoBehaviour
         speed = 1f;
         // Starts 8 s before the goal plus the settle time, so that after settling the 12 s
         // recording opens about 8 s before the goal. It never starts before the replay does.
-        t = System.Math.Max(rep.start, gt - 8.0 - ClipSettle);
+        t = System.Math.Max(rep.start, gt - ClipBefore - ClipSettle);
 
         // goalCamGoal is the goal the ball is closest to at the moment of the goal
         goalCam = false;
@@ -28,7 +28,7 @@ public partial class ViewerApp : MonoBehaviour
 
         // let the scene settle at the capture rate before recording
         Time.captureFramerate = fps;
-        // With a settle time of 2 s at 30 fps this waits 60 frames.
+        // With a settle time of 1.2 s at 30 fps this waits 36 frames.
         for (int i = 0; i < Mathf.CeilToInt(ClipSettle * fps); i++) yield return null;
         double settle = sw.Elapsed.TotalSeconds;
         // Quotes in the path are escaped so the file name stays a single argument.
@@ -62,7 +62,7 @@ public partial class ViewerApp : MonoBehaviour
         var tex = new Texture2D(1920, 1080, TextureFormat.RGBA32, false);
         sw.Restart();
         // 12 s of video, so 360 frames at 30 fps.
-        int frames = Mathf.RoundToInt(12 * fps);
+        int frames = Mathf.RoundToInt((ClipBefore + ClipAfter) * fps);
         cam.targetTexture = rt;                     // nothing is drawn over the video: it is the game as it is
         for (int i = 0; i < frames; i++)
         {
@@ -224,7 +224,7 @@ public partial class ViewerApp : MonoBehaviour
 
         Time.captureFramerate = (int)FilmFps;
         // FilmShots holds shot start times; its last entry is the end of the film. With an end at
-        // 20 s and 30 fps, that is 600 frames.
+        // 20 s and 60 fps, that is 1200 frames.
         int cur = -1, frames = (int)(FilmShots[FilmShots.Length - 1] * FilmFps);
         // 30 frames of run-up, not recorded, so the first shot has settled before the film starts
         for (int i = -30; i < frames; i++)
@@ -255,8 +255,8 @@ public partial class ViewerApp : MonoBehaviour
     // the moment of the shot: going back from the goal, the first sharp rise in the ball's speed
     double FilmKickTime(double gt)
     {
-        float V(double tt) => (BallAt(tt) - BallAt(tt - TmGap)).magnitude / (float)TmGap;
-        for (double tt = gt - TmStep; tt > gt - 5; tt -= TmStep)
+        float V(double tt) => (BallAt(tt) - BallAt(tt - 0.1)).magnitude / 0.1f;
+        for (double tt = gt - 0.05; tt > gt - 5; tt -= 0.05)
             if (V(tt) - V(tt - 0.15) > 4f && V(tt) > 9f) return tt - 0.15;
         return gt - 1;
     }
@@ -382,7 +382,7 @@ public partial class ViewerApp : MonoBehaviour
             float e = E(st / 5.4f);
             float ang = (bearGoal + Mathf.Lerp(-110f, -60f, e)) * Mathf.Deg2Rad;
             float rad = Mathf.Lerp(6.5f, 17f, e), high = Mathf.Lerp(1.5f, 7.5f, e);
-            var lead = Vector3.Lerp(bp + Vector3.up * TmBallMoved, Vector3.Lerp(bp, goal, 0.5f) + Vector3.up * ClipSettle, E((st - ClipSettle) / 3f));
+            var lead = Vector3.Lerp(bp + Vector3.up * 0.4f, Vector3.Lerp(bp, goal, 0.5f) + Vector3.up * 1.2f, E((st - 1.2f) / 3f));
             filmPos = FilmClear(bp + new Vector3(Mathf.Sin(ang) * rad, high, Mathf.Cos(ang) * rad), bp);
             filmFov = Mathf.Lerp(42f, 36f, e);
             filmRot = Quaternion.LookRotation(lead - filmPos);

@@ -97,14 +97,14 @@ public partial class ViewerApp : MonoBehaviour
             // unless that touch is already at the goal.
             bool deflected = nxt == null || nTeam != sTeam || nxt.pid == r0.pid || nxt.t - r0.t >= 3.0 || headedOff;
             if (!deflected) continue;
-            // A shot less than ClipSettle after the previous shot is dropped, so rebounds do not
+            // A shot less than 1.2 s after the previous shot is dropped, so rebounds do not
             // give back-to-back clips.
-            if (shots.Count > 0 && r0.t - shots[shots.Count - 1].t < ClipSettle) continue;
+            if (shots.Count > 0 && r0.t - shots[shots.Count - 1].t < 1.2f) continue;
 
             string kind = "miss"; string sav = null;
             double resT = r0.t + 3;
             foreach (var g in rep.goalEvents)
-                if (g.t > r0.t && g.t - r0.t < 4.5 && (nxt == null || nxt.t > g.t - TmMin || nTeam == sTeam || headedOff))
+                if (g.t > r0.t && g.t - r0.t < 4.5 && (nxt == null || nxt.t > g.t - 0.3 || nTeam == sTeam || headedOff))
                 { kind = "goal"; resT = g.t; }
 
             // An opponent touching it soon after: the keeper's hands or a touch at the
@@ -369,7 +369,7 @@ public partial class ViewerApp : MonoBehaviour
         hlList    = HlReel(filter);
         hlNext    = hlList.Count > 0 ? 0 : -1;
         hlTransAt = UTime;
-        hlHold    = TmBallMoved;
+        hlHold    = 0.4f;
     }
 
     /// <summary>Jumps to the given reel index, unless a cut is still under way.</summary>
@@ -379,7 +379,7 @@ public partial class ViewerApp : MonoBehaviour
         if (hlList.Count == 0 || hlTransAt > UTime - HlShutter) return;
         hlNext    = Mathf.Clamp(i, 0, hlList.Count - 1);
         hlTransAt = UTime;
-        hlHold    = TmBallMoved;
+        hlHold    = 0.4f;
     }
 
     void HighlightsTick()
@@ -405,9 +405,9 @@ public partial class ViewerApp : MonoBehaviour
             && hlIdx < hlList.Count && t >= hlList[hlIdx].t1)
         {
             if (hlIdx + 1 < hlList.Count)
-            { hlNext = hlIdx + 1; hlTransAt = UTime; hlHold = TmBallMoved; }
+            { hlNext = hlIdx + 1; hlTransAt = UTime; hlHold = 0.4f; }
             else
-            { hlEnding = true; hlTransAt = UTime; hlHold = ClipSettle; playing = false; }
+            { hlEnding = true; hlTransAt = UTime; hlHold = 1.2f; playing = false; }
         }
     }
 

@@ -120,7 +120,7 @@ public partial class ViewerApp : MonoBehaviour
         float[] cx = { 0f, 54f, 330f, 392f, 462f, 520f, 578f, 650f, 724f, 840f, 920f };
         string[] head = { "#", "Player", "Pos", "Rating", "G", "A", "xG", "Shots", "Passes", "Km", "Top km/h" };
         for (int i = 0; i < head.Length; i++)
-            Label(new Rect(b.x + 14 + cx[i], b.y, 140, 24), head[i], DribCap, Dim, true, i <= 1 ? TextAnchor.MiddleLeft : TextAnchor.MiddleCenter);
+            Label(new Rect(b.x + 14 + cx[i], b.y, 140, 24), head[i], 12, Dim, true, i <= 1 ? TextAnchor.MiddleLeft : TextAnchor.MiddleCenter);
         Rect list = new Rect(b.x, b.y + 28, b.width, b.height - 28);
         int n = stats.players.Count;
         float rh = 38f;
@@ -178,7 +178,7 @@ public partial class ViewerApp : MonoBehaviour
         Label(new Rect(b.x + 150, b.y + 34, 520, 22), (p.pos + (string.IsNullOrEmpty(p.role) ? "" : "  ·  " + p.role)).Trim(), 14, Dim);
         Label(new Rect(b.xMax - 150, b.y - 6, 150, 50), p.rating > 0 ? p.rating.ToString("0.0") : "–", 40,
               p.rating >= 8 ? Accent : Text, true, TextAnchor.MiddleRight);
-        Label(new Rect(b.xMax - 300, b.y + 8, 130, 24), "RATING", DribCap, Dim, true, TextAnchor.MiddleRight);
+        Label(new Rect(b.xMax - 300, b.y + 8, 130, 24), "RATING", 12, Dim, true, TextAnchor.MiddleRight);
         // Follow and POV are offered only when a rig for this player is in the scene. Either one
         // closes the panel.
         int ri = rigs.FindIndex(x => x.p.id == p.id);
@@ -198,7 +198,7 @@ public partial class ViewerApp : MonoBehaviour
         if (p.heat != null && p.heat.Length >= 16 * 24) {
             GUI.color = Color.white; GUI.DrawTexture(pm.r, p.HeatTex);
         }
-        Label(new Rect(pm.r.x, pm.r.yMax + 6, pm.r.width, 22), "HEATMAP  ·  attacking →", DribCap, Dim, true, TextAnchor.MiddleCenter);
+        Label(new Rect(pm.r.x, pm.r.yMax + 6, pm.r.width, 22), "HEATMAP  ·  attacking →", 12, Dim, true, TextAnchor.MiddleCenter);
 
         // the stat grid
         var grid = new List<(string, string)> {
@@ -283,11 +283,11 @@ public partial class ViewerApp : MonoBehaviour
                 Label(tt, info, 13, Text, true, TextAnchor.MiddleCenter);
             }
         }
-        Label(new Rect(pm.r.x, pm.r.yMax + 6, pm.r.width, 22), "Bigger = better chance (xG)  ·  filled = on target  ·  white = goal", DribCap, Dim, false, TextAnchor.MiddleCenter);
+        Label(new Rect(pm.r.x, pm.r.yMax + 6, pm.r.width, 22), "Bigger = better chance (xG)  ·  filled = on target  ·  white = goal", 12, Dim, false, TextAnchor.MiddleCenter);
 
         // goals list
         float x0 = pm.r.xMax + 28, w0 = b.xMax - x0, gy = top;
-        Label(new Rect(x0, gy - 4, w0, 26), "GOALS", DribCap, Dim, true);
+        Label(new Rect(x0, gy - 4, w0, 26), "GOALS", 12, Dim, true);
         gy += 28;
         if (stats.goals.Count == 0) Label(new Rect(x0, gy, w0, 26), "No goals", 14, Dim);
         foreach (var g in stats.goals) {
@@ -299,7 +299,7 @@ public partial class ViewerApp : MonoBehaviour
             var who = g.pid != null ? stats.Find(g.pid) : null;
             var ast = g.assist != null ? stats.Find(g.assist) : null;
             Label(new Rect(row.x + 26, row.y + 3, row.width - 90, 22), who != null ? who.name : "Goal", 15, Text, true);
-            Label(new Rect(row.x + 26, row.y + 24, row.width - 90, 18), ast != null ? "assist " + ast.name : "", DribCap, Dim);
+            Label(new Rect(row.x + 26, row.y + 24, row.width - 90, 18), ast != null ? "assist " + ast.name : "", 12, Dim);
             Label(new Rect(row.xMax - 62, row.y, 50, row.height), $"{g.min:0}'", 15, Dim, true, TextAnchor.MiddleRight);
             gy += 52;
         }

@@ -196,7 +196,7 @@ public partial class ViewerApp : MonoBehaviour {
         Label(new Rect(d.x, d.y, d.width, 140), body + "\n\n" + how, 16, Dim, false, TextAnchor.UpperLeft, true);
         if (cardH > 0) {
             var log = new Rect(d.x, d.y + 142, d.width, cardH - 8);
-            Panel(log, new Color(1, 1, 1, 0.045f), DribCap);
+            Panel(log, new Color(1, 1, 1, 0.045f), 12);
             Label(new Rect(log.x + 16, log.y + 10, log.width - 32, 24), "What's new since 1.2.18", 16, Text, true, TextAnchor.MiddleLeft, false);
             var view = new Rect(log.x + 16, log.y + 40, log.width - 26, log.height - 48);
             // Both scrollbars are hidden, which is why the "Scroll for more" hint below is needed.
@@ -215,13 +215,13 @@ public partial class ViewerApp : MonoBehaviour {
             }
             UnityEngine.GUI.EndScrollView();
             // The 1-pixel margin keeps rounding from showing the hint when the log just fits.
-            if (logH > view.height + 1) Label(new Rect(log.xMax - 170, log.y + 10, 154, 24), "Scroll for more", DribCap, Dim, false, TextAnchor.MiddleRight, false);
+            if (logH > view.height + 1) Label(new Rect(log.xMax - 170, log.y + 10, 154, 24), "Scroll for more", 12, Dim, false, TextAnchor.MiddleRight, false);
         }
         float by = d.yMax - 54;
         // The prompt is closed before RunUpdater, so a failure message isn't hidden behind it.
-        if (Button(new Rect(d.xMax - 200, by, 200, 52), "Update now", false, 17, true, DribCap)) { showUpdate = false; RunUpdater(); }
+        if (Button(new Rect(d.xMax - 200, by, 200, 52), "Update now", false, 17, true, 12)) { showUpdate = false; RunUpdater(); }
         // Both the required and the optional prompt can be dismissed. Only the label differs.
-        if (Button(new Rect(d.xMax - 340, by, 128, 52), forced ? "Later" : "Not now", false, 16, false, DribCap)) showUpdate = false;
+        if (Button(new Rect(d.xMax - 340, by, 128, 52), forced ? "Later" : "Not now", false, 16, false, 12)) showUpdate = false;
         // Escape closes the prompt too.
         if (Event.current.type == EventType.KeyDown && Event.current.keyCode == KeyCode.Escape) { showUpdate = false; Event.current.Use(); }
     }
@@ -387,10 +387,10 @@ public partial class ViewerApp : MonoBehaviour {
                 backdropCentre.y = 0;
                 if (map.flags.Count>0) {
                     // The flag goes 3.5 m outward from the corner with the smallest x+z,
-                    // ClipSettle to the side and 1.15 m up.
+                    // 1.2 m to the side and 1.15 m up.
                     Vector3 corner=map.flags[0]; foreach (var f in map.flags) if (f.x+f.z<corner.x+corner.z) corner=f;
                     Vector3 outward=corner-backdropCentre; outward.y=0; outward.Normalize();
-                    backdropFlag=corner+outward*3.5f+Vector3.Cross(Vector3.up,outward)*ClipSettle+Vector3.up*1.15f;
+                    backdropFlag=corner+outward*3.5f+Vector3.Cross(Vector3.up,outward)*1.2f+Vector3.up*1.15f;
                 } else backdropFlag=backdropCentre+new Vector3(-60,8,-40);
                 return;
             }

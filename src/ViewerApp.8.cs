@@ -136,7 +136,7 @@ public partial class ViewerApp : MonoBehaviour {
                 var v = (p - ballPrev) / dt;
                 float spd = v.magnitude, dv = (v - ballPrevVel).magnitude;
                 /* bounce: impact off the floor; kick: abrupt velocity change. Throttled. */
-                if (spd > 8f && p.y < 0.5f && Mathf.Abs(v.y) > 3f && ballPrev.y < TmBallMoved) {
+                if (spd > 8f && p.y < 0.5f && Mathf.Abs(v.y) > 3f && ballPrev.y < 0.4f) {
                     // Volume scales with speed. At 15 it is 0.5, and at 30 or more it is full.
                     ballAudio.PlayOneShot(BounceClip(), Mathf.Clamp01(spd / 30f));
                     ballSoundCd = 0.12f;
@@ -271,7 +271,7 @@ public partial class ViewerApp : MonoBehaviour {
                 /* widen with the distance to the ball */
                 float need = Vector3.Distance(ct.position, target3);
                 // Whatever the distance, the target field of view stays between 24 and 40.
-                bcFov = Mathf.Lerp(bcFov, Mathf.Clamp(19f + need * TmBallMoved, 24f, 40f), 1f - Mathf.Exp(-2f * dt));
+                bcFov = Mathf.Lerp(bcFov, Mathf.Clamp(19f + need * 0.4f, 24f, 40f), 1f - Mathf.Exp(-2f * dt));
                 cam.fieldOfView = bcFov;
                 break;
             }
@@ -317,13 +317,13 @@ public partial class ViewerApp : MonoBehaviour {
                     var dpl = pl - followPrev; dpl.y = 0; followPrev = pl;
                     // A zero dt would divide by zero, so speed counts as 0 there.
                     float spd = dt > 0 ? dpl.magnitude / dt : 0;
-                    float want = spd > ClipSettle ? Mathf.Atan2(dpl.x, dpl.z) * Mathf.Rad2Deg : followYaw;
-                    if (spd <= ClipSettle) want = Mathf.LerpAngle(followYaw, rig.head.eulerAngles.y, dt * 0.6f);
+                    float want = spd > 1.2f ? Mathf.Atan2(dpl.x, dpl.z) * Mathf.Rad2Deg : followYaw;
+                    if (spd <= 1.2f) want = Mathf.LerpAngle(followYaw, rig.head.eulerAngles.y, dt * 0.6f);
                     followYaw = Mathf.SmoothDampAngle(followYaw, want, ref followYawVel, 0.7f, 360, dt);
                     var fq = Quaternion.Euler(0, followYaw, 0);
                     Vector3 fp = pl + fq * new Vector3(0, 0.9f, -5.2f);
                     /* keep the camera above the floor */
-                    fp.y = Mathf.Max(fp.y, ClipSettle);
+                    fp.y = Mathf.Max(fp.y, 1.2f);
                     ct.position = Vector3.SmoothDamp(ct.position, fp, ref camVel, 0.22f, 400, dt);
                     Vector3 fLook = pl + Vector3.down * 0.55f + fq * Vector3.forward * 1.5f;
                     ct.rotation = Quaternion.Slerp(ct.rotation, Quaternion.LookRotation(fLook - ct.position), 1f - Mathf.Exp(-7f * dt));
@@ -380,7 +380,7 @@ public partial class ViewerApp : MonoBehaviour {
         if (fReg != null) return;
         fReg = fBold = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
         sNone = new GUIStyle(GUIStyle.none);
-        sField = new GUIStyle(GUI.skin.textField) { font = fReg, fontSize = 22, padding = new RectOffset(18, 18, 0, 0), alignment = TextAnchor.MiddleLeft, border = new RectOffset(DribCap, DribCap, DribCap, DribCap) };
+        sField = new GUIStyle(GUI.skin.textField) { font = fReg, fontSize = 22, padding = new RectOffset(18, 18, 0, 0), alignment = TextAnchor.MiddleLeft, border = new RectOffset(12, 12, 12, 12) };
         sField.normal.background = sField.hover.background = RoundTex(10, new Color(1, 1, 1, 0.06f), new Color(1, 1, 1, 0.14f), 1);
         sField.focused.background = RoundTex(10, new Color(1, 1, 1, 0.09f), Accent, 2);
         sField.normal.textColor = sField.hover.textColor = sField.focused.textColor = Text;

@@ -178,7 +178,7 @@ public partial class ViewerApp : MonoBehaviour
         float pad = 64;
 
         Label(new Rect(pad, 44, 500, 30), "REPLAY VIEWER", 24, Text, true);
-        Label(new Rect(pad + 1, 72, 500, 20), "VRFS  ·  version 1.2.18", DribCap, Dim);
+        Label(new Rect(pad + 1, 72, 500, 20), "VRFS  ·  version 1.2.18", 12, Dim);
 
         Rect q = new Rect(W - pad - 120, 48, 120, 40);
         if (QuitButton(q)) Application.Quit();

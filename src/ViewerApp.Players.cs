@@ -333,10 +333,10 @@ public partial class ViewerApp {
             for (int i = 0; i < hlList.Count; i++) {
                 var rr = new Rect(side + i * (seg + row), ry, seg, 4);
                 Rect0(rr, new Color(1, 1, 1, .18f));
-                // Earlier moments are full and later ones empty. TmGap keeps a zero-length moment
+                // Earlier moments are full and later ones empty. The 0.1 s floor keeps a zero-length moment
                 // from dividing by zero.
-                float fill = i < hlIdx ? 1f : (i > hlIdx ? 0f : Mathf.Clamp01((float)((t - hlList[i].t0) / System.Math.Max(TmGap, hlList[i].t1 - hlList[i].t0))));
-                if (fill > 0f) Rect0(new Rect(rr.x, rr.y, rr.width * fill, 4), hlList[i].kind == 0 ? acc : Color.white);
+                float fill = i < hlIdx ? 1f : (i > hlIdx ? 0f : Mathf.Clamp01((float)((t - hlList[i].t0) / System.Math.Max(0.1, hlList[i].t1 - hlList[i].t0))));
+                if (fill > 0f) Rect0(new Rect(rr.x, rr.y, rr.width * fill, 4), hlList[i].kind == HKind.Goal ? acc : Color.white);
                 // The hit area is 24 px tall around the 4 px bar.
                 if (GUI.Button(new Rect(rr.x, rr.y - 10, rr.width, 24), GUIContent.none, sNone)) HighlightsJump(i);
             }
@@ -376,7 +376,7 @@ public partial class ViewerApp {
         float camW = 44;
         // This must match the camera loop below: text width + 22 plus a 4 px gap per pill, and 44
         // for the label.
-        foreach (var p in HlCams) camW += T(DribCap, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(p.Item1)).x + 22 + 4;
+        foreach (var p in HlCams) camW += T(12, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(p.Item1)).x + 22 + 4;
         float tlX = nextB.xMax + 20, tlR = W - 40 - 96 - 16 - camW - 12;
         int fs = 13; float hp = 28f, total = 0;
         var fw = new float[HlFilters.Length];
@@ -400,11 +400,11 @@ public partial class ViewerApp {
         float x = W - 40 - 96 - 16;
         // The camera pills are placed right to left, leftward from the exit button.
         for (int i = HlCams.Length - 1; i >= 0; i--) {
-            float bw = T(DribCap, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(HlCams[i].Item1)).x + 22;
+            float bw = T(12, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(HlCams[i].Item1)).x + 22;
             x -= bw;
             var br = new Rect(x, yy - 15, bw, 30);
             bool on = hlCam == HlCams[i].Item2;
-            if (Button(br, HlCams[i].Item1, on, DribCap, false, 15)) { hlCam = HlCams[i].Item2; HlApplyCam(); }
+            if (Button(br, HlCams[i].Item1, on, 12, false, 15)) { hlCam = HlCams[i].Item2; HlApplyCam(); }
             x -= 4;
         }
         Label(new Rect(x - 44, yy - 15, 40, 30), "VIEW", 11, new Color(1, 1, 1, .5f), true, TextAnchor.MiddleRight);

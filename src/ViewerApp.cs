@@ -268,14 +268,14 @@ foreach (var shot in AdShots) {
 	AdEnter(shot.film);
 	// Fixing the capture rate makes game time step exactly 1/60 s per rendered frame however slow
 	// rendering is, which matches the -framerate FilmFps given to ffmpeg.
-	Time.captureFramerate = 60;
+	Time.captureFramerate = (int)FilmFps;
 	// Truncated, so a 4.5 s shot gives 270 frames.
 	int frames = (int)(shot.dur * FilmFps);
 	// The 40 frames with negative i are a warm-up: they render and advance the replay but are
 	// never sent to ffmpeg, while ft stays 0 so the camera holds its opening pose and the focus
 	// smoothing settles before the first written frame.
 	for (int i = -40; i < frames; i++) {
-		float ft = Mathf.Max(0, i) / (float)FilmFps;
+		float ft = Mathf.Max(0, i) / FilmFps;
 		filmTime = i < 0 ? -1f : ft;
 		AdSpeed(shot.film);
 		AdCamera(shot.film, ft, shot.dur);
