@@ -139,7 +139,7 @@ public partial class ViewerApp : MonoBehaviour
             foreach (var r in recent)
             {
                 string lbl = r.code + (string.IsNullOrEmpty(r.map) ? "" : "  ·  " + r.map);
-                var chipStyle = new GUIStyle(T(14, Text, true)) { wordWrap = false };
+                var chipStyle = new GUIStyle(TextStyle(14, Text, true)) { wordWrap = false };
                 // A chip is never wider than the panel. The loop stops at the first chip that does
                 // not fit, so later, shorter ones are not tried and the list order is kept.
                 float bw = Mathf.Min(chipStyle.CalcSize(new GUIContent(lbl)).x + 30f, b.width);
@@ -360,9 +360,9 @@ public partial class ViewerApp : MonoBehaviour
             float range = Mathf.Max(1f, setContentH - view.height);
             // The knob length is proportional to the visible share, with a floor of 40. For
             // example, view 500 and content 1000 give 250.
-            float knock = Mathf.Max(40f, view.height * view.height / setContentH);
+            float knob = Mathf.Max(40f, view.height * view.height / setContentH);
             Panel(track, new Color(1, 1, 1, .06f), 2);
-            Panel(new Rect(track.x, track.y + (view.height - knock) * Mathf.Clamp01(setScroll.y / range), 4f, knock), new Color(Accent.r, Accent.g, Accent.b, .75f), 2);
+            Panel(new Rect(track.x, track.y + (view.height - knob) * Mathf.Clamp01(setScroll.y / range), 4f, knob), new Color(Accent.r, Accent.g, Accent.b, .75f), 2);
             if (Hover(view) && Event.current.type == EventType.ScrollWheel)
             {
                 // Each wheel step moves 20 px, clamped to the scroll range.
@@ -387,7 +387,7 @@ public partial class ViewerApp : MonoBehaviour
         if (tag != null)
         {
             // badge just right of the title, with some padding
-            float tw = new GUIStyle(T(16, Text, true) ) { wordWrap = false }.CalcSize(new GUIContent(title)).x;
+            float tw = new GUIStyle(TextStyle(16, Text, true) ) { wordWrap = false }.CalcSize(new GUIContent(title)).x;
             // The badge width is estimated at 8.4 px per character plus 16 padding, not measured.
             Rect badge = new Rect(20f + tw + 10f, y + 14f, tag.Length * 8.4f + 16f, 20f);
             Panel(badge, new Color(Accent.r, Accent.g, Accent.b, 0.14f), 10, new Color(Accent.r, Accent.g, Accent.b, 0.7f), 1);

@@ -217,7 +217,7 @@ public partial class ViewerApp : MonoBehaviour
         // Below 0.3 opacity the HUD's buttons stop taking clicks.
         GUI.enabled = hud > 0.3f;
         string title = map != null ? Nice(rep.scene) : rep.scene;
-        float titleW = new GUIStyle(T(15, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(title)).x;
+        float titleW = new GUIStyle(TextStyle(15, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(title)).x;
         // Title, padding, Save, gap, Menu and margin, with a 280pt floor; a 100pt title gives 100
         // + 216 = 316.
         float pillW = Mathf.Max(280, titleW + 16 + 12 + 64 + 8 + 100 + 16);
@@ -237,7 +237,7 @@ public partial class ViewerApp : MonoBehaviour
                 // Right stack: label + colour dot are measured, not a fixed band.
                 var rig = rigs[target];
                 string tgt = (mode == Cam.POV ? "POV:  " : "Following:  ") + Clean(rig.p.name);
-                float tgtTextW = new GUIStyle(T(14, Text)) { wordWrap = false }.CalcSize(new GUIContent(tgt)).x;
+                float tgtTextW = new GUIStyle(TextStyle(14, Text)) { wordWrap = false }.CalcSize(new GUIContent(tgt)).x;
                 // 80 leaves room for the colour dot, its gap and the close button.
                 float stackW    = tgtTextW + 80;
                 float stackX    = right.x - 12 - stackW;

@@ -186,8 +186,8 @@ public partial class ViewerApp : MonoBehaviour
         if (gradTex == null)
         {
             gradTex = new Texture2D(256, 1, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
-            var dim = new Color(0.95f, 0.5f, 0.18f);                // orange → teal as it plays
-            for (int i = 0; i < 256; i++) gradTex.SetPixel(i, 0, Color.Lerp(dim, Accent, i / 255f));
+            var orange = new Color(0.95f, 0.5f, 0.18f);                // orange → teal as it plays
+            for (int i = 0; i < 256; i++) gradTex.SetPixel(i, 0, Color.Lerp(orange, Accent, i / 255f));
             gradTex.Apply();
         }
         // gradient fill with a rounded cap at its start
@@ -216,10 +216,10 @@ public partial class ViewerApp : MonoBehaviour
         // tips win over goal tips.
         for (int i = 0; i < goals.Count; i++)                           // goal ticks — hover to read, click to jump
         {
-            var g = goals[i]; bool redG = g.red;
+            var g = goals[i];
             float tf = (float)((g.at - rep.start) / dur);
             float gx = sc.x + sc.width * tf;
-            var gc = redG ? PlayerRig.Red : PlayerRig.Blue;
+            var gc = g.red ? PlayerRig.Red : PlayerRig.Blue;
             var gr = new Rect(gx - 10, bx.y, 20, bx.height);
             bool gh = gr.Contains(e.mousePosition);
             Panel(new Rect(gx - 2, sc.center.y - 11, 4, 22), Color.white, 2);
@@ -268,7 +268,7 @@ public partial class ViewerApp : MonoBehaviour
         }
         if (ptip != null)
         {
-            float wTip = new GUIStyle(T(13, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(ptip)).x + 24;
+            float wTip = new GUIStyle(TextStyle(13, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(ptip)).x + 24;
             // The tip is centred on its anchor but clamped 6 px inside the capsule.
             var tipR = new Rect(Mathf.Clamp(ptipR.x - wTip / 2, bar.x + 6, bar.xMax - wTip - 6), ptipR.y - 32, wTip, 28);
             Panel(tipR, new Color(0.1f, 0.13f, 0.2f, 0.98f), 9, new Color(1, 1, 1, 0.12f), 1);
@@ -301,7 +301,7 @@ public partial class ViewerApp : MonoBehaviour
         // Cameras switched off are removed before measuring, so the pill centres on the ones left.
         cams = Array.FindAll(cams, c => !CamOff(c.Item2));
         var camW = new float[cams.Length]; float camTotal = 0;
-        for (int i = 0; i < cams.Length; i++) { camW[i] = new GUIStyle(T(14, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(cams[i].Item1)).x + 34; camTotal += camW[i]; }
+        for (int i = 0; i < cams.Length; i++) { camW[i] = new GUIStyle(TextStyle(14, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(cams[i].Item1)).x + 34; camTotal += camW[i]; }
         var pill = new Rect(bar.center.x - camTotal / 2 - 5, by - 21, camTotal + 10, 42);
         Panel(pill, new Color(1, 1, 1, 0.05f), 14, new Color(1, 1, 1, 0.06f), 1);
         float px0 = pill.x + 5; float selX = -1, selW = 0;
@@ -355,7 +355,7 @@ public partial class ViewerApp : MonoBehaviour
         // actions, right to left
         float wax = bar.xMax - 26;
         // Buttons are placed right to left, each 8 px left of the one before.
-        var bClean = new Rect(wax - 40, by - 20, 40, 40); wax = bClean.x - 8;
+        var bHelp = new Rect(wax - 40, by - 20, 40, 40); wax = bHelp.x - 8;
         var bFull  = new Rect(wax - 40, by - 20, 40, 40); wax = bFull.x - 8;
         var bSpeed = new Rect(wax - 74, by - 20, 74, 40); wax = bSpeed.x - 8;
         var bPlayers = new Rect(wax - 104, by - 20, 104, 40); wax = bPlayers.x - 8;
@@ -363,21 +363,21 @@ public partial class ViewerApp : MonoBehaviour
         var bStats = new Rect(cx0 + 228, by - 20, 84, 40);
         if (IconButton(bStats, false, showStats)) showStats = !showStats;
         Label(bStats, "Stats", 14, showStats ? Accent : Text, true, TextAnchor.MiddleCenter);
-        var bClean2 = new Rect(wax - 104, by - 20, 104, 40);
-        var bHl = new Rect(bClean2.x - 8 - 118, by - 20, 118, 40);
+        var bClean = new Rect(wax - 104, by - 20, 104, 40);
+        var bHl = new Rect(bClean.x - 8 - 118, by - 20, 118, 40);
         // The button background is drawn before its label so the text sits on top.
         if (IconButton(bHl, accent: true)) HighlightsStart();
         Label(bHl, "Highlights", 14, OnAccent, true, TextAnchor.MiddleCenter);
-        if (IconButton(bClean2)) { CleanView = true; cleanAt = UTime; showPlayers = showSpeed = showSpots = false; }
-        Label(bClean2, "Clean view", 14, Text, true, TextAnchor.MiddleCenter);
+        if (IconButton(bClean)) { CleanView = true; cleanAt = UTime; showPlayers = showSpeed = showSpots = false; }
+        Label(bClean, "Clean view", 14, Text, true, TextAnchor.MiddleCenter);
         if (IconButton(bPlayers, false, showPlayers)) { showPlayers = !showPlayers; }
         Label(bPlayers, "Players", 14, showPlayers ? Accent : Text, true, TextAnchor.MiddleCenter);
         if (IconButton(bSpeed, false, showSpeed)) { showSpeed = !showSpeed; showSpots = false; }
-        Label(bSpeed, SpeedLabel(speed), 15, speed != 1 ? Gold : Text, true, TextAnchor.MiddleCenter);
+        Label(bSpeed, SpeedLabel(speed), 15, speed != 1 ? Sky : Text, true, TextAnchor.MiddleCenter);
         if (IconButton(bFull)) Screen.fullScreen = !Screen.fullScreen;
         FullIcon(bFull, Screen.fullScreen);
-        if (IconButton(bClean, false, showHelp)) showHelp = !showHelp;
-        Label(bClean, "?", 17, showHelp ? Accent : Text, true, TextAnchor.MiddleCenter);
+        if (IconButton(bHelp, false, showHelp)) showHelp = !showHelp;
+        Label(bHelp, "?", 17, showHelp ? Accent : Text, true, TextAnchor.MiddleCenter);
 
         if (showSpeed)                                  // 0.25×–4× presets, upward
         {

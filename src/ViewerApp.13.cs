@@ -58,7 +58,7 @@ public partial class ViewerApp : MonoBehaviour
     readonly Vector4[] probeSh = new Vector4[9];
     double ballPrevT = -1;
     bool autoHide = true;
-    float ui = 1f, hud = 1f, goalAt = -10f;
+    float uiScale = 1f, hud = 1f, goalAt = -10f;
     bool home = true;
     float savedAt = -10f;
     float cleanAt = -10f;
@@ -161,7 +161,7 @@ public partial class ViewerApp : MonoBehaviour
                 {
                     // Measured with the same style as the name label so the badge sits right after
                     // the visible text.
-                    float nameW = T(14, Text, on, TextAnchor.MiddleLeft, false).CalcSize(new GUIContent(name)).x;
+                    float nameW = TextStyle(14, Text, on, TextAnchor.MiddleLeft, false).CalcSize(new GUIContent(name)).x;
                     float bh = badge == 1 ? 17 : Badges.IsLeague(badge) ? 16 : 15;
                     float bw = bh * tex.width / tex.height;
                     // The badge follows the name but is clamped to end left of xMax - 154, so a
@@ -274,7 +274,7 @@ public partial class ViewerApp : MonoBehaviour
         foreach (var row in rows)
         {
             // Key caps are at least 44 wide, or the text width plus 20, whichever is larger.
-            float capW = Mathf.Max(44f, T(13, Text, true, TextAnchor.MiddleLeft, false).CalcSize(new GUIContent(row.keys)).x + 20f);
+            float capW = Mathf.Max(44f, TextStyle(13, Text, true, TextAnchor.MiddleLeft, false).CalcSize(new GUIContent(row.keys)).x + 20f);
             var cap = new Rect(body.x, y + 3f, capW, 28f);
             Panel(cap, Ink3, 7, new Color(1f, 1f, 1f, 0.15f), 1);
             Label(cap, row.keys, 13, Text, true, TextAnchor.MiddleCenter, false);

@@ -86,7 +86,7 @@ public partial class ViewerApp : MonoBehaviour
 
     // the palette: near-black panels, warm gold accent
     static readonly Color Ink = new Color(0.030f, 0.035f, 0.05f, 0.86f), Ink2 = new Color(0.070f, 0.08f, 0.11f, 0.97f), Ink3 = new Color(0.13f, 0.14f, 0.18f, 1f);
-    static readonly Color Accent = new Color(0.965f, 0.770f, 0.330f), Text = new Color(0.96f, 0.97f, 0.99f), Dim = new Color(0.60f, 0.63f, 0.70f), Gold = new Color(0.45f, 0.80f, 1f);
+    static readonly Color Accent = new Color(0.965f, 0.770f, 0.330f), Text = new Color(0.96f, 0.97f, 0.99f), Dim = new Color(0.60f, 0.63f, 0.70f), Sky = new Color(0.45f, 0.80f, 1f);
     static readonly Color OnAccent = new Color(0.10f, 0.075f, 0.02f);
     public static bool ShowNames = true, ShowKits = true;
 
@@ -257,7 +257,7 @@ public partial class ViewerApp : MonoBehaviour
         MapLoader.SetBannerSource(tex);
     }
 
-    struct PM
+    struct PitchMap
     {
         public Rect r;
         public bool rot;

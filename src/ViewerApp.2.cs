@@ -233,7 +233,7 @@ public partial class ViewerApp : MonoBehaviour
         float w = Mathf.Min(900, W - 32);
         // Text height at the inner width (w − 40) plus 34 px for padding and the tag row
         // underneath.
-        float h = T(15, Text, false, TextAnchor.MiddleCenter, true).CalcHeight(new GUIContent(text), w - 40) + 34;
+        float h = TextStyle(15, Text, false, TextAnchor.MiddleCenter, true).CalcHeight(new GUIContent(text), w - 40) + 34;
         var r = new Rect((W - w) / 2, y, w, h);
         Panel(r, warn ? new Color(0.36f, 0.05f, 0.06f, 0.95f) : new Color(0.05f, 0.06f, 0.09f, 0.94f), 12,
             warn ? new Color(1f, 0.36f, 0.34f, 0.9f) : new Color(Accent.r, Accent.g, Accent.b, 0.75f), 1);

@@ -132,13 +132,13 @@ public partial class ViewerApp : MonoBehaviour
         var cr = rotY * Vector3.right;
         // Half the height plus a 6 cm margin. The line below gives half the width across the
         // camera's right axis plus 8 cm.
-        float bw = b.extents.y + 0.06f;
-        float need = Mathf.Abs(Vector3.Dot(b.extents, new Vector3(Mathf.Abs(cr.x), 0, Mathf.Abs(cr.z)))) + 0.08f;
+        float halfH = b.extents.y + 0.06f;
+        float halfW = Mathf.Abs(Vector3.Dot(b.extents, new Vector3(Mathf.Abs(cr.x), 0, Mathf.Abs(cr.z)))) + 0.08f;
         float ar = 512f / 768f, fov = 24f * Mathf.Deg2Rad;
-        // tan(12°) ≈ 0.2126. With bw = 1.0 the height needs 4.70 m; with need = 0.4 the width
+        // tan(12°) ≈ 0.2126. With halfH = 1.0 the height needs 4.70 m; with halfW = 0.4 the width
         // needs 0.4 / (0.2126 × 0.667) ≈ 2.82 m. The larger value wins, and the box's depth extent
         // is added on top.
-        float d = Mathf.Max(bw / Mathf.Tan(fov / 2), need / (Mathf.Tan(fov / 2) * ar)) + b.extents.z;  // far enough for both the height and the width
+        float d = Mathf.Max(halfH / Mathf.Tan(fov / 2), halfW / (Mathf.Tan(fov / 2) * ar)) + b.extents.z;  // far enough for both the height and the width
         co.transform.position = b.center + rotY * new Vector3(0, 0.05f, d);
         co.transform.rotation = Quaternion.LookRotation(b.center - co.transform.position);
         var rt = new RenderTexture(512, 768, 24, RenderTextureFormat.ARGB32) { antiAliasing = 4 };

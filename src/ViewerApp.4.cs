@@ -35,7 +35,7 @@ public partial class ViewerApp : MonoBehaviour
         var goalsAt = new List<Vector3>();
         if (map != null && map.goals.Count >= 2) goalsAt.AddRange(map.goals);
         else { goalsAt.Add(new Vector3(100, 0, 0)); goalsAt.Add(new Vector3(-100, 0, 0)); }
-        const float onFrameM = 40f;
+        const float maxShotDist = 40f;
 
         // Collapse the ball's tiny stop-start touches back into one continuous run per
         // player, so starts are found once per run and not once per nudge.
@@ -83,7 +83,7 @@ public partial class ViewerApp : MonoBehaviour
             if (!aimed) continue;
             var dto = new Vector2(shootAt.x - r0.b.x, shootAt.z - r0.b.z);
             float dist = dto.magnitude;
-            if (dist > onFrameM) continue;
+            if (dist > maxShotDist) continue;
             // This is where the ball's straight path crosses the goal's x. For example, a ball at
             // x 80, z 0 with v (20, 5) aimed at the goal at x 100 crosses at z = 0 + 5·20/20 = 5,
             // which is inside the 8 m window of a goal at z 0.
@@ -95,8 +95,8 @@ public partial class ViewerApp : MonoBehaviour
             bool headedOff = nxt != null && Mathf.Abs(nxt.b.x - shootAt.x) < 8f && Mathf.Abs(nxt.b.z - shootAt.z) < 12f;
             // Another teammate touching it soon after is a pass rather than a shot,
             // unless that touch is already at the goal.
-            bool deflected = nxt == null || nTeam != sTeam || nxt.pid == r0.pid || nxt.t - r0.t >= 3.0 || headedOff;
-            if (!deflected) continue;
+            bool notPassed = nxt == null || nTeam != sTeam || nxt.pid == r0.pid || nxt.t - r0.t >= 3.0 || headedOff;
+            if (!notPassed) continue;
             // A shot less than 1.2 s after the previous shot is dropped, so rebounds do not
             // give back-to-back clips.
             if (shots.Count > 0 && r0.t - shots[shots.Count - 1].t < 1.2f) continue;
@@ -430,7 +430,7 @@ public partial class ViewerApp : MonoBehaviour
         }
     }
 
-    void Rect0(Rect r, Color c)
+    void FillRect(Rect r, Color c)
     {
         // Drawing happens only in the Repaint pass, so layout and input events draw nothing.
         if (Event.current.type != EventType.Repaint) return;

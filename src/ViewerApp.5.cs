@@ -61,35 +61,35 @@ public partial class ViewerApp : MonoBehaviour
 
     void StatsMatch(Rect b)
     {
-        // Teams are indexed 0 and 1, so the opponent is always 1 - kit, and the left-hand team is
+        // Teams are indexed 0 and 1, so the opponent is always 1 - left, and the left-hand team is
         // shown on the left.
-        int kit = LeftSide, op = 1 - kit;
-        var a = stats.teams[kit]; var o = stats.teams[op];
-        Label(new Rect(b.x, b.y, 330, 44), SideName(kit), 24, SideCol(kit), true);
+        int left = LeftSide, op = 1 - left;
+        var a = stats.teams[left]; var o = stats.teams[op];
+        Label(new Rect(b.x, b.y, 330, 44), SideName(left), 24, SideCol(left), true);
         Label(new Rect(b.xMax - 330, b.y, 330, 44), SideName(op), 24, SideCol(op), true, TextAnchor.MiddleRight);
         Label(new Rect(b.center.x - 160, b.y - 4, 320, 52), $"{a.score}   –   {o.score}", 40, Text, true, TextAnchor.MiddleCenter);
 
         var rows = new List<(string, double, double, string, string)>();
         rows.Add(("Possession", a.poss, o.poss, $"{a.poss:0}%", $"{o.poss:0}%"));
-        void ew(string name, string k, string f) => rows.Add((name, a.N(k), o.N(k), a.N(k).ToString(f), o.N(k).ToString(f)));
-        ew("Expected goals (xG)", "xg", "0.00");
-        ew("Shots", "shots", "0");
-        ew("Shots on target", "sot", "0");
-        ew("Big chances missed", "bigMissed", "0");
+        void AddStat(string name, string k, string f) => rows.Add((name, a.N(k), o.N(k), a.N(k).ToString(f), o.N(k).ToString(f)));
+        AddStat("Expected goals (xG)", "xg", "0.00");
+        AddStat("Shots", "shots", "0");
+        AddStat("Shots on target", "sot", "0");
+        AddStat("Big chances missed", "bigMissed", "0");
         // Completion percentage falls back to 0 when no passes were made; the bar compares
         // completed passes.
         rows.Add(("Passes completed", a.N("passOk"), o.N("passOk"),
             $"{a.N("passOk"):0} / {a.N("passes"):0}  ({(a.N("passes") > 0 ? 100 * a.N("passOk") / a.N("passes") : 0):0}%)",
             $"{o.N("passOk"):0} / {o.N("passes"):0}  ({(o.N("passes") > 0 ? 100 * o.N("passOk") / o.N("passes") : 0):0}%)"));
-        ew("Key passes", "keyPasses", "0");
-        ew("Final-third passes", "final3", "0");
-        ew("Touches", "touches", "0");
-        ew("Touches in the box", "boxTouches", "0");
-        ew("Duels won", "duelsWon", "0");
-        ew("Interceptions", "intercept", "0");
-        ew("Clearances", "clear", "0");
-        ew("Pressures", "press", "0");
-        ew("Distance covered (km)", "dist", "0.0");
+        AddStat("Key passes", "keyPasses", "0");
+        AddStat("Final-third passes", "final3", "0");
+        AddStat("Touches", "touches", "0");
+        AddStat("Touches in the box", "boxTouches", "0");
+        AddStat("Duels won", "duelsWon", "0");
+        AddStat("Interceptions", "intercept", "0");
+        AddStat("Clearances", "clear", "0");
+        AddStat("Pressures", "press", "0");
+        AddStat("Distance covered (km)", "dist", "0.0");
 
         Rect list = new Rect(b.x, b.y + 64, b.width, b.height - 64);
         float rh = 54;
@@ -108,7 +108,7 @@ public partial class ViewerApp : MonoBehaviour
             Panel(new Rect(0, y + 32, bw, 8), new Color(1, 1, 1, 0.07f), 4, default, 0);
             // Shares under 2% on either side drop that segment. The 2 px trim on each side leaves
             // a gap at the split, and Mathf.Max keeps a drawn segment at least 8 px wide.
-            if (frac > 0.02f) Panel(new Rect(0, y + 32, Mathf.Max(8, bw * frac - 2), 8), SideCol(kit), 4, default, 0);
+            if (frac > 0.02f) Panel(new Rect(0, y + 32, Mathf.Max(8, bw * frac - 2), 8), SideCol(left), 4, default, 0);
             if (frac < 0.98f) Panel(new Rect(bw * frac + 2, y + 32, Mathf.Max(8, bw * (1 - frac) - 2), 8), SideCol(op), 4, default, 0);
             y += rh;
         }
@@ -141,16 +141,16 @@ public partial class ViewerApp : MonoBehaviour
                 Panel(row, Hover(row) ? new Color(1, 1, 1, 0.09f) : new Color(1, 1, 1, 0.03f), 9, default, 0);
                 bool mvp = p.id == stats.mvp;
                 Label(new Rect(cx[0], y, 50, rh), p.number ?? "", 15, Text, false, TextAnchor.MiddleLeft);
-                Label(new Rect(cx[1], y, 270, rh), p.name + (mvp ? "   ★" : ""), 15, mvp ? Gold : Text, true, TextAnchor.MiddleLeft);
+                Label(new Rect(cx[1], y, 270, rh), p.name + (mvp ? "   ★" : ""), 15, mvp ? Sky : Text, true, TextAnchor.MiddleLeft);
                 Label(new Rect(cx[2], y, 50, rh), p.pos, 15, Dim, false, TextAnchor.MiddleLeft);
                 // Ratings of 8 and up are accented, from 6.5 normal, and lower ones dimmed. A
                 // rating of 0 shows as a dash.
                 Color rc = p.rating >= 8 ? Accent : (p.rating >= 6.5 ? Text : Dim);
                 Label(new Rect(cx[3], y, 52, rh), p.rating > 0 ? p.rating.ToString("0.0") : "–", 15, rc, true, TextAnchor.MiddleCenter);
-                Label(new Rect(cx[4], y, 50, rh), Z(p.N("goals")), 15);
-                Label(new Rect(cx[5], y, 50, rh), Z(p.N("assists")), 15);
+                Label(new Rect(cx[4], y, 50, rh), CountOrBlank(p.N("goals")), 15);
+                Label(new Rect(cx[5], y, 50, rh), CountOrBlank(p.N("assists")), 15);
                 Label(new Rect(cx[6], y, 50, rh), p.N("xg") > 0 ? p.N("xg").ToString("0.00") : "", 15);
-                Label(new Rect(cx[7], y, 50, rh), Z(p.N("shots")), 15);
+                Label(new Rect(cx[7], y, 50, rh), CountOrBlank(p.N("shots")), 15);
                 Label(new Rect(cx[8], y, 64, rh), p.N("passes") > 0 ? $"{p.N("passOk"):0}/{p.N("passes"):0}" : "", 15);
                 Label(new Rect(cx[9], y, 56, rh), p.N("dist").ToString("0.0"), 15);
                 Label(new Rect(cx[10], y, 56, rh), p.N("top").ToString("0"), 15);
@@ -166,7 +166,7 @@ public partial class ViewerApp : MonoBehaviour
     /// <summary>
     /// Zero and negative counts show as blank so only real contributions stand out in the table.
     /// </summary>
-    static string Z(double v) => v > 0 ? v.ToString("0") : "";
+    static string CountOrBlank(double v) => v > 0 ? v.ToString("0") : "";
 
     void StatsPlayer(Rect b, MatchStats.Pl p)
     {
@@ -191,7 +191,7 @@ public partial class ViewerApp : MonoBehaviour
         float ph = Mathf.Min(b.width * 0.58f, (b.height - 90) * 210f / 144f);
         // The pitch keeps a 210:144 aspect, spanning -105 to 105, sized by whichever of width or
         // height runs out first.
-        var pm = new PM { r = new Rect(b.x, b.y + 74, ph, ph * 144f / 210f), xa = -105, xb = 105 };
+        var pm = new PitchMap { r = new Rect(b.x, b.y + 74, ph, ph * 144f / 210f), xa = -105, xb = 105 };
         DrawPitch(pm);
         // The heat texture is drawn only when at least 16 * 24 = 384 cells are present; otherwise
         // the bare pitch is left.
@@ -246,16 +246,16 @@ public partial class ViewerApp : MonoBehaviour
         // first and width is then capped at 62% of the area. For example, fh 600 gives fw 720.
         float fw = fh * 144f / 120f;
         if (fw > b.width * 0.62f) { fw = b.width * 0.62f; fh = fw * 120f / 144f; }
-        var pm = new PM { r = new Rect(b.x, top, fw, fh), rot = true, xa = -15, xb = 105 };
+        var pm = new PitchMap { r = new Rect(b.x, top, fw, fh), rot = true, xa = -15, xb = 105 };
         DrawPitch(pm);
-        int kit = LeftSide;
+        int left = LeftSide;
         // Sorted by ascending xG so the largest circles are drawn last, on top of the smaller
         // ones.
         foreach (var s in stats.shots.OrderBy(s => s.xg)) {     // big ones drawn last
             // Filter 1 shows only the left-hand team and 2 only the other, matching the order of
             // filt.
-            if (shotFilter == 1 && s.side != kit) continue;
-            if (shotFilter == 2 && s.side != 1 - kit) continue;
+            if (shotFilter == 1 && s.side != left) continue;
+            if (shotFilter == 2 && s.side != 1 - left) continue;
             Vector2 p = pm.Pt((float)s.x, (float)s.z);
             // The radius grows with the square root of xG, so area tracks chance quality. xG 0.04
             // gives 7 px and xG 0.64 gives 16 px.
@@ -274,7 +274,7 @@ public partial class ViewerApp : MonoBehaviour
             if (hit.Contains(Event.current.mousePosition)) {
                 string who = stats.Find(s.pid)?.name ?? "?";
                 string info = $"{who}   {s.min:0}'   {s.res}   xG {s.xg:0.00}";
-                float tw = new GUIStyle(T(13, Text, true, TextAnchor.MiddleLeft)) { wordWrap = false }
+                float tw = new GUIStyle(TextStyle(13, Text, true, TextAnchor.MiddleLeft)) { wordWrap = false }
                                .CalcSize(new GUIContent(info)).x + 22;
                 // The tooltip sits above the circle and is clamped to stay inside the pitch
                 // horizontally.
@@ -324,7 +324,7 @@ public partial class ViewerApp : MonoBehaviour
     // the same instant, positioned on this replay's own clock (so it also works on a full match)
     public double TmT(MatchStats.ThreeMan m) => rep.start + m.into;
 
-    string tmName3(MatchStats.ThreeMan m) => TmName(m.victim);
+    string VictimName(MatchStats.ThreeMan m) => TmName(m.victim);
 
     // close the panel and play this replay from 4 s before the 3-man
     void GoTo3Man(MatchStats.ThreeMan m)
@@ -369,7 +369,7 @@ public partial class ViewerApp : MonoBehaviour
             Panel(row, Hover(row) ? new Color(1, 1, 1, 0.09f) : new Color(1, 1, 1, 0.04f), 10, default, 0);
             Panel(new Rect(row.x + 10, row.y + 14, 6, rh - 28), SideCol(m.side), 3, default, 0);
             // when
-            Label(new Rect(row.x + 28, row.y, 70, rh), $"{m.min:0}'", 18, Gold, true);
+            Label(new Rect(row.x + 28, row.y, 70, rh), $"{m.min:0}'", 18, Sky, true);
             // the team's players
             Label(new Rect(row.x + 100, row.y + 8, row.width - 330, 26),
                   string.Join(", ", m.pids.Select(TmName)), 16, Text, true);

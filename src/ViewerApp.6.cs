@@ -78,7 +78,7 @@ public partial class ViewerApp : MonoBehaviour
         var sy = body.y + 58;
         foreach (var slot in slots)
         {
-            var w = new GUIStyle(T(14, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(Studio.SlotName(slot))).x + 30;
+            var w = new GUIStyle(TextStyle(14, Text, true)) { wordWrap = false }.CalcSize(new GUIContent(Studio.SlotName(slot))).x + 30;
             // Chips wrap to a new 40 px row when they overflow. The first chip in a row never
             // wraps, so an over-wide chip cannot cause an empty row.
             if (sx + w > body.xMax && sx > body.x) { sx = body.x; sy += 40; }
@@ -237,12 +237,12 @@ public partial class ViewerApp : MonoBehaviour
             var sy = y;
             // The slider starts from this level's own value, then the merged value, then 0. Its
             // caption still says "original" until this level has its own value.
-            var ms = lk.metal ?? eff.metal ?? 0f;
+            var metal = lk.metal ?? eff.metal ?? 0f;
             // Smoothness falls back to 0.5 when neither level sets it.
-            var mn = lk.smooth ?? eff.smooth ?? 0.5f;
-            if (Slider(x, ref y, half - 40, "Metallic", ref ms, 0, 1, lk.metal == null ? "original" : ms.ToString("0.00")))
+            var smooth = lk.smooth ?? eff.smooth ?? 0.5f;
+            if (Slider(x, ref y, half - 40, "Metallic", ref metal, 0, 1, lk.metal == null ? "original" : metal.ToString("0.00")))
             {
-                Studio.Own(stWho, stSlot, true).metal = ms;
+                Studio.Own(stWho, stSlot, true).metal = metal;
                 stDirty = true;
             }
             if (lk.metal != null && Button(new Rect(x + half - 32, sy + 22, 30, 30), "×", false, 15, false, 15))
@@ -253,9 +253,9 @@ public partial class ViewerApp : MonoBehaviour
             // Both sliders start at the same row. Only the metallic slider's advance of y carries
             // on, so the smoothness row is drawn beside it.
             var py = sy;
-            if (Slider(x + half + 30, ref py, half - 40, "Smoothness", ref mn, 0, 1, lk.smooth == null ? "original" : mn.ToString("0.00")))
+            if (Slider(x + half + 30, ref py, half - 40, "Smoothness", ref smooth, 0, 1, lk.smooth == null ? "original" : smooth.ToString("0.00")))
             {
-                Studio.Own(stWho, stSlot, true).smooth = mn;
+                Studio.Own(stWho, stSlot, true).smooth = smooth;
                 stDirty = true;
             }
             if (lk.smooth != null && Button(new Rect(x + w - 32, sy + 22, 30, 30), "×", false, 15, false, 15))

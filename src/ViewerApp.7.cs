@@ -180,7 +180,7 @@ public partial class ViewerApp : MonoBehaviour {
     /// plus 5, and 8 after each category. Width 536 minus the 18-wide bullet column gives the 518
     /// used there. If they differ, the scroll content height is wrong.
     /// </summary>
-    float UpdateLineH(string s, float w) => T(15, Dim, false, TextAnchor.UpperLeft, true).CalcHeight(new GUIContent(s), w);
+    float UpdateLineH(string s, float w) => TextStyle(15, Dim, false, TextAnchor.UpperLeft, true).CalcHeight(new GUIContent(s), w);
     float UpdateLogH(float w) { float h = 0; foreach (var c in updateNotes) { h += 26; foreach (var it in c.Item3) h += UpdateLineH(it, w - 18) + 5; h += 8; } return h; }
 
     void UpdateDialog() {
@@ -197,7 +197,7 @@ public partial class ViewerApp : MonoBehaviour {
         if (cardH > 0) {
             var log = new Rect(d.x, d.y + 142, d.width, cardH - 8);
             Panel(log, new Color(1, 1, 1, 0.045f), 12);
-            Label(new Rect(log.x + 16, log.y + 10, log.width - 32, 24), "What's new since 1.2.18", 16, Text, true, TextAnchor.MiddleLeft, false);
+            Label(new Rect(log.x + 16, log.y + 10, log.width - 32, 24), $"What's new since {Version}", 16, Text, true, TextAnchor.MiddleLeft, false);
             var view = new Rect(log.x + 16, log.y + 40, log.width - 26, log.height - 48);
             // Both scrollbars are hidden, which is why the "Scroll for more" hint below is needed.
             updateScroll = UnityEngine.GUI.BeginScrollView(view, updateScroll, new Rect(0, 0, view.width - 14, logH), false, false, GUIStyle.none, GUIStyle.none);

@@ -290,19 +290,19 @@ public partial class ViewerApp : MonoBehaviour {
                 /* the camera rides the head track of the chosen player */
                 if (rig != null && rig.p.head.Sample(t, out var hp, out var hr)) {
                     var fwd = hr * Vector3.forward;
-                    float sameYaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
+                    float headYaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
                     // Float rounding can push fwd.y just past ±1, where Asin returns NaN. Pitch is
                     // kept within ±70, and roll is dropped so a tilted head does not roll the
                     // view.
-                    float sameP = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg, -70, 70);
-                    var sameLook = Quaternion.Euler(sameP, sameYaw, 0);
+                    float headPitch = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(fwd.y, -1f, 1f)) * Mathf.Rad2Deg, -70, 70);
+                    var headLook = Quaternion.Euler(headPitch, headYaw, 0);
                     /* a cut to another player snaps to the head at once */
                     bool cut = povFor != target; povFor = target;
-                    ct.rotation = cut ? sameLook
-                        : Quaternion.Slerp(ct.rotation, sameLook, 1f - Mathf.Exp(-10f * dt));
+                    ct.rotation = cut ? headLook
+                        : Quaternion.Slerp(ct.rotation, headLook, 1f - Mathf.Exp(-10f * dt));
                     // The eye offset is turned by yaw only: 6 cm forward and 2 cm up from the head
                     // sample.
-                    ct.position = hp + Quaternion.Euler(0, sameYaw, 0) * new Vector3(0, 0.02f, 0.06f);
+                    ct.position = hp + Quaternion.Euler(0, headYaw, 0) * new Vector3(0, 0.02f, 0.06f);
                     cam.fieldOfView = 80;
                 }
                 break;
@@ -436,7 +436,7 @@ public partial class ViewerApp : MonoBehaviour {
         if (bw > 0 && border.a > 0.002f) { GUI.color = new Color(prev.r * border.r, prev.g * border.g, prev.b * border.b, prev.a * border.a); Mask(radius, bw, true).Draw(r, false, false, false, false); }
         GUI.color = prev;
     }
-    GUIStyle T(int size, Color col, bool bold = false, TextAnchor a = TextAnchor.MiddleLeft, bool wrap = false) {
+    GUIStyle TextStyle(int size, Color col, bool bold = false, TextAnchor a = TextAnchor.MiddleLeft, bool wrap = false) {
         // Each distinct combination adds one cached style.
         string key = $"{size}|{col}|{bold}|{a}|{wrap}";
         if (!texts.TryGetValue(key, out var s))

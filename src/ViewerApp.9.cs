@@ -8,7 +8,7 @@ public partial class ViewerApp : MonoBehaviour
     {
         // Drawing only happens during Repaint, so the other event passes skip the work.
         if (Event.current.type != EventType.Repaint) return;
-        new GUIStyle(T(size, col, bold, a, wrap)).Draw(r, new GUIContent(s), false, false, false, false);
+        new GUIStyle(TextStyle(size, col, bold, a, wrap)).Draw(r, new GUIContent(s), false, false, false, false);
     }
     // Without a colour a label is drawn in the plain Text colour.
     void Label(Rect r, string s, int size) => Label(r, s, size, Text);
@@ -70,9 +70,9 @@ public partial class ViewerApp : MonoBehaviour
         InitUI();
         // Layout is written for a 1080-pixel-high screen. At 720 the scale is 0.667, so a 1280×720
         // window lays out as 1920×1080. The clamp keeps it within 0.6–2.
-        ui = Mathf.Clamp(Screen.height / 1080f, 0.6f, 2f);
-        GUI.matrix = Matrix4x4.Scale(new Vector3(ui, ui, 1));
-        W = Screen.width / ui; H = Screen.height / ui;
+        uiScale = Mathf.Clamp(Screen.height / 1080f, 0.6f, 2f);
+        GUI.matrix = Matrix4x4.Scale(new Vector3(uiScale, uiScale, 1));
+        W = Screen.width / uiScale; H = Screen.height / uiScale;
         bool watching = rep != null && ball != null;
             // The matrix is reset before every return so nothing drawn after OnGUI inherits the
             // scale.
@@ -105,7 +105,7 @@ public partial class ViewerApp : MonoBehaviour
         {
             string fl = freeLock ? "Mouse look ON   ·   Ctrl to use the mouse   ·   R back to broadcast"
                                  : "Mouse free   ·   Ctrl to lock mouse look   ·   R back to broadcast";
-            var fst = T(13, Text, true);
+            var fst = TextStyle(13, Text, true);
             float fw = fst.CalcSize(new GUIContent(fl)).x + 36;
             // The hint sits 196 units above the bottom edge (60 + 72 + 64).
             Rect fp = new Rect((W - fw) / 2, H - 60 - 72 - 64, fw, 32);
@@ -178,7 +178,7 @@ public partial class ViewerApp : MonoBehaviour
         float pad = 64;
 
         Label(new Rect(pad, 44, 500, 30), "REPLAY VIEWER", 24, Text, true);
-        Label(new Rect(pad + 1, 72, 500, 20), "VRFS  ·  version 1.2.18", 12, Dim);
+        Label(new Rect(pad + 1, 72, 500, 20), $"VRFS  ·  version {Version}", 12, Dim);
 
         Rect q = new Rect(W - pad - 120, 48, 120, 40);
         if (QuitButton(q)) Application.Quit();
@@ -191,7 +191,7 @@ public partial class ViewerApp : MonoBehaviour
         float uX = -1, uW = 0;
         foreach (var (p, name) in tabs)
         {
-            var st = new GUIStyle(T(17, Text, true)); st.wordWrap = false;
+            var st = new GUIStyle(TextStyle(17, Text, true)); st.wordWrap = false;
             float tw = st.CalcSize(new GUIContent(name)).x + 40;
             Rect tr = new Rect(tx, ty, tw, 46);
             bool on = page == p, hv = Hover(tr);
@@ -278,7 +278,7 @@ public partial class ViewerApp : MonoBehaviour
             // s.
             GUI.color = new Color(1, 1, 1, Mathf.Clamp01((5f - age) * 2f) * Mathf.Clamp01(age * 6f));
             Label(new Rect(r.xMax - 420, r.yMax + 6, 420, 22),
-                checkState == 2 ? "You're up to date (version 1.2.18)"
+                checkState == 2 ? $"You're up to date (version {Version})"
                                 : "Couldn't reach the update site - try again later",
                 13, checkState == 2 ? new Color(0.36f, 0.85f, 0.5f) : new Color(1f, 0.6f, 0.55f),
                 true, TextAnchor.MiddleRight);
@@ -407,7 +407,7 @@ public partial class ViewerApp : MonoBehaviour
             creditEdit = credits.Count - 1; ceditName = "New person"; ceditRole = "Role"; ceditText = ""; SaveCredits();
         }
         y += addH + 8;
-        Label(new Rect(0, y, view.width - 18, 22), "VRFS Replay Viewer  ·  version 1.2.18", 13, new Color(1, 1, 1, 0.4f));
+        Label(new Rect(0, y, view.width - 18, 22), $"VRFS Replay Viewer  ·  version {Version}", 13, new Color(1, 1, 1, 0.4f));
         GUI.EndScrollView();
     }
 

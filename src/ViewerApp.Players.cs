@@ -195,7 +195,7 @@ public partial class ViewerApp {
     // which of the stats file's sides sits on the left half
     int LeftSide { get { return stats.sideToTeam[0] != 0 ? 1 : 0; } }
 
-    void DrawPitch(PM m) {
+    void DrawPitch(PitchMap m) {
         // Only the bounding box of the ends is filled, padded by 0.9 px. Segments must be
         // horizontal or vertical.
         void Seg(float x0, float z0, float x1, float z1) {
@@ -258,13 +258,13 @@ public partial class ViewerApp {
         if (hlEnding && tr >= .32f) shut = 1f;   // the match starts as the bars open
         // letterbox with the lines sitting on each bar's inner edge
         float onto = Mathf.Lerp(bar, H / 2f + 2, shut);
-        Rect0(new Rect(0, 0, W, onto), Color.black);
-        Rect0(new Rect(0, H - onto, W, onto), Color.black);
+        FillRect(new Rect(0, 0, W, onto), Color.black);
+        FillRect(new Rect(0, H - onto, W, onto), Color.black);
         float rule = W * EaseOut((tNow - hlEnterAt - .15f) / .6f) * hlBars;
         if (rule > 1f) {
             var ul = new Color(acc.r, acc.g, acc.b, .85f * (1f - shut));
-            Rect0(new Rect((W - rule) / 2f, onto - 1.5f, rule, 1.5f), ul);
-            Rect0(new Rect((W - rule) / 2f, H - onto, rule, 1.5f), ul);
+            FillRect(new Rect((W - rule) / 2f, onto - 1.5f, rule, 1.5f), ul);
+            FillRect(new Rect((W - rule) / 2f, H - onto, rule, 1.5f), ul);
         }
 
         // the moment, in the middle of the screen while it plays
@@ -282,9 +282,7 @@ public partial class ViewerApp {
                     var tc = TeamCol(ch.team);
                     float my = H / 2f;
                     var ktype = KindName(ch.kind);
-                    var kc = T(15, acc, true, TextAnchor.MiddleLeft);
-                    var tk = kc.CalcSize(new GUIContent(ktype));
-                    Rect0(new Rect(W / 2f - 160f, my - 64f, 320f, 3f), tc);
+                    FillRect(new Rect(W / 2f - 160f, my - 64f, 320f, 3f), tc);
                     Label(new Rect(0, my - 54f, W, 26f), ktype, 15, acc, true, TextAnchor.MiddleCenter);
                     Label(new Rect(0, my - 24f, W, 56f), ch.who, 44, Text, true, TextAnchor.MiddleCenter);
                     Label(new Rect(0, my + 34f, W, 24f), (ch.sub != null ? ch.sub + "   ·   " : "") + Fmt(ch.t - rep.start), 16, Dim, false, TextAnchor.MiddleCenter);
@@ -299,24 +297,24 @@ public partial class ViewerApp {
         if (hlOn && shut > .6f && hlIdx < 0 && !hlEnding) {
             // the title box: wipes open, then lifts away and fades
             float open = EaseOut(h / .55f), fade = EaseOut((h - hlHold + .4f) / .4f);
-            Vector2 sz = T(64, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent("HIGHLIGHTS"));
+            Vector2 sz = TextStyle(64, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent("HIGHLIGHTS"));
             var tr0 = new Rect((W - sz.x) / 2f, H / 2f - 110f - fade * 30f, sz.x * open, sz.y);
             var tint = GUI.color; GUI.color = new Color(1, 1, 1, 1 - fade);
             // mask to the slit, so the title is revealed as it opens
             GUI.BeginGroup(new Rect(tr0.x, tr0.y - 30, tr0.width, tr0.height + 60));
             Label(new Rect(0, 0, sz.x + 20, sz.y + 60), "HIGHLIGHTS", 64, Text, true, TextAnchor.MiddleLeft);
             GUI.EndGroup();
-            Rect0(new Rect(tr0.xMax, tr0.y + 6, 3f, sz.y - 12), new Color(acc.r, acc.g, acc.b, open < .999f ? 1f : 0f));
+            FillRect(new Rect(tr0.xMax, tr0.y + 6, 3f, sz.y - 12), new Color(acc.r, acc.g, acc.b, open < .999f ? 1f : 0f));
             var stl = new Rect(0, tr0.y + sz.y + 4, W, 24);
             Label(stl, hlList.Count + " moments  ·  " + HlFilters[hlFilter], 15, new Color(1, 1, 1, open * (1 - fade) * .7f), true, TextAnchor.MiddleCenter);
             GUI.color = tint;
         }
         if (hlOn && hlList.Count == 0 && shut < .1f) {
             string msg = HlFilters[hlFilter] + ": none in this match";
-            float wr = T(18, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(msg)).x + 48;
+            float wr = TextStyle(18, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(msg)).x + 48;
             var box = new Rect((W - wr) / 2f, H / 2f - 24, wr, 48);
-            Rect0(box, new Color(0, 0, 0, .75f));
-            Rect0(new Rect(box.x, box.y, 4, box.height), acc);
+            FillRect(box, new Color(0, 0, 0, .75f));
+            FillRect(new Rect(box.x, box.y, 4, box.height), acc);
             Label(box, msg, 18, Text, true, TextAnchor.MiddleCenter);
         }
 
@@ -332,11 +330,11 @@ public partial class ViewerApp {
             float ry = bar / 2f - 2;
             for (int i = 0; i < hlList.Count; i++) {
                 var rr = new Rect(side + i * (seg + row), ry, seg, 4);
-                Rect0(rr, new Color(1, 1, 1, .18f));
+                FillRect(rr, new Color(1, 1, 1, .18f));
                 // Earlier moments are full and later ones empty. The 0.1 s floor keeps a zero-length moment
                 // from dividing by zero.
                 float fill = i < hlIdx ? 1f : (i > hlIdx ? 0f : Mathf.Clamp01((float)((t - hlList[i].t0) / System.Math.Max(0.1, hlList[i].t1 - hlList[i].t0))));
-                if (fill > 0f) Rect0(new Rect(rr.x, rr.y, rr.width * fill, 4), hlList[i].kind == HKind.Goal ? acc : Color.white);
+                if (fill > 0f) FillRect(new Rect(rr.x, rr.y, rr.width * fill, 4), hlList[i].kind == HKind.Goal ? acc : Color.white);
                 // The hit area is 24 px tall around the 4 px bar.
                 if (GUI.Button(new Rect(rr.x, rr.y - 10, rr.width, 24), GUIContent.none, sNone)) HighlightsJump(i);
             }
@@ -353,11 +351,11 @@ public partial class ViewerApp {
             if (oi > .01f) {
                 var tint2 = GUI.color;
                 GUI.color = new Color(1, 1, 1, oi * GUI.color.a);
-                float cw = (Mathf.Max(T(28, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(ch.who)).x,
-                                      T(14, Dim, false, TextAnchor.MiddleLeft).CalcSize(new GUIContent(ch.sub ?? "")).x)) + 56;
+                float cw = (Mathf.Max(TextStyle(28, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(ch.who)).x,
+                                      TextStyle(14, Dim, false, TextAnchor.MiddleLeft).CalcSize(new GUIContent(ch.sub ?? "")).x)) + 56;
                 var cc = new Rect(40f - (1 - oi) * 60f, H - bar - 112, cw, 84);
-                Rect0(cc, new Color(.02f, .025f, .035f, .82f));
-                Rect0(new Rect(cc.x, cc.y, 6, cc.height), TeamCol(ch.team));
+                FillRect(cc, new Color(.02f, .025f, .035f, .82f));
+                FillRect(new Rect(cc.x, cc.y, 6, cc.height), TeamCol(ch.team));
                 Label(new Rect(cc.x + 24, cc.y + 8, cw, 20), KindName(ch.kind) + "   " + Fmt(ch.t - rep.start), 13, acc, true);
                 Label(new Rect(cc.x + 24, cc.y + 26, cw, 34), ch.who, 28, Text, true);
                 if (ch.sub != null) Label(new Rect(cc.x + 24, cc.y + 58, cw, 20), ch.sub, 14, Dim);
@@ -365,10 +363,10 @@ public partial class ViewerApp {
             }
         }
         float yy = H - bar / 2f;
-        var plainB = new Rect(40f, yy - 18, 36, 36);
-        var playB  = new Rect(plainB.xMax + 8, yy - 22, 44, 44);
+        var prevB = new Rect(40f, yy - 18, 36, 36);
+        var playB  = new Rect(prevB.xMax + 8, yy - 22, 44, 44);
         var nextB  = new Rect(playB.xMax + 8, yy - 18, 36, 36);
-        if (IconButton(plainB, false)) HighlightsJump(hlIdx - 1); SkipIcon(plainB, false);
+        if (IconButton(prevB, false)) HighlightsJump(hlIdx - 1); SkipIcon(prevB, false);
         if (IconButton(playB, true))   playing = !playing;        PlayIcon(playB, playing);
         if (IconButton(nextB, false)) HighlightsJump(hlIdx + 1);  SkipIcon(nextB, true);
 
@@ -376,7 +374,7 @@ public partial class ViewerApp {
         float camW = 44;
         // This must match the camera loop below: text width + 22 plus a 4 px gap per pill, and 44
         // for the label.
-        foreach (var p in HlCams) camW += T(12, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(p.Item1)).x + 22 + 4;
+        foreach (var p in HlCams) camW += TextStyle(12, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(p.Item1)).x + 22 + 4;
         float tlX = nextB.xMax + 20, tlR = W - 40 - 96 - 16 - camW - 12;
         int fs = 13; float hp = 28f, total = 0;
         var fw = new float[HlFilters.Length];
@@ -384,7 +382,7 @@ public partial class ViewerApp {
         // row fits between tlX and tlR.
         for (int pass = 0; pass < 3; pass++) {
             total = 0;
-            for (int i = 0; i < HlFilters.Length; i++) { fw[i] = T(fs, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(HlFilters[i])).x + hp; total += fw[i] + 6; }
+            for (int i = 0; i < HlFilters.Length; i++) { fw[i] = TextStyle(fs, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(HlFilters[i])).x + hp; total += fw[i] + 6; }
             if (total <= tlR - tlX || pass == 2) break;
             fs--; hp -= 5;
         }
@@ -400,7 +398,7 @@ public partial class ViewerApp {
         float x = W - 40 - 96 - 16;
         // The camera pills are placed right to left, leftward from the exit button.
         for (int i = HlCams.Length - 1; i >= 0; i--) {
-            float bw = T(12, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(HlCams[i].Item1)).x + 22;
+            float bw = TextStyle(12, Text, true, TextAnchor.MiddleLeft).CalcSize(new GUIContent(HlCams[i].Item1)).x + 22;
             x -= bw;
             var br = new Rect(x, yy - 15, bw, 30);
             bool on = hlCam == HlCams[i].Item2;

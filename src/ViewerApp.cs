@@ -310,7 +310,7 @@ Application.Quit();
 		showPlayers = showHelp = showSettings = showSpots = showSpeed = false;
 		target = -1;
 		if (rep == null) return;
-		bool manual = rep.players.Count == 0;
+		bool noPlayers = rep.players.Count == 0;
 		switch (r) {
 			case "crane":
 				// Each shot opens a fixed number of seconds before the kick, clamped to the replay
@@ -354,7 +354,7 @@ Application.Quit();
 		}
 		// Replays without players are always filmed in clean view, whatever the recipe; AdCamera
 		// then takes the backdrop orbit for them.
-		if (manual) { filmOn = true; CleanView = true; }
+		if (noPlayers) { filmOn = true; CleanView = true; }
 	}
 
 	void AdSpeed(string r) {
@@ -407,8 +407,8 @@ Application.Quit();
 		}
 		if (r == "mapdolly" || r == "endbg" || rep.players.Count == 0) {
 			// The landing-page backdrop: a very gentle orbit around the line-marked pitch.
-			float reach = r == "endbg" ? Mathf.Lerp(-28f, -12f, e) : Mathf.Lerp(-58f, -38f, e);
-			float ang = reach * Mathf.Deg2Rad;
+			float angDeg = r == "endbg" ? Mathf.Lerp(-28f, -12f, e) : Mathf.Lerp(-58f, -38f, e);
+			float ang = angDeg * Mathf.Deg2Rad;
 			float rad = halfW * (r == "endbg" ? 1.05f : (adv ? 0.72f : 0.95f));
 			float h = adv ? 5.5f : halfW * (r == "endbg" ? 0.16f : 0.24f) + 2f;
 			filmPos = cen + new UnityEngine.Vector3(Mathf.Cos(ang) * rad, h, Mathf.Sin(ang) * rad * 0.8f);
@@ -424,9 +424,9 @@ Application.Quit();
 		var f = filmFocus;
 		// The goal that gets shot on: the one nearest the ball at the goal time.
 		var goal = UnityEngine.Vector3.zero; float gd2 = float.MaxValue;
-		var toBall = BallAt(filmGoal);
+		var ballAtGoal = BallAt(filmGoal);
 		if (map != null) foreach (var g in map.goals) {
-			float d2 = (g - toBall).sqrMagnitude;
+			float d2 = (g - ballAtGoal).sqrMagnitude;
 			if (d2 < gd2) { gd2 = d2; goal = g; }
 		}
 		// Attacking direction (unit, XZ) toward the goal that gets shot on.
@@ -492,9 +492,9 @@ Application.Quit();
 				break;
 			case "boots":
 				// Low beside the point of the kick, looking at the ball.
-				var bootPast = BallAt(filmKick);
-				bootPast.y = 0;
-				filmPos = bootPast + rt * Mathf.Lerp(2.1f, 1.6f, e) + fwd * Mathf.Lerp(-0.9f, 0.5f, e) +
+				var kickSpot = BallAt(filmKick);
+				kickSpot.y = 0;
+				filmPos = kickSpot + rt * Mathf.Lerp(2.1f, 1.6f, e) + fwd * Mathf.Lerp(-0.9f, 0.5f, e) +
 					UnityEngine.Vector3.up * 0.2f;
 				filmRot = UnityEngine.Quaternion.LookRotation(f - UnityEngine.Vector3.up * 0.1f - filmPos);
 				filmFov = 52;
