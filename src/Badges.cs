@@ -13,7 +13,7 @@ public static class Badges
     /// <summary>
     /// True for 7 and above, so the generic "League badge" id 7 counts as League too.
     /// </summary>
-    public static bool IsLeague(int id) => id == 7 || id > 7;
+    public static bool IsLeague(int id) => id >= 7;
 
     /// <summary>
     /// 1 to 7 come from the fixed table. Above 7, the server/sheet title wins, then "League badge
